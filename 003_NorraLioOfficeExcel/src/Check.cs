@@ -11,6 +11,8 @@ internal static class X
     public static XNamespace M => XlsxXml.M;
     public static XNamespace X14 => XlsxXml.X14;
     public static XNamespace XM => XlsxXml.XM;
+    /// <summary>XlsxXml.Roots の種類：シートのピボットテーブル。</summary>
+    public const string Pivots = "pivots";
 
     /// <summary>値・文字列系の課題の甘さ：NFKC正規化・全空白除去・末尾の句点除去。</summary>
     public static string Norm(string s) => (s ?? "")

@@ -68,7 +68,7 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
         if (RegistrySetup().Any())
         {
             Close();
-            _registrySession.Prepare(_version!, p.Id, RegistrySetup(), repairFirst: true);
+            _registrySession.Prepare(_version!, p.Id, RegistrySetup(), reset: true);
             Open(p);
             return;
         }

@@ -81,4 +81,19 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
         }
         return keepsBooks;
     }
+
+    /// <summary>Excel が起動時にブックを開くフォルダー（XLSTART・代替スタートアップ・Excel の XLSTART）。末尾の \ なし。</summary>
+    private static HashSet<string> StartupFolders(dynamic app)
+    {
+        HashSet<string> folders = new(StringComparer.OrdinalIgnoreCase);
+        void Add(Func<string> read)
+        {
+            try { var folder = read().TrimEnd('\\'); if (folder.Length > 0) folders.Add(folder); }
+            catch { }
+        }
+        Add(() => (string)app.StartupPath);
+        Add(() => (string)app.AltStartupPath);
+        Add(() => (string)app.Path is { Length: > 0 } path ? Path.Combine(path, "XLSTART") : "");
+        return folders;
+    }
 }

@@ -126,10 +126,7 @@ public sealed class ExcelRegistrySession : IDisposable
                 if (entry == null) return check;
                 try
                 {
-                    var value = _read(entry.Version, entry.Key, entry.Name);
-                    var passed = value == def.Get("equals")!.Value.GetInt32();
-                    return new CheckResult(passed, check.Label,
-                        passed ? null : $"設定が違います（現在: {value?.ToString() ?? "既定"}）");
+                    return RegistryCheck.Result(_read(entry.Version, entry.Key, entry.Name), def, check.Label);
                 }
                 catch (Exception ex)
                 {

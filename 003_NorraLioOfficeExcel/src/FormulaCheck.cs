@@ -239,7 +239,7 @@ sealed class FormulaCheck : XmlCheck {
                 return $"{addr} の数式がエラーになっています（{xml.Value(sheet, addr)}）";
             var actual = Functions(f);
             if (JsonExt.Bool(def, "noLookupFallback") == true && FormulaSyntax.Calls(f).Any(call =>
-                    call.Name == "XLOOKUP" && call.Args.Count > 3 && call.Args[3].Length > 0
+                    call.NameUpper == "XLOOKUP" && call.Args.Count > 3 && call.Args[3].Length > 0
                     && X.NormFormula(call.Args[3]) != "NA()"))
                 return $"{addr} の「見つからない場合」に指示のない値が設定されています";
             if (JsonExt.Bool(def, "exactLookup") == true && !FormulaSyntax.ExactLookups(f))

@@ -64,7 +64,7 @@ internal sealed class GeneralFormulaCheck : ICheck<ExcelGradeContext>
                     }
                 var calls = FormulaSyntax.Calls(formula).ToList();
                 if (d.Bool("requireFunction") == true && calls.Count == 0) return ExcelChecks.Ng(label, $"{addr} は関数を使ってください");
-                if (calls.Any(c => !SafeFunctions.Contains(c.Name))) return ExcelChecks.Ng(label, $"{addr} の関数・参照を確認してください");
+                if (calls.Any(c => !SafeFunctions.Contains(c.NameUpper))) return ExcelChecks.Ng(label, $"{addr} の関数・参照を確認してください");
                 foreach (var probe in d.Get("probes")!.Value.EnumerateArray())
                 {
                     var inputs = probe.GetProperty("inputs");

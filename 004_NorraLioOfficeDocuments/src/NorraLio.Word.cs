@@ -11,7 +11,7 @@ internal sealed class WordListChecks : ICheck<WordGradeContext>
         var paragraphs = d.Get("paragraphs")!.Value.EnumerateArray().Select(e => e.GetString()!).ToArray();
         for (int i = 0; i < paragraphs.Length; i++)
         {
-            var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = paragraphs[i], collapse = true, expand = true }));
+            var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = paragraphs[i], paragraph = true }));
             // Word returns a paragraph's text with its trailing paragraph mark, so it is trimmed
             // before the exact comparison; any edit to the wording fails here.
             if (ranges.Count != 1 || ((string)((dynamic)ranges[0]).Text).TrimEnd('\r') != paragraphs[i])
@@ -35,7 +35,7 @@ internal sealed class WordListChecks : ICheck<WordGradeContext>
         if (d.Get("guards") is { } guards)
             foreach (var g in guards.EnumerateArray())
             {
-                var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = g.Str("text"), collapse = true }));
+                var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = g.Str("text"), paragraph = true }));
                 if (ranges.Count != 1)
                     return new(false, label, "指定範囲の前後の見出し・段落を確認してください。");
                 dynamic list = ((dynamic)ranges[0]).ListFormat;

@@ -39,18 +39,18 @@ internal static partial class WordNavigationChecks
                         // the Shapes collection can list shapes anchored in other headers.
                         if ((bool)sh.Anchor.InRange(section.Headers[set].Range) && (int)sh.Type == 15)
                         {
-                            if (Bool(def, "absent") == true) return new CheckResult(false, label, "透かしの文字だけでなく、透かし自体を削除してください。");
+                            if (def.Bool("absent") == true) return new CheckResult(false, label, "透かしの文字だけでなく、透かし自体を削除してください。");
                             count++;
                             // Rotation defaults to 315 and colour to 0xC0C0C0 when def omits them;
                             // rotation allows 0.1 degree and transparency 0.01 around 0.5.
-                            if ((string)sh.TextEffect.Text == Str(def, "text") && Math.Abs((double)sh.Rotation - (Get(def, "rotation")?.GetDouble() ?? 315)) < 0.1
-                                && WordStandardColors.Same((int)sh.Fill.ForeColor.RGB, Get(def, "color")?.GetInt32() ?? 0xC0C0C0)
+                            if ((string)sh.TextEffect.Text == def.Str("text") && Math.Abs((double)sh.Rotation - (def.Get("rotation")?.GetDouble() ?? 315)) < 0.1
+                                && WordStandardColors.Same((int)sh.Fill.ForeColor.RGB, def.Get("color")?.GetInt32() ?? 0xC0C0C0)
                                 && Math.Abs((double)sh.Fill.Transparency - 0.5) < 0.01
                                 && (int)sh.Line.Visible == 0) found = true;
                         }
                     }
                     // A second watermark fails the header even when one of the two matches.
-                    if (Bool(def, "absent") != true && (!found || count != 1)) return new CheckResult(false, label, "各ページに、指定された文字・色・向きの透かしを1つ挿入してください。");
+                    if (def.Bool("absent") != true && (!found || count != 1)) return new CheckResult(false, label, "各ページに、指定された文字・色・向きの透かしを1つ挿入してください。");
                 }
             }
             return new CheckResult(true, label, null);

@@ -24,7 +24,7 @@ internal sealed class PowerPointCopiedLayoutCheck : ICheck<PowerPointGradeContex
         if (Canonical(original, true) != Canonical(target, true)) return Fail("元と同じ図形・配置・書式を保ち、日付だけを太字にしてください。");
         // Placeholder type 16 is looked up on the new layout; exactly one date placeholder must
         // exist.
-        var dates = ctx.Shapes(JsonSerializer.SerializeToElement(new { element = "layout", layoutId = d.Str("name"), phType = 16 }));
+        var dates = ctx.Shapes(JsonSerializer.SerializeToElement(new { scope = "layout", layout = d.Str("name"), placeholder = 16 }));
         // Bold must be -1 (true for the whole range); a mixed or partial bold result fails.
         if (dates.Count != 1 || (int)dates[0].TextFrame.TextRange.Font.Bold != -1) return Fail("新しいレイアウトの日付プレースホルダー全体を太字にしてください。");
         return new CheckResult(true, label);

@@ -11,7 +11,7 @@ internal sealed class PowerPointDuplicateSlideCheck : ICheck<PowerPointGradeCont
     {
         CheckResult Fail(string reason) => new(false, label, reason);
         int id = d.Get("slideId")!.Value.GetInt32();
-        var orgs = ctx.Slides(JsonSerializer.SerializeToElement(new { index = id }));
+        var orgs = ctx.Slides(JsonSerializer.SerializeToElement(new { slideId = id }));
         if (orgs.Count != 1) return Fail("複製元のスライドを残してください。");
         dynamic org = orgs[0];
         if ((int)org.Shapes.HasTitle == 0 || (string)org.Shapes.Title.TextFrame.TextRange.Text != d.Str("sourceTitle")) return Fail("複製元のタイトルは変更しないでください。");

@@ -66,9 +66,9 @@ public sealed class PowerPointGradeContext : IDisposable
         }
     }
 
-    public List<object> Slides(JsonElement selector)
+    public List<dynamic> Slides(JsonElement selector)
     {
-        var result = new List<object>();
+        var result = new List<dynamic>();
         // Slide indexes are 1-based in the automation model, and the "slide" selector uses that
         // same numbering.
         for (int i = 1; i <= Presentation.Slides.Count; i++)
@@ -83,9 +83,9 @@ public sealed class PowerPointGradeContext : IDisposable
         return result;
     }
 
-    public List<object> Shapes(JsonElement selector)
+    public List<dynamic> Shapes(JsonElement selector)
     {
-        var result = new List<object>();
+        var result = new List<dynamic>();
         foreach (dynamic container in Containers(selector))
         {
             HashSet<int>? designIds = null;
@@ -131,25 +131,25 @@ public sealed class PowerPointGradeContext : IDisposable
         var slide = Xml.Part("ppt/presentation.xml").Descendants(OfficePackage.P + "sldId").Single(e => (int)e.Attribute("id") == id);
         return Xml.RelatedPart("ppt/presentation.xml", (string)slide.Attribute(r + "id")!);
     }
-    public List<object> Containers(JsonElement selector)
+    public List<dynamic> Containers(JsonElement selector)
     {
         // Master and handout scopes return exactly one container; any other or absent scope falls
         // through to slide selection.
         if (JsonExt.Str(selector, "scope") == "master")
         {
-            var result = new List<object>();
+            var result = new List<dynamic>();
             result.Add(Presentation.SlideMaster);
             return result;
         }
         if (JsonExt.Str(selector, "scope") == "handoutMaster")
         {
-            var result = new List<object>();
+            var result = new List<dynamic>();
             result.Add(Presentation.HandoutMaster);
             return result;
         }
         if (JsonExt.Str(selector, "scope") == "layout")
         {
-            var layouts = new List<object>();
+            var layouts = new List<dynamic>();
             for (int i = 1; i <= Presentation.SlideMaster.CustomLayouts.Count; i++)
             {
                 dynamic layout = Presentation.SlideMaster.CustomLayouts[i];

@@ -12,7 +12,7 @@ internal sealed class PowerPointInsertedAudioCheck : ICheck<PowerPointGradeConte
     {
         int slideId = d.Get("slideId")!.Value.GetInt32();
 
-        List<dynamic> slides = ctx.Slides(JsonSerializer.SerializeToElement(new { id = slideId }));
+        List<dynamic> slides = ctx.Slides(JsonSerializer.SerializeToElement(new { slideId }));
         if (slides.Count != 1)
             return new CheckResult(false, label, "タイトルスライドに音声を挿入してください。");
 

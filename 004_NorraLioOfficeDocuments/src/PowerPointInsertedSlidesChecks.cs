@@ -26,7 +26,7 @@ internal static class PowerPointInsertedSlidesChecks
             if (!before.IsSubsetOf(existing))
                 return Fail("元のスライドを削除しないでください。");
 
-            List<dynamic> anchors = ctx.Slides(JsonSerializer.SerializeToElement(new { id = d.Get("after")!.Value.GetInt32() }));
+            List<dynamic> anchors = ctx.Slides(JsonSerializer.SerializeToElement(new { slideId = d.Get("after")!.Value.GetInt32() }));
             if (anchors.Count != 1)
                 return Fail("挿入先のスライドを残してください。");
             // SlideIndex is 1-based. An anchor at index 3 means the first outline slide must be at

@@ -43,7 +43,7 @@ internal sealed class PowerPointInspectionCheck : ICheck<PowerPointGradeContext>
 
         // Exit code 2 means the inspector itself failed, so it throws instead of grading. Any
         // other nonzero code means content of this kind is still present.
-        var (inspectCode, inspectOut) = OfficeDocumentInspector.Run(ctx.Presentation, kind, false);
+        var (inspectCode, inspectOut) = OfficeDocumentInspector.Run((object)ctx.Presentation, kind, false);
         if (inspectCode == 2) throw new System.InvalidOperationException("ドキュメント検査に失敗しました。" + inspectOut);
         if (inspectCode != 0) return new CheckResult(false, label, notes ? "削除されていないプレゼンテーションノートが残っています。" : "スライド外のコンテンツが残っています。");
 
@@ -110,7 +110,7 @@ internal sealed class PowerPointInspectionCheck : ICheck<PowerPointGradeContext>
         // 指定対象の依存関係でカスタムXMLが削除される場合があるため、残ったXMLデータの内容保持だけを確認する。
         foreach (string part in current.Names.Where(p => p.StartsWith("customXml/", System.StringComparison.Ordinal) && !p.Contains("/_rels/", System.StringComparison.Ordinal)))
         {
-            if (!XNode.DeepEquals(current.Part(part), ctx.Xml.Part(part))) return new CheckResult(false, label, "指定されていないカスタムXMLデータは残してください。");
+            if (ctx.Xml.Part(part) is { } kept && !XNode.DeepEquals(current.Part(part), kept)) return new CheckResult(false, label, "指定されていないカスタムXMLデータは残してください。");
         }
 
         return new CheckResult(true, label);

@@ -15,7 +15,7 @@ internal sealed class PowerPointLayoutBackgroundCheck : ICheck<PowerPointGradeCo
     public CheckResult Run(PowerPointGradeContext ctx, JsonElement d, string label)
     {
         // Exactly one matching layout is required; zero or several fail.
-        var sls = ctx.Containers(JsonSerializer.SerializeToElement(new { layout = d.Str("layout") }));
+        var sls = ctx.Containers(JsonSerializer.SerializeToElement(new { scope = "layout", layout = d.Str("layout") }));
         if (sls.Count != 1) return new CheckResult(false, label, "指定のレイアウトを確認してください。");
         dynamic sl = sls[0];
         dynamic fill = sl.Background.Fill;

@@ -23,7 +23,7 @@ internal sealed class PowerPointReusedSlidesCheck : ICheck<PowerPointGradeContex
         CheckResult Text(string text) => new CheckResult(false, label, text);
 
         // 挿入先の基準となるスライド。
-        System.Collections.Generic.List<dynamic> slides = ctx.Slides(JsonSerializer.SerializeToElement(new { index = JsonExt.Get(d, "after").Value.GetInt32() }));
+        System.Collections.Generic.List<dynamic> slides = ctx.Slides(JsonSerializer.SerializeToElement(new { slide = JsonExt.Get(d, "after").Value.GetInt32() }));
         // The anchor slide must still exist exactly once. Its index is the base for every expected
         // position.
         if (slides.Count != 1) return Text("挿入先の元スライドを残してください。");

@@ -44,8 +44,8 @@ internal sealed class WordBibliographyChecks : ICheck<WordGradeContext>
         // When the citation sits in its own content control, Word counts one extra position before
         // the field code, so the start is pulled back by one, but only if the single citation
         // control lies directly in a paragraph and the text before it ends with the given text.
-        if (ranges.Count == 1 && fieldStart == (int)ranges[0].End + 1 && sdts.Count == 1 && sdts[0].Parent?.Name == W + "p" && string.Concat(sdts[0].ElementsBeforeSelf().SelectMany(e => e.DescendantsAndSelf(W + "t")).Select(e => e.Value)).EndsWith(d.Str("after"), StringComparison.Ordinal)) fieldStart--;
-        if (ranges.Count != 1 || fieldStart != (int)ranges[0].End)
+        if (ranges.Count == 1 && fieldStart == (int)((dynamic)ranges[0]).End + 1 && sdts.Count == 1 && sdts[0].Parent?.Name == W + "p" && string.Concat(sdts[0].ElementsBeforeSelf().SelectMany(e => e.DescendantsAndSelf(W + "t")).Select(e => e.Value)).EndsWith(d.Str("after"), StringComparison.Ordinal)) fieldStart--;
+        if (ranges.Count != 1 || fieldStart != (int)((dynamic)ranges[0]).End)
             return fail("指定の文字列を残し、そのすぐ後ろに引用文献を挿入してください。文字列を置き換えません。");
         string[] arguments = System.Text.RegularExpressions.Regex.Matches((string)field.Code.Text, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
         if (arguments.Length < 2 || !arguments[0].Equals("CITATION", StringComparison.OrdinalIgnoreCase) || arguments[1] != tag)

@@ -11,7 +11,7 @@ internal static class WordExpertTextChecks
         public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
         {
             var body = ctx.Xml.Part("word/document.xml").Root!.Element(OfficePackage.W + "body")!;
-            var paragraphs = body.Elements(OfficePackage.W + "p").Select(p => WordRevisionChecks.ReadText(p)).ToList();
+            var paragraphs = body.Elements(OfficePackage.W + "p").Select(p => WordRevisionChecks.ReadText(p, true)).ToList();
             foreach (var pair in d.Get("paragraphs")!.Value.EnumerateArray())
             {
                 // Each expected replaced paragraph must appear exactly once as a whole paragraph,

@@ -30,11 +30,11 @@ public static class WordChecks
         => Properties(path => NativeOffice.Get(target, path), def, label);
     internal static CheckResult Properties(Func<string, object?> read, JsonElement def, string label)
     {
-        var props = Obj(def, "properties") ?? throw new InvalidOperationException("採点条件 properties がありません。");
+        var props = def.Obj("properties") ?? throw new InvalidOperationException("採点条件 properties がありません。");
         // Properties are compared in JSON order and the first mismatch ends the check; "tolerance"
         // defaults to 0.01 for numeric comparison. A custom "ng" text replaces the generated
         // reason for every property.
-        foreach (var p in props.EnumerateObject()) { var actual = read(p.Name); if (!NativeOffice.Equal(actual, p.Value, Get(def, "tolerance")?.GetDouble() ?? .01)) return new(false, label, Str(def, "ng") ?? PropertyReason(p.Name, actual)); }
+        foreach (var p in props.EnumerateObject()) { var actual = read(p.Name); if (!NativeOffice.Equal(actual, p.Value, def.Get("tolerance")?.GetDouble() ?? .01)) return new(false, label, def.Str("ng") ?? PropertyReason(p.Name, actual)); }
         return new(true, label);
     }
     /// <summary>
@@ -49,43 +49,43 @@ public static class WordChecks
     /// a style applied to part of the range fails. The "outside" check runs only after every range
     /// passes.
     /// </summary>
-    sealed class RangeCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { var list = ctx.Ranges(Obj(d, "target") ?? throw new InvalidOperationException("対象がありません。")); int? count = Get(d, "count")?.GetInt32(); if (list.Count == 0 || count is not null && list.Count != count) return new(false, label, "指定された文字列・段落が見つかりません。"); foreach (var r in list) { if (Get(d, "style") is { } s) { var style = ((dynamic)ctx.Document).Styles[s.GetInt32()]; var chars = ((dynamic)r).Characters; for (int i = 1; i <= (int)chars.Count; i++) if ((string)chars[i].Style.NameLocal != (string)style.NameLocal) return new(false, label, "指定したスタイルが範囲全体に適用されていません。"); } var result = Properties(r, d, label); if (!result.Ok) return result; } return Obj(d, "outside") is { } outside ? WordOutsideRange.Verify(ctx, d, outside, label) : new(true, label); } }
+    sealed class RangeCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { var list = ctx.Ranges(d.Obj("target") ?? throw new InvalidOperationException("対象がありません。")); int? count = d.Get("count")?.GetInt32(); if (list.Count == 0 || count is not null && list.Count != count) return new(false, label, "指定された文字列・段落が見つかりません。"); foreach (var r in list) { if (d.Get("style") is { } s) { var style = ((dynamic)ctx.Document).Styles[s.GetInt32()]; var chars = ((dynamic)r).Characters; for (int i = 1; i <= (int)chars.Count; i++) if ((string)chars[i].Style.NameLocal != (string)style.NameLocal) return new(false, label, "指定したスタイルが範囲全体に適用されていません。"); } var result = Properties(r, d, label); if (!result.Ok) return result; } return d.Obj("outside") is { } outside ? WordOutsideRange.Verify(ctx, d, outside, label) : new(true, label); } }
     /// <summary>
     /// Scope "application" reads through the context's application-setting reader instead of the
     /// document object.
     /// </summary>
-    sealed class DocumentCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) => Str(d,"scope")=="application"?Properties(ctx.ReadApplicationSetting,d,label):Properties(ctx.Document,d,label); }
+    sealed class DocumentCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) => d.Str("scope")=="application"?Properties(ctx.ReadApplicationSetting,d,label):Properties(ctx.Document,d,label); }
     /// <summary>
     /// Hidden text is counted but field codes are not, so a field contributes its displayed result.
     /// Matches do not overlap: after a hit the search resumes past it, so "aa" in "aaaa" counts 2,
     /// not 3. An empty key is rejected because IndexOf would match at every position without
     /// advancing.
     /// </summary>
-    sealed class TextCountsCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { var doc=((dynamic)ctx.Document).Content;doc.TextRetrievalMode.IncludeHiddenText=true;doc.TextRetrievalMode.IncludeFieldCodes=false;string text=(string)doc.Text??"";foreach(var x in Obj(d,"counts")!.Value.EnumerateObject()){ if(x.Name.Length==0)throw new System.IO.InvalidDataException("空の文字列は数えられません。");int count=0,i=0;while((i=text.IndexOf(x.Name,i,StringComparison.Ordinal))>=0){count++;i+=x.Name.Length;}if(count!=x.Value.GetInt32())return new(false,label,"置換する文字・半角と全角・対象の漏れを確認してください。");}return new(true,label);} }
+    sealed class TextCountsCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { var doc=((dynamic)ctx.Document).Content;doc.TextRetrievalMode.IncludeHiddenText=true;doc.TextRetrievalMode.IncludeFieldCodes=false;string text=(string)doc.Text??"";foreach(var x in d.Obj("counts")!.Value.EnumerateObject()){ if(x.Name.Length==0)throw new System.IO.InvalidDataException("空の文字列は数えられません。");int count=0,i=0;while((i=text.IndexOf(x.Name,i,StringComparison.Ordinal))>=0){count++;i+=x.Name.Length;}if(count!=x.Value.GetInt32())return new(false,label,"置換する文字・半角と全角・対象の漏れを確認してください。");}return new(true,label);} }
     /// <summary>
     /// Without "section" every section from 1 to Sections.Count is checked; with it, only that one,
     /// and it must lie in 1..count. The first failing section's result is returned.
     /// </summary>
-    sealed class SectionCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { int count = (int)(((dynamic)ctx.Document).Sections.Count); int? index = Get(d, "section")?.GetInt32(); if (index is <= 0 || index > count) return new(false, label, "指定されたセクションがありません。"); for (int i = (index ?? 1); i <= (index ?? count); i++) { var result = Properties((object)((dynamic)ctx.Document).Sections[i], d, label); if (!result.Ok) return result; } return new(true, label); } }
+    sealed class SectionCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { int count = (int)(((dynamic)ctx.Document).Sections.Count); int? index = d.Get("section")?.GetInt32(); if (index is <= 0 || index > count) return new(false, label, "指定されたセクションがありません。"); for (int i = (index ?? 1); i <= (index ?? count); i++) { var result = Properties((object)((dynamic)ctx.Document).Sections[i], d, label); if (!result.Ok) return result; } return new(true, label); } }
     /// <summary>
     /// Passes only when "target" resolves to exactly one range whose Start and End both equal the
     /// bookmark's; a bookmark that covers more or less of the text fails.
     /// </summary>
-    sealed class BookmarkCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { string name=Str(d,"name")!;dynamic doc=ctx.Document;if(!(bool)doc.Bookmarks.Exists(name))return new(false,label,"指定された名前のブックマークがありません。");var bookmark=doc.Bookmarks[name].Range;var ranges=ctx.Ranges(Obj(d,"target")!.Value);return new(ranges.Count==1&&(int)bookmark.Start==(int)((dynamic)ranges[0]).Start&&(int)bookmark.End==(int)((dynamic)ranges[0]).End,label,"ブックマークの範囲を確認してください。");} }
+    sealed class BookmarkCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { string name=d.Str("name")!;dynamic doc=ctx.Document;if(!(bool)doc.Bookmarks.Exists(name))return new(false,label,"指定された名前のブックマークがありません。");var bookmark=doc.Bookmarks[name].Range;var ranges=ctx.Ranges(d.Obj("target")!.Value);return new(ranges.Count==1&&(int)bookmark.Start==(int)((dynamic)ranges[0]).Start&&(int)bookmark.End==(int)((dynamic)ranges[0]).End,label,"ブックマークの範囲を確認してください。");} }
     /// <summary>
     /// A numeric "index" takes precedence over "name". Style properties are checked first; without
     /// "target" that result is final, otherwise every target range must report the same style
     /// NameLocal, and an empty target list fails.
     /// </summary>
-    sealed class StyleCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { object style=Get(d,"index") is {}i?((dynamic)ctx.Document).Styles[i.GetInt32()]:((dynamic)ctx.Document).Styles[Str(d,"name")]; var result=Properties(style,d,label);if(!result.Ok)return result;if(Obj(d,"target") is not {}t)return result;var list=ctx.Ranges(t);if(list.Count==0)return new(false,label,"スタイルを適用する対象がありません。");foreach(var x in list)if((string)((dynamic)x).Style.NameLocal!=(string)((dynamic)style).NameLocal)return new(false,label,"指定したスタイルが対象全体に適用されていません。");return new(true,label);} }
+    sealed class StyleCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { object style=d.Get("index") is {}i?((dynamic)ctx.Document).Styles[i.GetInt32()]:((dynamic)ctx.Document).Styles[d.Str("name")]; var result=Properties(style,d,label);if(!result.Ok)return result;if(d.Obj("target") is not {}t)return result;var list=ctx.Ranges(t);if(list.Count==0)return new(false,label,"スタイルを適用する対象がありません。");foreach(var x in list)if((string)((dynamic)x).Style.NameLocal!=(string)((dynamic)style).NameLocal)return new(false,label,"指定したスタイルが対象全体に適用されていません。");return new(true,label);} }
     /// <summary>
     /// The part defaults to word/document.xml. Without "count" any match passes; with it the match
     /// count must be exact, so a count of 0 asserts the node is absent.
     /// </summary>
-    sealed class XmlCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { var found = ctx.Xml.Select(Str(d, "part") ?? "word/document.xml", Str(d, "xpath")!).ToList(); int? count = Get(d, "count")?.GetInt32(); bool ok = count is null ? found.Count > 0 : found.Count == count; return new(ok, label, ok ? null : Str(d, "ng") ?? "対象・範囲・設定内容を確認してください。"); } }
+    sealed class XmlCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) { var found = ctx.Xml.Select(d.Str("part") ?? "word/document.xml", d.Str("xpath")!).ToList(); int? count = d.Get("count")?.GetInt32(); bool ok = count is null ? found.Count > 0 : found.Count == count; return new(ok, label, ok ? null : d.Str("ng") ?? "対象・範囲・設定内容を確認してください。"); } }
     /// <summary>
     /// Always returns a failed result marked Manual, leaving the verdict to comparison with the
     /// explanation on screen.
     /// </summary>
-    sealed class ManualCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) => new(false, label, Str(d, "reason") ?? "画面上の操作結果を解説と照合してください。") { Manual = true }; }
+    sealed class ManualCheck : ICheck<WordGradeContext> { public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) => new(false, label, d.Str("reason") ?? "画面上の操作結果を解説と照合してください。") { Manual = true }; }
 }

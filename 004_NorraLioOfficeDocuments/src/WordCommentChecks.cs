@@ -49,7 +49,7 @@ internal sealed class WordCommentChecks : ICheck<WordGradeContext>
             // occurrences fail.
             if (ctx.Ranges(
                     JsonSerializer.SerializeToElement(
-                        new { target })).Count != 1)
+                        new { text = target })).Count != 1)
                 return new CheckResult(
                     false,
                     label,

@@ -209,7 +209,7 @@ internal sealed class WordDrawnShapeCheck : ICheck<WordGradeContext>
 
     private static Lines? ComLines(WordGradeContext ctx, string text)
     {
-        var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text, matchCase = true }));
+        var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text }));
         if (ranges.Count != 1) return null;
         dynamic range = ranges[0];
         // This is the position of the last character, End - 1, but never before Start, so an empty

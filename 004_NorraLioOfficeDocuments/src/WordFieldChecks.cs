@@ -44,11 +44,11 @@ internal static class WordFieldChecks
             {
                 // "before" takes precedence. When it is absent, the "after" string is the anchor.
                 bool after = d.Str("before") is null;
-                var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { selection = d.Str(after ? "after" : "before") }));
+                var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = d.Str(after ? "after" : "before") }));
                 // Zero matches or several matches both fail, because the anchor would be
                 // ambiguous.
                 if (ranges.Count != 1) return new CheckResult(false, label, "フィールドを挿入する文字列を確認してください。");
-                int anchor = after ? (int)ranges[0].End : (int)ranges[0].Start;
+                int anchor = after ? (int)((dynamic)ranges[0]).End : (int)((dynamic)ranges[0]).Start;
                 bool allowTrailingSpaces = after && d.Bool("allowTrailingSpaces") == true;
 
                 for (int i = 1; i <= (int)ctx.Document.Fields.Count; i++)
@@ -149,23 +149,23 @@ internal static class WordFieldChecks
                 string? before = d.Str("before");
                 if (before != null)
                 {
-                    var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { selection = before }));
+                    var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = before }));
                     if (ranges.Count != 1) continue;
                     // The control must end at or before the start of the matched string.
-                    if ((int)control.Range.End > (int)ranges[0].Start) continue;
+                    if ((int)control.Range.End > (int)((dynamic)ranges[0]).Start) continue;
                     // Only the characters \x01 and \x02 may sit between the control and the
                     // string. Any other text rules the candidate out.
-                    if (((string?)ctx.Document.Range((int)control.Range.End, (int)ranges[0].Start).Text ?? "").Trim('\x01', '\x02') != "")
+                    if (((string?)ctx.Document.Range((int)control.Range.End, (int)((dynamic)ranges[0]).Start).Text ?? "").Trim('\x01', '\x02') != "")
                         continue;
                 }
                 string? afterParagraph = d.Str("afterParagraph");
                 if (afterParagraph != null)
                 {
-                    var paragraphs = ctx.Ranges(JsonSerializer.SerializeToElement(new { selection = afterParagraph, whole = true, expandWhole = true }));
+                    var paragraphs = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = afterParagraph, paragraph = true, includeParagraphMark = true }));
                     if (paragraphs.Count != 1) continue;
                     // The control's first paragraph must begin exactly where the whole matched
                     // paragraph ends.
-                    if ((int)control.Range.Paragraphs[1].Range.Start != (int)paragraphs[0].End)
+                    if ((int)control.Range.Paragraphs[1].Range.Start != (int)((dynamic)paragraphs[0]).End)
                         continue;
                 }
                 found.Add(control);

@@ -29,9 +29,9 @@ namespace NorraLio.Office.Documents
             public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
             {
                 var graph = ctx.Graphics(d.Obj("target").Value);
-                if (graph.Count != 1 || (int)graph[0].HasSmartArt == 0) return new CheckResult(false, label, "指定のSmartArtを確認してください。");
+                if (graph.Count != 1 || (int)((dynamic)graph[0]).HasSmartArt == 0) return new CheckResult(false, label, "指定のSmartArtを確認してください。");
 
-                var smart = graph[0].SmartArt;
+                var smart = ((dynamic)graph[0]).SmartArt;
                 if (d.Get("nodes") is { } arr)
                 {
                     var req = arr.EnumerateArray().ToList();

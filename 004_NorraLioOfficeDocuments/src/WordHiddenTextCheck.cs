@@ -11,7 +11,7 @@ namespace NorraLio.Office.Documents;
 internal sealed class WordHiddenTextCheck:ICheck<WordGradeContext> {
   public CheckResult Run(WordGradeContext ctx,System.Text.Json.JsonElement d,string label) {
     CheckResult Fail(string message)=>new(false,label,message);
-    var (code,detail)=OfficeDocumentInspector.Run(ctx.Document,"隠し文字",false);
+    var (code,detail)=OfficeDocumentInspector.Run((object)ctx.Document,"隠し文字",false);
     // Inspector code 2 aborts grading with an exception instead of a failed result; any other
     // non-zero code means hidden text remains.
     if(code==2) throw new InvalidOperationException(detail);

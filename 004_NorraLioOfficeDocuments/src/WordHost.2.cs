@@ -19,7 +19,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
         {
             MaterialsDirectory = PracticeMaterials.Prepare(project, resume is not null);
             _userSettings.Prepare(project, resume?.Registry);
-            if (resume is null) WordExpertUserFiles.MoveLeftovers(project);
+            if (resume is null) WordExpertUserFiles.MoveLeftovers(project, null);
             var type = Type.GetTypeFromProgID("Word.Application") ?? throw new InvalidOperationException("Microsoft Word が見つかりません。");
             if (_visible && project.NeedsNormalOfficeStart && WordLauncher.StartNormal(out var normalPid, out var startupDocument) is { } normalApp)
             { _app = normalApp; blankDocument = startupDocument; _pid = normalPid; }

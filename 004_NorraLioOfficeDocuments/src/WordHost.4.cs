@@ -17,7 +17,7 @@ public sealed partial class WordHost : IOfficeHost
         EnsureConnected();
         // Reading the name is a round-trip to Word, so a dead COM connection fails here, before
         // any settings are read or files are written.
-        _ = (string)_document.Name;
+        _ = (string)((dynamic)_document!).Name;
         var settings = _originalSettings.Keys
             .ToDictionary(p => p, p => JsonSerializer.SerializeToElement(ReadTrackedValue(p)));
         var mailMerge = WordMailMergeState.Capture(_document);
@@ -27,9 +27,9 @@ public sealed partial class WordHost : IOfficeHost
         }
 
         var (format, extension) = SnapshotFormat(
-            (int)_document.SaveFormat,
-            (int)_document.CompatibilityMode,
-            (bool)_document.HasVBProject);
+            (int)((dynamic)_document!).SaveFormat,
+            (int)((dynamic)_document!).CompatibilityMode,
+            (bool)((dynamic)_document!).HasVBProject);
         // The extension always follows the chosen format, so a keep path of "a.docx" for a
         // document with macros becomes "a.docm".
         string saved = Path.ChangeExtension(keepPath, extension);
@@ -41,17 +41,17 @@ public sealed partial class WordHost : IOfficeHost
             settings["$buildingBlocks"] = JsonSerializer.SerializeToElement(blocks);
         }
 
-        _app.DisplayAlerts = 0;
+        ((dynamic)_app!).DisplayAlerts = 0;
         try
         {
             // Alerts are off so that Word raises no dialog during the save that would block the
             // automation call; the finally restores the user-visible value even if the save
             // throws.
-            _document.SaveAs2(FileName: saved, FileFormat: format, AddToRecentFiles: false);
+            ((dynamic)_document!).SaveAs2(FileName: saved, FileFormat: format, AddToRecentFiles: false);
         }
         finally
         {
-            _app.DisplayAlerts = _visible ? -1 : 0;
+            ((dynamic)_app!).DisplayAlerts = _visible ? -1 : 0;
         }
 
         var snapshot = new HostSnapshot

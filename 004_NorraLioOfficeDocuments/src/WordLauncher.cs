@@ -50,7 +50,7 @@ internal static class WordLauncher
                         $"Word が終了しました（終了コード {process.ExitCode}）。");
                 if (watch.Elapsed > StartTimeout)
                     throw new TimeoutException("Word の起動を待ちきれません。");
-                var docWnd = DocumentWindow((uint)process.Id);
+                var docWnd = NativeOffice.DocumentWindow(process.Id, 0, "OpusApp", "_WwG");
                 if (docWnd != null)
                 {
                     try
@@ -143,63 +143,5 @@ internal static class WordLauncher
             AppPaths.Log("Word の場所を読めません: " + ex.Message);
             return null;
         }
-    }
-
-    private delegate bool EnumProc(IntPtr hwnd, IntPtr param);
-
-    [DllImport("user32.dll", EntryPoint = "EnumWindows")]
-    private static extern bool EnumWindows(EnumProc proc, IntPtr param);
-
-    [DllImport("user32.dll", EntryPoint = "EnumChildWindows")]
-    private static extern bool EnumChildWindows(IntPtr parent, EnumProc proc, IntPtr param);
-
-    [DllImport("user32.dll", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)]
-    private static extern int GetClassName(IntPtr hwnd, StringBuilder name, int max);
-
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
-
-    [DllImport("oleacc.dll", EntryPoint = "AccessibleObjectFromWindow")]
-    private static extern int AccessibleObjectFromWindow(
-        IntPtr hwnd, uint id, ref Guid iid,
-        [MarshalAs(UnmanagedType.IDispatch)] out object obj);
-
-    /// <summary>pid の Word の文書ウィンドウ。無ければ null</summary>
-    private static object? DocumentWindow(uint pid)
-    {
-        object? found = null;
-        EnumWindows((top, _) =>
-        {
-            GetWindowThreadProcessId(top, out var p);
-            // Only top-level windows of the given process with class OpusApp are searched.
-            // Returning true continues the enumeration.
-            if (p != pid || ClassOf(top) != "OpusApp") return true;
-            EnumChildWindows(top, (child, __) =>
-            {
-                if (ClassOf(child) != "_WwG") return true;
-                var iid = new Guid("00020400-0000-0000-C000-000000000046"); // IDispatch
-                // OBJID_NATIVEOM
-                if (AccessibleObjectFromWindow(child, 0xFFFFFFF0u, ref iid, out var o) == 0)
-                {
-                    // Returning false stops the child enumeration at the first document window
-                    // that provides an object.
-                    found = o;
-                    return false;
-                }
-                return true;
-            }, IntPtr.Zero);
-            // The top-level enumeration stops once an object has been found.
-            return found == null;
-        }, IntPtr.Zero);
-        return found;
-    }
-
-    private static string ClassOf(IntPtr hwnd)
-    {
-        var sb = new StringBuilder(64);
-        // Class names longer than the buffer are truncated. The compared names are short enough to
-        // fit.
-        GetClassName(hwnd, sb, sb.Capacity);
-        return sb.ToString();
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using NorraLio.Core;
 
-internal static class WordNavigationChecks
+internal static partial class WordNavigationChecks
 {
     internal sealed class HyperlinkCheck : ICheck<WordGradeContext>
     {

@@ -1,5 +1,4 @@
 using NorraLio.Core;
-using NorraLio.Core.Ooxml;
 
 namespace NorraLio.Office.Documents;
 

@@ -18,7 +18,7 @@ static partial class WordNavigationChecks
         public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
         {
             string text = d.Str("text");
-            var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text, startsWith = true }));
+            var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text }));
             var paragraphs = ctx.Xml.Part("word/document.xml").Root!
                 .Element(OfficePackage.W + "body")!
                 .Elements(OfficePackage.W + "p")
@@ -29,7 +29,7 @@ static partial class WordNavigationChecks
             {
                 return new CheckResult(false, label, "段落前の間隔を変更する段落を確認してください。");
             }
-            dynamic paragraphFormat = ranges[0].ParagraphFormat;
+            dynamic paragraphFormat = ((dynamic)ranges[0]).ParagraphFormat;
             XAttribute? autoAttribute = paragraphs[0].Element(OfficePackage.W + "pPr")?.Element(OfficePackage.W + "spacing")?.Attribute(OfficePackage.W + "beforeLines");
             // A beforeLines attribute in the saved XML takes precedence over the live SpaceBefore
             // value; an unparsable value counts as nonzero.

@@ -9,6 +9,19 @@ internal static class WordOutsideRange
     internal const string Message =
         "指定された範囲の外（同じ段落のほかの文字や、ほかの段落）の書式も変わっています。指定された範囲だけに設定してください。";
 
+    // 指定範囲の外の書式（properties のパスと、style があれば文字ごとのスタイル）が、元の文書と同じか。
+    internal static CheckResult Verify(WordGradeContext ctx, JsonElement d, JsonElement outside, string label)
+    {
+        var properties = d.Obj("properties")?.EnumerateObject().Select(p => p.Name).ToList() ?? [];
+        var style = d.Get("style") is not null;
+        var now = Read(Pieces(ctx, d, outside), properties, style);
+        // Read runs inside the callback, while the start copy is still open.
+        var start = WithStartDocument(ctx, doc => Read(Pieces(new WordGradeContext(ctx.Application, doc, ctx.Project), d, outside), properties, style));
+        foreach (var (key, values) in start)
+            if (!now.TryGetValue(key, out var current) || !current.SequenceEqual(values)) return new(false, label, Message);
+        return new(true, label);
+    }
+
     // 指定範囲の外。キーは same0.before / same0.after と range0.0 / range0.1。
     static Dictionary<string, object> Pieces(WordGradeContext ctx, JsonElement d, JsonElement outside)
     {

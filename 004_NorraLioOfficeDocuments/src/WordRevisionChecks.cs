@@ -36,10 +36,10 @@ internal sealed class WordRevisionChecks : ICheck<WordGradeContext>
                 if (!ctx.InitialSettings.TryGetValue(name, out var original)) throw new InvalidOperationException("開始時の設定を保存できていません: " + name);
                 // Values are compared with a tolerance of 0.01 so numeric settings that round-trip
                 // through the application still match.
-                if (!NativeOffice.Equal(NativeOffice.Get(ctx.Application, name), original, 0.01))
+                if (!NativeOffice.Equal(ctx.ReadApplicationSetting(name), original, 0.01))
                     return new(false, label, "指示された箇所以外の変更履歴の設定も変更されています。");
             }
-        if (d.Obj("properties") is not null) return WordChecks.Properties(ctx.Application, d, label);
+        if (d.Obj("properties") is not null) return WordChecks.Properties(ctx.ReadApplicationSetting, d, label);
         return new(true, label);
     }
     internal static string? TrackedChangeError(XElement body, JsonElement d)

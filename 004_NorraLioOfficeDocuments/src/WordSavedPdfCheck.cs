@@ -67,7 +67,7 @@ sealed class WordSavedPdfCheck : ICheck<WordGradeContext>
     {
         string name = d.Str("filename");
         if (!ctx.InitialSettings.TryGetValue(WordSavedFileCheck.Key(name), out var initial)) throw new InvalidOperationException("開始時の保存先の状態がありません。");
-        using var office = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\16.0\Common\FixedFormat");
+        using var office = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\" + WordExpertUserFiles.OfficeVersion(ctx.Application) + @"\Common\FixedFormat");
         // A missing or non-integer registry value becomes null, and Evaluate fails anything but 0.
         int? currentViewFixedFormat = office?.GetValue("ViewFixedFormat") is int viewFixedFormat ? viewFixedFormat : null;
         return WordResultChecks.Result(Evaluate(WordSavedFileCheck.PathFor(name), initial.GetString() ?? "", currentViewFixedFormat), label);

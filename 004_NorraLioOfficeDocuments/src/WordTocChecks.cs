@@ -25,8 +25,8 @@ internal sealed class WordTocChecks : ICheck<WordGradeContext>
         if (d.Get("format") is { } formatEl && (int)ctx.Document.TablesOfContents.Format != formatEl.GetInt32())
             return F("目次の書式を「モダン」に設定してください。");
 
-        var afterMatches = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = d.Str("after"), useWildcards = true, matchCase = true }))
-            .Where(r => (int)r.Start < (int)toc.Range.Start).ToList();
+        var afterMatches = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = d.Str("after") }))
+            .Cast<dynamic>().Where(r => (int)r.Start < (int)toc.Range.Start).ToList();
         if (afterMatches.Count != 1) return F("目次を挿入する見出しと位置を確認してください。");
         dynamic position = ctx.Document.Range((int)afterMatches[0].End, (int)toc.Range.Start);
         position.TextRetrievalMode.IncludeFieldCodes = false;

@@ -20,7 +20,7 @@ public sealed class WordUserSettings
     private readonly string _officeUi, _backup;
     private readonly Func<string> _version;
 
-    public WordUserSettings() : this(ReadRegistry, WriteRegistry,
+    public WordUserSettings() : this(OfficeRegistry.Read, OfficeRegistry.Write,
         WordQatControlCheck.OfficeUiFile, AppPaths.SettingsBackup("word-user"), InstalledVersion)
     {
     }
@@ -448,30 +448,5 @@ public sealed class WordUserSettings
         {
         }
         return "16.0";
-    }
-
-    private static string KeyPath(string version, string key) => @"Software\Microsoft\Office\" + version + @"\" + key;
-
-    internal static int? ReadRegistry(string version, string key, string name)
-    {
-        using var registryKey = Registry.CurrentUser.OpenSubKey(KeyPath(version, key));
-        // Only DWORD values are read. A value of any other type reads as null, and a restore would
-        // then delete it.
-        return registryKey?.GetValue(name) is int value ? value : null;
-    }
-
-    internal static void WriteRegistry(string version, string key, string name, int? value)
-    {
-        if (value is { } number)
-        {
-            using var registryKey = Registry.CurrentUser.CreateSubKey(KeyPath(version, key));
-            registryKey.SetValue(name, number, RegistryValueKind.DWord);
-        }
-        else
-        {
-            using var registryKey = Registry.CurrentUser.OpenSubKey(KeyPath(version, key), true);
-            // Writing null deletes the value. A missing key or missing value is not an error.
-            registryKey?.DeleteValue(name, false);
-        }
     }
 }

@@ -39,12 +39,12 @@ static class WordXml
     /// <summary>
     /// Fallback copies are skipped so each drawing is counted once.
     /// </summary>
-    internal static List<XElement> Drawings(OfficePackage xml) => Body(xml).Descendants()
+    internal static List<XElement> Drawings(this OfficePackage xml) => Body(xml).Descendants()
         .Where(e => (e.Name == Wp + "anchor" || e.Name == Wp + "inline") && !e.Ancestors().Any(a => a.Name == Mc + "Fallback")).ToList();
     internal static string? DrawingId(XElement drawing) => (string?)drawing.Element(Wp + "docPr")?.Attribute("id");
     internal static XElement? Drawing(OfficePackage xml, string id) => Drawings(xml).FirstOrDefault(d => DrawingId(d) == id);
     internal static int? Int(XElement? e, XName attribute) => int.TryParse((string?)e?.Attribute(attribute), out var v) ? v : null;
-    internal static long? Long(XElement? e, XName attribute) => long.TryParse((string?)e?.Attribute(attribute), out var v) ? v : null;
+    internal static long? Long(this XElement? e, XName attribute) => long.TryParse((string?)e?.Attribute(attribute), out var v) ? v : null;
     /// <summary>
     /// A present toggle element is on unless its val turns it off, and a missing val also means on.
     /// A missing element means off.
