@@ -99,6 +99,9 @@ public partial class PanelWindow : Window
         var panel = new PanelWindow(owner, session, onClosed);
         if (!panel.OpenProject(session.StartIndex))
         {
+            // The unshown panel stays among the app's windows and is closed at shutdown: marked
+            // finished and closed, that close saves nothing and never runs onClosed.
+            panel._finished = panel._closed = true;
             panel.Cleanup();
             return false;
         }
@@ -216,7 +219,7 @@ public partial class PanelWindow : Window
         var from = _index;
         LeaveProject();
         if (!OpenProject(pi) && !OpenProject(from)) { Close(); return; }
-        if (_index == pi) ShowTask(ti);
+        if (_index == pi) GoToTask(ti);
     }
 
     /// <summary>
@@ -393,6 +396,7 @@ public partial class PanelWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
+        if (_closed) return;
         _closed = true;
         // Also when the panel closed with its owner without a Closing of its own.
         FinishPractice();

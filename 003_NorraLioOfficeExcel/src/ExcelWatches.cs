@@ -23,8 +23,8 @@ internal static class ExcelWatches
     {
         var list = new List<WatchSnapshot>();
         object watches = Get(app, "Watches");
-        // COM collections are 1-based, so the loop runs from 1 through Count inclusive.
-        for (var i = 1; i <= Convert.ToInt32(Get(watches, "Count")); i++)
+        // Unlike other COM collections, Application.Watches is 0-based (as ComCheck walks it).
+        for (var i = 0; i < Convert.ToInt32(Get(watches, "Count")); i++)
         {
             try
             {

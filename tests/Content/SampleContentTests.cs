@@ -4,10 +4,13 @@ using System.Xml.Linq;
 using NorraLio.Core;
 using NorraLio.Office.Documents;
 using NorraLio.Office.Excel;
+using NorraLio.Tests.Core;
 using Xunit;
 
 namespace NorraLio.Tests.Content;
 
+// TrialRange.Load reads the per-user trial-config.json: point the user folders at a temp folder.
+[Collection(UserFolders.Name)]
 public class SampleContentTests
 {
     // The repo's content/ is found the way the app finds it: upward from the running folder.
@@ -17,6 +20,7 @@ public class SampleContentTests
     [Fact]
     public void Load_ListsOnePracticeProjectPerAppAndTheExcelExam_AllOpenInTheTrial()
     {
+        using var box = new Sandbox(user: true);
         var projects = ProjectCatalog.Load(Root);
         Assert.Equal(["excel/excel-p01/excel", "ppt/ppt-p01/powerpoint", "word/word-p01/word"],
             projects.Select(p => $"{p.Subject}/{p.Id}/{p.App}"));

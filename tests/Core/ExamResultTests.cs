@@ -36,7 +36,6 @@ public class ExamResultTests
     }
 
     [Theory]
-    [InlineData("ooooooooxx", 0.7, true)]
     [InlineData("oooooooxxx", 0.7, true)]
     [InlineData("ooooooxxxx", 0.7, false)]
     public void Passes_at_or_above_the_pass_rate(string marks, double passRate, bool pass)

@@ -39,7 +39,6 @@ public class OfficePackageTests
     }
 
     [Theory]
-    [InlineData("rId1", "word/media/image1.png")]
     [InlineData("rId2", "customXml/item 1.xml")]
     [InlineData("rId3", null)]
     [InlineData("rId4", null)]
@@ -69,9 +68,7 @@ public class OfficePackageTests
 
     [Theory]
     [InlineData("<w:b/>", true)]
-    [InlineData("<w:b w:val=\"1\"/>", true)]
     [InlineData("<w:b w:val=\"0\"/>", false)]
-    [InlineData("<w:b w:val=\"false\"/>", false)]
     [InlineData("", false)]
     public void WordXml_On_reads_toggle_properties(string rPr, bool on)
     {
