@@ -1,6 +1,4 @@
 using NorraLio.Core;
-using System.ComponentModel;
-using System.Runtime.InteropServices;
 
 
 namespace NorraLio.Office.Excel;
@@ -41,23 +39,7 @@ public sealed partial class ExcelHost : IOfficeHost
         {
             // xlNormal(-4143)=最大化を解除
             ((dynamic)_app).WindowState = xlNormal;
-            var hwnd = new IntPtr((int)((dynamic)_app).Hwnd);
-            ShowWindow(hwnd, 9);
-            // SetWindowPos の戻り値は検証する
-            for (int i = 0; i < 3; i++)
-            {
-                if (!SetWindowPos(hwnd, IntPtr.Zero, x, y, width, height, 0x0004 | 0x0040))
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-                if (!GetWindowRect(hwnd, out var r))
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-                // Success needs an exact match of all four edges; otherwise the move is retried,
-                // up to three attempts.
-                if (r.Left == x && r.Top == y && r.Right == x + width && r.Bottom == y + height)
-                    return;
-            }
-            // Reached only when all three attempts ran without an exact fit; errors go to the log,
-            // never to the caller.
-            AppPaths.Log($"PlaceWindow: 指定した位置・サイズに収まりませんでした ({x},{y},{width},{height})");
+            OfficeWindows.Place((int)((dynamic)_app).Hwnd, x, y, width, height);
         }
         catch (Exception e) { AppPaths.Log("PlaceWindow: " + e.Message); }
     }

@@ -91,11 +91,6 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
     private const uint SWP_NOZORDER = 0x0004, SWP_SHOWWINDOW = 0x0040;
     private const int SW_RESTORE = 9;
     private const uint WM_CLOSE = 0x0010;
-    [DllImport("user32.dll", SetLastError = true)] private static extern bool SetWindowPos(
-        IntPtr hWnd, IntPtr after, int x, int y, int cx, int cy, uint flags);
-    [DllImport("user32.dll", SetLastError = true)] private static extern bool GetWindowRect(
-        IntPtr hWnd, out WindowRect rect);   // クライアント幅はウィンドウ座標系と一致しない
-    [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int cmd);
     [DllImport("user32.dll")] private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr w, IntPtr l);
     [DllImport("user32.dll")] private static extern bool IsWindow(IntPtr hWnd);
 }

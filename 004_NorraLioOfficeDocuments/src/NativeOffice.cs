@@ -1,15 +1,13 @@
 namespace NorraLio.Office.Documents;
 
 using NorraLio.Core;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 
-/// <summary>Word と PowerPoint に late-binding で触るための共通処理と、ウィンドウ操作。</summary>
+/// <summary>Word と PowerPoint に late-binding で触るための共通処理（ウィンドウ操作は Core の OfficeWindows）。</summary>
 internal static class NativeOffice
 {
     /// <summary>
@@ -104,35 +102,6 @@ internal static class NativeOffice
         o = null;
     }
 
-    /// <summary>ウィンドウを持つプロセスの id。</summary>
-    public static int ProcessId(int hwnd)
-    {
-        GetWindowThreadProcessId(hwnd, out var pid);
-        return (int)pid;
-    }
-
-    /// <summary>ウィンドウを元のサイズに戻して置く。失敗はログに残すだけで、呼び出し元には返さない。</summary>
-    public static void Place(int hwnd, int x, int y, int width, int height)
-    {
-        try
-        {
-            ShowWindow(hwnd, SW_RESTORE);
-            for (int i = 0; i < 3; i++)
-            {
-                if (!SetWindowPos(hwnd, IntPtr.Zero, x, y, width, height, SWP_NOZORDER | SWP_SHOWWINDOW))
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-                if (!GetWindowRect(hwnd, out var r))
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
-                // Success needs an exact match of all four edges; otherwise the move is retried,
-                // up to three attempts.
-                if (r.Left == x && r.Top == y && r.Right == x + width && r.Bottom == y + height)
-                    return;
-            }
-            AppPaths.Log($"PlaceWindow: 指定した位置・サイズに収まりませんでした ({x},{y},{width},{height})");
-        }
-        catch (Exception e) { AppPaths.Log("PlaceWindow: " + e.Message); }
-    }
-
     /// <summary>プロセスの終了を待つ。もう無いプロセスは終わったものとする。</summary>
     public static bool WaitForExit(int pid, int milliseconds)
     {
@@ -155,88 +124,4 @@ internal static class NativeOffice
             or unchecked((int)0x800401FD), // CO_E_OBJNOTCONNECTED
         _ => false,
     };
-
-    /// <summary>
-    /// pid の frameClass のウィンドウ（hwnd が 0 でなければそのウィンドウだけ）の中にある documentClass の
-    /// 子ウィンドウから、Office の Window オブジェクトを得る（OBJID_NATIVEOM）。無ければ null。
-    /// </summary>
-    public static object? DocumentWindow(int pid, int hwnd, string frameClass, string documentClass)
-    {
-        object? found = null;
-        EnumWindows((top, _) =>
-        {
-            GetWindowThreadProcessId(top, out var p);
-            // Returning true continues the enumeration.
-            if (p != (uint)pid || (hwnd != 0 && top != hwnd) || ClassOf(top) != frameClass) return true;
-            EnumChildWindows(top, (child, __) =>
-            {
-                if (ClassOf(child) != documentClass) return true;
-                var iid = new Guid("00020400-0000-0000-C000-000000000046"); // IDispatch
-                // OBJID_NATIVEOM
-                if (AccessibleObjectFromWindow(child, 0xFFFFFFF0u, ref iid, out var o) == 0)
-                {
-                    // The child enumeration stops at the first document window that provides an
-                    // object.
-                    found = o;
-                    return false;
-                }
-                return true;
-            }, IntPtr.Zero);
-            // The top-level enumeration stops once an object has been found.
-            return found == null;
-        }, IntPtr.Zero);
-        return found;
-    }
-
-    /// <summary>
-    /// pid の windowClass の最上位ウィンドウ。title があれば、題名がその名前（拡張子は省いてもよい）で
-    /// 始まるものだけ。無ければ 0。
-    /// </summary>
-    public static int MainWindow(int pid, string windowClass, string? title)
-    {
-        var found = IntPtr.Zero;
-        EnumWindows((top, _) =>
-        {
-            GetWindowThreadProcessId(top, out var p);
-            if (p != (uint)pid || ClassOf(top) != windowClass) return true;
-            if (title is not null)
-            {
-                var text = new StringBuilder(512);
-                GetWindowText(top, text, text.Capacity);
-                if (!text.ToString().StartsWith(Path.GetFileNameWithoutExtension(title), StringComparison.Ordinal)) return true;
-            }
-            found = top;
-            return false;
-        }, IntPtr.Zero);
-        return (int)found;
-    }
-
-    static string ClassOf(IntPtr hwnd)
-    {
-        var sb = new StringBuilder(64);
-        // Class names longer than the buffer are truncated. The compared names are short enough to
-        // fit.
-        GetClassName(hwnd, sb, sb.Capacity);
-        return sb.ToString();
-    }
-
-    const uint SWP_NOZORDER = 0x0004, SWP_SHOWWINDOW = 0x0040;
-    const int SW_RESTORE = 9;
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct WindowRect { public int Left, Top, Right, Bottom; }
-
-    delegate bool EnumProc(IntPtr hwnd, IntPtr param);
-
-    [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc proc, IntPtr param);
-    [DllImport("user32.dll")] static extern bool EnumChildWindows(IntPtr parent, EnumProc proc, IntPtr param);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr hwnd, StringBuilder name, int max);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int max);
-    [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
-    [DllImport("user32.dll", SetLastError = true)] static extern bool SetWindowPos(
-        IntPtr hWnd, IntPtr after, int x, int y, int cx, int cy, uint flags);
-    [DllImport("user32.dll", SetLastError = true)] static extern bool GetWindowRect(IntPtr hWnd, out WindowRect rect);
-    [DllImport("user32.dll")] static extern bool ShowWindow(IntPtr hWnd, int cmd);
-    [DllImport("oleacc.dll")] static extern int AccessibleObjectFromWindow(
-        IntPtr hwnd, uint id, ref Guid iid, [MarshalAs(UnmanagedType.IDispatch)] out object obj);
 }

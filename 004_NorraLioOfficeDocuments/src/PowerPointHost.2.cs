@@ -19,7 +19,7 @@ public sealed partial class PowerPointHost
             var type = Type.GetTypeFromProgID("PowerPoint.Application") ?? throw new InvalidOperationException("Microsoft PowerPoint が見つかりません。");
             _app = Activator.CreateInstance(type)!;
             dynamic app = _app!;
-            _pid = NativeOffice.ProcessId((int)app.HWND);
+            _pid = OfficeWindows.ProcessId((int)app.HWND);
             _ownsApplication = !beforeIds.Contains(_pid);
             if (_ownsApplication)
                 using (var process = Process.GetProcessById(_pid)) _ownedProcess = (_pid, process.StartTime.ToUniversalTime().Ticks);

@@ -111,7 +111,7 @@ public sealed partial class PowerPointHost : IOfficeHost
         _presentation!.Windows[1].WindowState = 1;
         if (Hwnd() is int hwnd && hwnd != 0)
         {
-            NativeOffice.Place(hwnd, x, y, width, height);
+            OfficeWindows.Place(hwnd, x, y, width, height);
             return;
         }
         AppPaths.Log("PowerPoint のウィンドウが見つからないので配置しない");
@@ -125,7 +125,7 @@ public sealed partial class PowerPointHost : IOfficeHost
         // reports.
         if (_pid != 0)
         {
-            int found = NativeOffice.MainWindow(_pid, "PPTFrameClass", name);
+            int found = OfficeWindows.MainWindow(_pid, "PPTFrameClass", name);
             if (found != 0) return found;
         }
         try { return Convert.ToInt32(_presentation!.Windows[1].HWND); } catch { }

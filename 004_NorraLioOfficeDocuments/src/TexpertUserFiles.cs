@@ -14,7 +14,7 @@ internal static class WordExpertUserFiles
     {
         // Needs at least one open window of the document; the process owning that window gives the
         // start time.
-        using var process = System.Diagnostics.Process.GetProcessById(NativeOffice.ProcessId((int)ctx.Document.Windows[1].Hwnd));
+        using var process = System.Diagnostics.Process.GetProcessById(NorraLio.Core.OfficeWindows.ProcessId((int)ctx.Document.Windows[1].Hwnd));
         return process.StartTime.ToUniversalTime();
     }
 

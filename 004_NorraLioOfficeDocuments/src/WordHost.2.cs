@@ -23,7 +23,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
             var type = Type.GetTypeFromProgID("Word.Application") ?? throw new InvalidOperationException("Microsoft Word が見つかりません。");
             if (_visible && project.NeedsNormalOfficeStart && WordLauncher.StartNormal(out var normalPid, out var startupDocument) is { } normalApp)
             { _app = normalApp; blankDocument = startupDocument; _pid = normalPid; }
-            else { _app = Activator.CreateInstance(type)!; dynamic a = _app!; _document = a.Documents.Add(Visible: true); dynamic added = _document!; _pid = NativeOffice.ProcessId((int)added.Windows[1].Hwnd); }
+            else { _app = Activator.CreateInstance(type)!; dynamic a = _app!; _document = a.Documents.Add(Visible: true); dynamic added = _document!; _pid = OfficeWindows.ProcessId((int)added.Windows[1].Hwnd); }
             // The instance is owned only when its process ID was absent before launch; a shared
             // Word is never driven or closed by this host.
             _ownsApplication = !beforeIds.Contains(_pid);

@@ -29,7 +29,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
                 System.Reflection.BindingFlags.GetProperty, null, document, null)!;
             object window = windows.GetType().InvokeMember("Item",
                 System.Reflection.BindingFlags.InvokeMethod, null, windows, [1])!;
-            replacementPid = NativeOffice.ProcessId((int)window.GetType().InvokeMember("Hwnd",
+            replacementPid = OfficeWindows.ProcessId((int)window.GetType().InvokeMember("Hwnd",
                 System.Reflection.BindingFlags.GetProperty, null, window, null)!);
             // Word may hand back an existing process instead of starting one; in that case the
             // settings would land in the user's session, so the session is refused.
@@ -137,6 +137,6 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
             System.Reflection.BindingFlags.SetProperty, null, window, [0]);
         int hwnd = (int)window.GetType().InvokeMember("Hwnd",
             System.Reflection.BindingFlags.GetProperty, null, window, null)!;
-        NativeOffice.Place(hwnd, x, y, width, height);
+        OfficeWindows.Place(hwnd, x, y, width, height);
     }
 }

@@ -74,7 +74,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
             // A matching start time confirms the id still belongs to the same process, so a reused
             // id is not mistaken for the earlier Word.
             if (process.StartTime.ToUniversalTime().Ticks != _processStartedUtcTicks) return false;
-            window = NativeOffice.DocumentWindow(_pid, _documentWindow, "OpusApp", "_WwG");
+            window = OfficeWindows.DocumentWindow(_pid, _documentWindow, "OpusApp", "_WwG");
             if (window is null) return false;
             dynamic reconnectedWindow = window;
             var app = reconnectedWindow.Application;
