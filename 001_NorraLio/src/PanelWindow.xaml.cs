@@ -45,7 +45,7 @@ public partial class PanelWindow : Window
     readonly Stopwatch _clock = new();
     readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
     ExplanationWindow? _explanation;
-    int _index, _task, _modal;
+    int _index, _task;
     bool _finished, _closed;
 
     /// <summary>解答動画を見直し用で開くか（パネルのチェックが唯一の書き手）。</summary>
@@ -106,10 +106,10 @@ public partial class PanelWindow : Window
             return false;
         }
         _open = panel;
-        // The owner is set only now: an owned window that was never shown would still be closed
-        // with its owner.
-        panel.Owner = owner;
+        // The panel has no owner, so the opener is hidden while it runs and shown again when it
+        // closes.
         panel.Show();
+        owner.Hide();
         panel.PlaceOffice();
         panel.WarnExcel();
         panel._clock.Start();
@@ -158,26 +158,32 @@ public partial class PanelWindow : Window
     {
         var area = WindowPlacement.WorkAreaPixels(this);
         var panel = (int)(ActualWidth * VisualTreeHelper.GetDpi(this).DpiScaleX);
-        Host.PlaceWindow(area.X, area.Y, area.Width - panel, area.Height);
+        try { Host.PlaceWindow(area.X, area.Y, area.Width - panel, area.Height); }
+        catch (Exception e) { AppPaths.Log("PlaceWindow: " + e.Message); }
     }
 
     /// <summary>新しい関数の無い Excel なら、その版について一度だけ知らせる。</summary>
     void WarnExcel()
     {
-        var options = AppOptions.Current;
-        if (options.ExcelWarned == Host.OfficeVersion) return;
-        var missing = Host.MissingFeatures();
-        if (missing.Count == 0) return;
-        options.ExcelWarned = Host.OfficeVersion;
-        options.Save();
-        Say(ExcelEnvironment.Message(ExcelEnvironment.Guess()?.Name ?? Host.OfficeVersion, missing), icon: MessageBoxImage.Warning);
+        try
+        {
+            var options = AppOptions.Current;
+            if (options.ExcelWarned == Host.OfficeVersion) return;
+            var missing = Host.MissingFeatures();
+            if (missing.Count == 0) return;
+            options.ExcelWarned = Host.OfficeVersion;
+            options.Save();
+            Say(ExcelEnvironment.Message(ExcelEnvironment.Guess()?.Name ?? Host.OfficeVersion, missing), icon: MessageBoxImage.Warning);
+        }
+        catch (Exception e) { AppPaths.Log("WarnExcel: " + e.Message); }
     }
 
     /// <summary>
     /// Leaves the open project: grades it (practice keeps the file's ○, an exam its result),
-    /// saves it for a later resume and closes Office.
+    /// saves it for a later resume and closes Office. False when it could not be saved: the reason
+    /// was shown and the project stays open.
     /// </summary>
-    void LeaveProject()
+    bool LeaveProject()
     {
         var i = _index;
         var p = Project;
@@ -186,17 +192,21 @@ public partial class PanelWindow : Window
         {
             if (Host.IsAlive)
             {
-                if (Grade(true) is { } results) RecordAll(results);
+                var results = Grade(true);
                 st.Snapshot = Host.Suspend(_store?.KeepPath(p) ?? ExcelHost.TempKeepPath(p)) ?? st.Snapshot;
+                // excel.registry verdicts are read again now that Excel has closed.
+                if (results != null) RecordAll(_registry.RefreshResults(results));
             }
             else Host.Close();
         }
         catch (Exception ex)
         {
             AppPaths.Log("Suspend " + p.Id + ": " + ex);
-            try { Host.Close(); } catch (Exception e) { AppPaths.Log("Close: " + e.Message); }
+            Say("作業中のファイルを保存できませんでした。\n" + ex.Message, icon: MessageBoxImage.Warning);
+            return false;
         }
         SaveState(i);
+        return true;
     }
 
     /// <summary>演習: プロジェクトの状態を記録する。</summary>
@@ -217,7 +227,8 @@ public partial class PanelWindow : Window
     void MoveTo(int pi, int ti = 0)
     {
         var from = _index;
-        LeaveProject();
+        // An exam that timed out during the leave has closed the panel.
+        if (!LeaveProject() || _closed) return;
         if (!OpenProject(pi) && !OpenProject(from)) { Close(); return; }
         if (_index == pi) GoToTask(ti);
     }
@@ -240,7 +251,6 @@ public partial class PanelWindow : Window
             {
                 var results = all ? Host.GradeAll() : Host.Grade(tasks!);
                 AppPaths.WriteGradeReport(Project, results);
-                TrialEvent.Grade(_session.Subject, all, results);
                 return results;
             }
             catch (COMException ex) when (ExcelHost.IsBusy(ex))
@@ -352,30 +362,33 @@ public partial class PanelWindow : Window
         var left = TimeSpan.FromMinutes(_session.Minutes) - _clock.Elapsed;
         TimerText.Text = left > TimeSpan.Zero ? $"残り {(int)left.TotalMinutes}:{left.Seconds:00}" : "時間切れ";
         TimerText.Foreground = left > TimeSpan.FromMinutes(5) ? Brushes.Black : NgText;
-        // A running dialog is left alone; the exam ends at the first tick after it closes.
-        if (!_session.IsExam || left > TimeSpan.Zero || _finished || _modal > 0) return;
-        Say("試験時間が終わりました。採点します。");
+        // The exam ends at the first tick past the limit, even while a panel dialog is open.
+        if (!_session.IsExam || left > TimeSpan.Zero || _finished) return;
         EndExam(ask: false);
     }
 
     /// <summary>
-    /// Ends the exam: grades the open project, records the attempt and shows the result; the
-    /// panel then closes.
+    /// Ends the exam: grades the open project and closes Office, records the attempt and shows the
+    /// result (ask false: the time is up); the panel then closes.
     /// </summary>
     void EndExam(bool ask)
     {
         if (_finished || _closed) return;
-        if (ask && Say("試験を終了して採点します。よろしいですか？", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+        // The time may run out while the question is open.
+        if (ask && Say("試験を終了して採点します。よろしいですか？", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK || _finished) return;
         _finished = true;
         _timer.Stop();
         _clock.Stop();
-        if (Grade(true) is { } results) RecordAll(results);
+        var graded = Grade(true);
+        try { Host.Close(); } catch (Exception ex) { AppPaths.Log("Close: " + ex.Message); }
+        if (graded != null) RecordAll(_registry.RefreshResults(graded));
         var groups = _session.Projects.Select((p, i) => (p, _results[i])).ToList();
         var elapsed = _clock.Elapsed;
         var store = ProgressStore.Load(_session.Subject);
         store.SaveAttempt(_session.ExamId!, ExamResult.ToAttempt(groups, _session.PassRate, elapsed));
         var score = ExamResult.Count(groups);
         store.RecordExam(_session.ExamId!, score.Rate, score.Rate >= _session.PassRate);
+        if (!ask) Say("試験時間が終わりました。採点しました。");
         Dialog(new ResultWindow(_session, groups, elapsed));
         Close();
     }
@@ -390,7 +403,7 @@ public partial class PanelWindow : Window
             Dispatcher.InvokeAsync(() => EndExam(ask: true));
             return;
         }
-        FinishPractice();
+        if (!FinishPractice()) e.Cancel = true;
     }
 
     protected override void OnClosed(EventArgs e)
@@ -398,18 +411,16 @@ public partial class PanelWindow : Window
         base.OnClosed(e);
         if (_closed) return;
         _closed = true;
-        // Also when the panel closed with its owner without a Closing of its own.
-        FinishPractice();
         Cleanup();
+        _owner.Show();
         _onClosed();
     }
 
-    /// <summary>演習: 開いているプロジェクトを記録して閉じる（一度だけ）。</summary>
-    void FinishPractice()
+    /// <summary>演習: 開いているプロジェクトを記録して閉じる（一度だけ）。保存できなければ false。</summary>
+    bool FinishPractice()
     {
-        if (_session.IsExam || _finished) return;
-        _finished = true;
-        LeaveProject();
+        if (_session.IsExam || _finished) return true;
+        return _finished = LeaveProject();
     }
 
     /// <summary>Office を閉じ、試験の退避ファイルを消し、マクロ設定を元に戻す。</summary>
@@ -424,27 +435,19 @@ public partial class PanelWindow : Window
     }
 
     MessageBoxResult Say(string text, MessageBoxButton buttons = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.Information)
-    {
-        _modal++;
-        try { return MessageBox.Show(IsVisible ? this : _owner, text, Title, buttons, icon); }
-        finally { _modal--; }
-    }
+        => MessageBox.Show(IsVisible ? this : _owner, text, Title, buttons, icon);
 
     bool? Dialog(Window dialog)
     {
-        _modal++;
-        try
-        {
-            dialog.Owner = this;
-            return WindowPlacement.ShowDialogOnSameDisplay(dialog, this);
-        }
-        finally { _modal--; }
+        dialog.Owner = this;
+        return WindowPlacement.ShowDialogOnSameDisplay(dialog, this);
     }
 
     private void Grade_Click(object sender, RoutedEventArgs e)
     {
         var t = CurrentTask;
         if (Grade(false, new[] { t }) is not { Count: > 0 } results) return;
+        TrialEvent.Grade(_session.Subject, false, results);
         var r = results[0];
         _states[_index].Graded[t.No] = r.Manual ? null : r.Ok;
         if (r.Ok) _store?.RecordPassed(Project.Id, t.No);
@@ -455,6 +458,7 @@ public partial class PanelWindow : Window
     private void GradeAll_Click(object sender, RoutedEventArgs e)
     {
         if (Grade(true) is not { } graded) return;
+        TrialEvent.Grade(_session.Subject, true, graded);
         var results = RecordAll(graded);
         _store?.Save();
         ShowTask(_task);
