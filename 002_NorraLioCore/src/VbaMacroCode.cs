@@ -36,10 +36,10 @@ public static class VbaMacroCode
 
     /// <summary>
     /// Returns null when every condition is met, otherwise the message to show; the checks run in
-    /// order and the first failure wins.
+    /// order and the first failure wins. noun names the file holding the macros in the message.
     /// </summary>
     public static string? Evaluate(IReadOnlyDictionary<string, string> actualModules,
-        IReadOnlyDictionary<string, string> originalModules, JsonElement d)
+        IReadOnlyDictionary<string, string> originalModules, JsonElement d, string noun = "文書")
     {
         // かっこの後と , の前の空白はVBEの表示の名残。半角スペースの個数には意味がない
         static string Spaces(string code) =>
@@ -47,7 +47,7 @@ public static class VbaMacroCode
         var procs = Procedures(actualModules.Values);
         var name = d.Str("sub");
         if (!procs.TryGetValue(Name(name), out var code))
-            return $"現在の文書にマクロ「{name}」がありません。マクロの保存先は、この文書にしてください。";
+            return $"現在の{noun}にマクロ「{name}」がありません。マクロの保存先は、この{noun}にしてください。";
         var absent = d.Str("absent");
         if (absent != null && procs.ContainsKey(Name(absent)))
             return $"元のマクロ「{absent}」が残っています。名前を変更してください。";

@@ -47,7 +47,7 @@ internal sealed class VbaCheck : XmlCheck
 {
     // The original workbook is not part of the grading context, so sameAs has no original macros.
     protected override string? Check(XlsxXml xml, JsonElement def)
-        => VbaMacroCode.Evaluate(xml.VbaModules(), new Dictionary<string, string>(), def);
+        => VbaMacroCode.Evaluate(xml.VbaModules(), new Dictionary<string, string>(), def, "ブック");
 }
 
 /// <summary>Office のレジストリの設定値（key・name）が equals か確認する。</summary>
@@ -91,7 +91,8 @@ internal sealed class LookupValuesCheck : XmlCheck
             string? key = xml.Value(sheet, keys[i]);
             int row = Enumerable.Range(table.R1, table.R2 - table.R1 + 1)
                 .FirstOrDefault(r => Same(xml.Value(tableSheet, CellRect.ColName(table.C1) + r), key, StringComparison.OrdinalIgnoreCase));
-            string? expected = row == 0 ? "#N/A" : xml.Value(tableSheet, CellRect.ColName(table.C1 + column - 1) + row);
+            // A found key whose result cell is blank gives 0, as VLOOKUP, XLOOKUP and INDEX do.
+            string? expected = row == 0 ? "#N/A" : xml.Value(tableSheet, CellRect.ColName(table.C1 + column - 1) + row) ?? "0";
             string? actual = xml.Value(sheet, cells[i]);
             if (!Same(actual, expected, StringComparison.Ordinal))
                 return $"{cells[i]} の値が違います（現在: {Values.Show(actual)}）";

@@ -103,7 +103,7 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
         var launchedNormally = false;
         try
         {
-            app = ExcelLauncher.Start(true, out pid, out launchedNormally);
+            app = ExcelLauncher.Start(true, InstalledVersion(), out pid, out launchedNormally);
             dynamic a = app!;
             try { a.Visible = false; } catch { }
             a.DisplayAlerts = false;

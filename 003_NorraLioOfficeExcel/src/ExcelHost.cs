@@ -37,14 +37,7 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
             throw new InvalidOperationException(
                 "Excel が見つかりません。Microsoft Excel がインストールされているか確認してください。");
 
-        using (var k = Registry.ClassesRoot.OpenSubKey(@"Excel.Application\CurVer"))
-        {
-            var cur = k?.GetValue("") as string;     // 例 "Excel.Application.16"
-            // The version is the number after the last dot, so "Excel.Application.16" gives
-            // "16.0". If the value is missing or not a number, the default "16.0" stays.
-            if (cur != null && int.TryParse(cur.Split('.').Last(), out int ver))
-                _version = ver + ".0";               // 16.0 / 15.0 …
-        }
+        _version = InstalledVersion();
 
         var backup = ExcelSettings.LoadBackup();     // 前回クラッシュの残りがあれば先に戻す
         if (backup?.Registry.Count > 0)
@@ -62,7 +55,7 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
         // 自モードだけを件数保持しながら書き込む。共有登録は他モードのVBAが見るため閉じるまで残す。
         _registrySession.Prepare(_version, project.Id, RegistrySetup(), resume?.Registry);
 
-        _app  = ExcelLauncher.Start(project.NeedsNormalOfficeStart, out _pid, out _launchedNormally);
+        _app  = ExcelLauncher.Start(project.NeedsNormalOfficeStart, _version, out _pid, out _launchedNormally);
         // Hide the window after the registry is prepared and before the workbook opens, so the
         // user never sees the setup. A failure here is ignored.
         try { _app.Visible = false; } catch { }  // ← レジストリ後・GetObject前
@@ -86,6 +79,15 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
         _app.UserControl   = true;  // ユーザー起動相当（付箋返信ボタン等のUI要件）
         WaitForStartupBooks();
         try { _wb.Activate(); } catch { }
+    }
+
+    private static string InstalledVersion()
+    {
+        using var k = Registry.ClassesRoot.OpenSubKey(@"Excel.Application\CurVer");
+        var cur = k?.GetValue("") as string;     // 例 "Excel.Application.16"
+        // The version is the number after the last dot, so "Excel.Application.16" gives
+        // "16.0". If the value is missing or not a number, the default "16.0" is returned.
+        return cur != null && int.TryParse(cur.Split('.').Last(), out int ver) ? ver + ".0" : "16.0";  // 16.0 / 15.0 …
     }
 
     private const uint SWP_NOZORDER = 0x0004, SWP_SHOWWINDOW = 0x0040;

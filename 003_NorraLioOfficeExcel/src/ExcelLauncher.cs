@@ -12,16 +12,27 @@ namespace NorraLio.Office.Excel;
 [SupportedOSPlatform("windows")]
 internal static class ExcelLauncher
 {
-    /// <summary>Excel.Application を返す。launchedNormally は EXCEL.EXE から起動したか、pid はその Excel。</summary>
-    public static object Start(bool normal, out int pid, out bool launchedNormally)
+    /// <summary>Excel.Application を返す。version は Office のバージョン（例 "16.0"）、launchedNormally は EXCEL.EXE から起動したか、pid はその Excel。</summary>
+    public static object Start(bool normal, string version, out int pid, out bool launchedNormally)
     {
-        // /x starts a separate Excel process even when the learner already has Excel open, so the
-        // process id belongs to this Excel and can be matched against window owners.
-        if (normal && OfficeWindows.StartNormal("Excel", "excel.exe", "/x", "XLMAIN", "EXCEL7",
-                window => window.Application, out pid) is { } app)
+        if (normal)
         {
-            launchedNormally = true;
-            return app;
+            // With no file given, Excel 2013 and later open on the Start screen, which has no EXCEL7
+            // window; the Start screen is turned off for this launch only, under the given version.
+            var boot = OfficeRegistry.Read(version, @"Excel\Options", "DisableBootToOfficeStart");
+            OfficeRegistry.Write(version, @"Excel\Options", "DisableBootToOfficeStart", 1);
+            try
+            {
+                // /x starts a separate Excel process even when the learner already has Excel open,
+                // so the process id belongs to this Excel and can be matched against window owners.
+                if (OfficeWindows.StartNormal("Excel", "excel.exe", "/x", "XLMAIN", "EXCEL7",
+                        window => window.Application, out pid) is { } app)
+                {
+                    launchedNormally = true;
+                    return app;
+                }
+            }
+            finally { OfficeRegistry.Write(version, @"Excel\Options", "DisableBootToOfficeStart", boot); }
         }
         launchedNormally = false;
         var type = Type.GetTypeFromProgID("Excel.Application")

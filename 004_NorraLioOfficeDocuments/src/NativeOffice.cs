@@ -42,8 +42,12 @@ internal static class NativeOffice
         return Invoke(collection, "Item", BindingFlags.InvokeMethod | BindingFlags.GetProperty, [key]);
     }
 
-    static object? Invoke(object target, string name, BindingFlags flags, object?[]? args) =>
-        target.GetType().InvokeMember(name, flags, null, target, args, CultureInfo.InvariantCulture);
+    static object? Invoke(object target, string name, BindingFlags flags, object?[]? args)
+    {
+        // InvokeMember wraps the member's error; the inner one (a busy Office's COMException) is rethrown.
+        try { return target.GetType().InvokeMember(name, flags, null, target, args, CultureInfo.InvariantCulture); }
+        catch (TargetInvocationException ex) when (ex.InnerException != null) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
+    }
 
     /// <summary>JSON の値を COM に渡せる値にする。整数は int、ほかの数は double。</summary>
     public static object? Value(JsonElement v) => v.ValueKind switch

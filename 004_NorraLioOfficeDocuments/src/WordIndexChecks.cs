@@ -164,8 +164,8 @@ internal sealed class WordIndexChecks : ICheck<WordGradeContext> {
         }
 
         string anchor = d.Str("after")!;
-        List<object> anchorRanges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = anchor, paragraph = true, includeParagraphMark = true }));
-        // The index must start exactly at the end of the one exact-match heading.
+        List<object> anchorRanges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = anchor, inParagraph = anchor, paragraph = true, includeParagraphMark = true }));
+        // The index must start exactly at the end of the one paragraph whose whole text is the heading.
         if (anchorRanges.Count != 1 || (int)index.Range.Start != (int)((dynamic)anchorRanges[0]).End) {
             return Fail(label, "指定の見出しの直後の段落へ索引を挿入してください。");
         }

@@ -24,6 +24,14 @@ internal sealed class WordMergeRecipientsCheck : ICheck<WordGradeContext>
                 included[record - 1] = (int)source.ActiveRecord == record && (bool)source.Included;
             }
         }
+        catch (System.Runtime.InteropServices.COMException ex) when (ex.HResult == unchecked((int)0x800A16DC))
+        {
+            // As in WordMailMergeState.Capture, Word could not list the checks: with no recipientData
+            // part none is unchecked, and with one the checks cannot be known.
+            if (System.Xml.Linq.XDocument.Parse((string)ctx.Document.WordOpenXML).Descendants().Any(e => e.Name.LocalName == "recipientData"))
+                return new CheckResult(false, label, "宛先のチェック状態を確認できません。");
+            Array.Fill(included, true);
+        }
         finally
         {
             // The learner's record position is put back even when reading fails.

@@ -18,7 +18,9 @@ static partial class WordNavigationChecks
         public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
         {
             string text = d.Str("text");
-            var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text }));
+            // Only matches at the start of their paragraph count, as on the XML side.
+            var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text }))
+                .Where(r => (int)((dynamic)r).Start == (int)((dynamic)r).Paragraphs[1].Range.Start).ToList();
             var paragraphs = ctx.Xml.Part("word/document.xml").Root!
                 .Element(OfficePackage.W + "body")!
                 .Elements(OfficePackage.W + "p")

@@ -18,9 +18,9 @@ sealed class WordTableOfFiguresCheck : ICheck<WordGradeContext>
             return Fail("図表番号のラベル、エレガントの書式、破線のタブリーダーを確認してください。");
         if (!(bool)tof.IncludeLabel || !(bool)tof.IncludePageNumbers || !(bool)tof.RightAlignPageNumbers || (bool)tof.UseHeadingStyles) return Fail("指定されていない図表目次の設定は変更しないでください。");
 
-        var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = d.Str("after"), paragraph = true, includeParagraphMark = true }));
-        // The table must start exactly where the single matching bold, styled heading range ends,
-        // so any blank paragraph between them fails.
+        var ranges = ctx.Ranges(JsonSerializer.SerializeToElement(new { text = d.Str("after"), inParagraph = d.Str("after"), paragraph = true, includeParagraphMark = true }));
+        // The table must start exactly where the single paragraph whose whole text is the heading
+        // ends, so any blank paragraph between them fails.
         if (ranges.Count != 1 || (int)tof.Range.Start != (int)((dynamic)ranges[0]).End) return Fail("「表一覧」の次の行へ挿入してください。");
 
         var expected = new List<string>();

@@ -58,6 +58,7 @@ public sealed class ExcelGradingTests
             Book.Data("B3", 150, "B6", new F("SUM(B3:B5)", 400),
                 "A10", "P2", "D10", new F("XLOOKUP(A10,$A$20:$A$22,$C$20:$C$22)", 200),
                 "A11", "P9", "D11", new F("XLOOKUP(A11,$A$20:$A$22,$C$20:$C$22)", new Error("#N/A")),
+                "A12", "P4", "D12", new F("XLOOKUP(A12,$A$20:$A$23,$C$20:$C$23)", 0), "A23", "P4",
                 "A20", "P1", "B20", "ペン", "C20", 100, "A21", "P2", "B21", "ノート", "C21", 200, "A22", "P3", "B22", "定規", "C22", 300)
             + "<scenarios current=\"0\"><scenario name=\"高値\" count=\"1\" user=\"u\"><inputCells r=\"B3\" val=\"150\"/></scenario></scenarios>")
         .Vba(Book.VbaProject("Module1", "Attribute VB_Name = \"Module1\"\r\nSub SalesTotal()\r\n    ' 合計\r\n    Range(\"B6\").Formula = \"=SUM(B3:B5)\"\r\nEnd Sub\r\n"))
@@ -72,9 +73,10 @@ public sealed class ExcelGradingTests
     [InlineData("""{"type":"excel.scenarios","sheet":"Sheet1","scenarios":[{"name":"安値","cells":{"B3":150}}]}""", "シナリオ「安値」がありません")]
     [InlineData("""{"type":"excel.vba","sub":"SalesTotal","contains":["SUM\\(B3:B5\\)"]}""", null)]
     [InlineData("""{"type":"excel.vba","sub":"SalesTotal","contains":["AVERAGE"]}""", "マクロの内容が問題の指定と違います。")]
-    [InlineData("""{"type":"excel.vba","sub":"Macro1"}""", "現在の文書にマクロ「Macro1」がありません。マクロの保存先は、この文書にしてください。")]
+    [InlineData("""{"type":"excel.vba","sub":"Macro1"}""", "現在のブックにマクロ「Macro1」がありません。マクロの保存先は、このブックにしてください。")]
     [InlineData("""{"type":"excel.lookupValues","sheet":"Sheet1","range":"D10:D11","keys":"A10:A11","table":"A20:C22","column":3}""", null)]
     [InlineData("""{"type":"excel.lookupValues","sheet":"Sheet1","range":"D10:D11","keys":"A10:A11","table":"A20:C22","column":2}""", "D10 の値が違います（現在: 200）")]
+    [InlineData("""{"type":"excel.lookupValues","sheet":"Sheet1","range":"D12","keys":"A12","table":"A20:C23","column":3}""", null)]
     [InlineData("""{"type":"excel.general","sheet":"Sheet1","range":"B6","cells":{"B6":400}}""", null)]
     [InlineData("""{"type":"excel.general","sheet":"Sheet1","range":"B6","cells":{"B6":500}}""", "B6 の値が違います（現在: 400）")]
     [InlineData("""{"type":"excel.general","sheet":"Sheet1","range":"D10:D11"}""", "D11 がエラーになっています（#N/A）")]

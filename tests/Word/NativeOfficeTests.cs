@@ -44,4 +44,10 @@ public class NativeOfficeTests
 
     [Fact]
     public void Equal_treats_dbnull_as_null() => Assert.True(NativeOffice.Equal(DBNull.Value, Json("null"), .01));
+
+    public class BusyFont { public object Bold => throw new System.Runtime.InteropServices.COMException("busy", unchecked((int)0x8001010A)); }
+
+    [Fact]
+    public void Get_rethrows_the_com_error_of_a_property() =>
+        Assert.Equal(unchecked((int)0x8001010A), Assert.Throws<System.Runtime.InteropServices.COMException>(() => NativeOffice.Get(new BusyFont(), "Bold")).HResult);
 }
