@@ -277,7 +277,7 @@ public partial class ResultWindow : Window
         var card = new Border
         {
             Background = Brushes.White,
-            BorderBrush = r.Ok ? OkBorder : NgBorder,
+            BorderBrush = r.Manual ? CellLine : r.Ok ? OkBorder : NgBorder,
             BorderThickness = new Thickness(2),
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(12, 8, 12, 8),
@@ -285,15 +285,13 @@ public partial class ResultWindow : Window
         };
         var stack = new StackPanel();
         var header = new DockPanel();
-        // The mark shows "－" for self-graded tasks, yet its colour follows only Ok, so a manual
-        // task is drawn in the failure colour.
         header.Children.Add(new TextBlock
         {
             Text = r.Manual ? "－" : r.Ok ? "○" : "×",
             FontSize = 22,
             FontWeight = FontWeights.Bold,
             Width = 32,
-            Foreground = r.Ok ? OkText : NgText
+            Foreground = r.Manual ? Mute : r.Ok ? OkText : NgText
         });
         if (r.Task.HasVideo)
         {
@@ -327,7 +325,7 @@ public partial class ResultWindow : Window
                 Text = line,
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(32, 1, 0, 1),
-                Foreground = c.Ok ? Brushes.SeaGreen : Brushes.Firebrick
+                Foreground = c.Manual ? Mute : c.Ok ? Brushes.SeaGreen : Brushes.Firebrick
             });
         }
         // The explanation opens by default only for tasks that were not answered correctly.

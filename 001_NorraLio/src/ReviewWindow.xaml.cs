@@ -36,7 +36,7 @@ public partial class ReviewWindow : Window
         InitializeComponent();
         ReturnButton.Content = session.IsExam ? "試験に戻る" : "演習に戻る";
 
-        // Serial ranges are left off in exams; a null SerialRange is still appended.
+        // Serial ranges are left off in exams, and so is an empty one (tasks without numbers).
         Projects = session.Projects.Select((p, pi) => new ProjectRow(
             (string.IsNullOrWhiteSpace(p.Title) ? $"プロジェクト {pi + 1}" : p.Title)
                 + (session.IsExam || p.SerialRange == "" ? "" : "（" + p.SerialRange + "）"),

@@ -15,9 +15,9 @@ public static class ExamResult
             else
             {
                 ok += g.Results.Count(r => r.Ok);
-                // Self-scored tasks are left out of the total but still reach ok when marked Ok,
-                // so ok can exceed total. For example, 3 auto-checked tasks with 2 correct, plus 1
-                // self-scored task marked Ok, give 3 / 3.
+                // Self-scored tasks are left out of the total, and TaskResult.Ok is never true for
+                // them, so they never reach ok either: 3 auto-checked tasks with 2 correct, plus 1
+                // self-scored task, give 2 / 3.
                 total += g.Results.Count(r => !r.Manual);
                 manual += g.Results.Count(r => r.Manual);
             }

@@ -286,7 +286,7 @@ internal sealed class ComCheck : ICheck<ExcelGradeContext>
     static string Text(object? v) => v switch
     {
         null or DBNull => "",
-        DateTime d => d.ToString("yyyy/MM/dd"),
+        DateTime d => d.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture),
         bool b => b ? "True" : "False",
         IConvertible ic => Convert.ToString(ic, System.Globalization.CultureInfo.InvariantCulture) ?? "",
         _ => v.ToString() ?? "",

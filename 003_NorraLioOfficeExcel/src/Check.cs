@@ -125,11 +125,11 @@ internal static class X
 internal static class Anchor
 {
     /// <summary>
-    /// Matches a cell reference not preceded by a name character and not followed by one or by "(",
-    /// so names like LOG10( are not taken as references.
+    /// Matches a cell reference not preceded by a name character and not followed by one, by "(" or
+    /// by "!", so names like LOG10( and sheet names like Q1! are not taken as references.
     /// </summary>
     private static readonly Regex Ref = new(
-        @"(?<![A-Za-z0-9_])(?<d1>\$?)(?<c>[A-Z]{1,3})(?<d2>\$?)(?<r>\d+)(?![A-Za-z0-9_(])",
+        @"(?<![A-Za-z0-9_])(?<d1>\$?)(?<c>[A-Z]{1,3})(?<d2>\$?)(?<r>\d+)(?![A-Za-z0-9_(!])",
         RegexOptions.Compiled);
 
     /// <summary>

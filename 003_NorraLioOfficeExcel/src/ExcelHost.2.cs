@@ -24,9 +24,9 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
                 foreach (var file in Directory.EnumerateFiles(folder))
                 {
                     var name = Path.GetFileName(file);
-                    // Only .xl* files count; "~$" lock files and hidden files are skipped because
-                    // they never appear as open workbooks.
-                    if (Path.GetExtension(file).StartsWith(".xl", StringComparison.OrdinalIgnoreCase)
+                    // Only workbook files count; add-ins, templates, "~$" lock files and hidden files
+                    // are skipped because they never appear under their own name as open workbooks.
+                    if (Path.GetExtension(file).ToLowerInvariant() is ".xls" or ".xlsx" or ".xlsm" or ".xlsb"
                         && !name.StartsWith("~$")
                         && !File.GetAttributes(file).HasFlag(FileAttributes.Hidden))
                         startupNames.Add(name);

@@ -9,8 +9,8 @@ namespace NorraLio.Office.Excel;
 // formulas and chart-source SERIES references.
 internal static class FormulaSyntax
 {
-    // The top-level arguments of a call body, in written order, trimmed. Commas inside strings, brackets or
-    // nested calls are not separators; empty arguments are kept.
+    // The top-level arguments of a call body, in written order, trimmed. Commas inside strings, brackets,
+    // array constants or nested calls are not separators; empty arguments are kept.
     internal static List<string> Arguments(string body)
     {
         var arguments = new List<string>();
@@ -20,8 +20,8 @@ internal static class FormulaSyntax
             char c = body[i];
             if (quote != 0) { if (c == quote) { if (i + 1 < body.Length && body[i + 1] == quote) i++; else quote = '\0'; } continue; }
             if (c == '"' || c == '\'') quote = c;
-            else if (c == '(' || c == '[') depth++;
-            else if (c == ')' || c == ']') depth--;
+            else if (c == '(' || c == '[' || c == '{') depth++;
+            else if (c == ')' || c == ']' || c == '}') depth--;
             else if (c == ',' && depth == 0) { arguments.Add(body[start..i].Trim()); start = i + 1; }
         }
         arguments.Add(body[start..].Trim());

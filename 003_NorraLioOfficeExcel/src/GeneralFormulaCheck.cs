@@ -69,7 +69,8 @@ internal sealed class GeneralFormulaCheck : ICheck<ExcelGradeContext>
                 {
                     var inputs = probe.GetProperty("inputs");
                     bool invalid = false;
-                    Regex Internal = new(@"[A-Za-z_][A-Za-z0-9_.]*");
+                    // A letter right after a digit or point is a number's exponent (1E-05), not a name.
+                    Regex Internal = new(@"(?<![0-9.])[A-Za-z_][A-Za-z0-9_.]*");
                     var script = Regex.Replace(Tokens.Replace(formula, m =>
                     {
                         if (m.Value.StartsWith('"')) return m.Value;
@@ -134,6 +135,8 @@ internal sealed class GeneralFormulaCheck : ICheck<ExcelGradeContext>
         if (e.ValueKind == JsonValueKind.Null) return a is null || Convert.ToString(a, CultureInfo.InvariantCulture) == "";
         // Numbers match within an absolute tolerance of 1e-8, so 0.1+0.2 compares equal to 0.3.
         if (e.ValueKind == JsonValueKind.Number) return double.TryParse(Convert.ToString(a, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) && Math.Abs(n - e.GetDouble()) < 0.00000001;
+        // Expected true or false needs the same logical value back.
+        if (e.ValueKind is JsonValueKind.True or JsonValueKind.False) return a is bool b && b == e.GetBoolean();
         return Convert.ToString(a, CultureInfo.InvariantCulture) == e.GetString();
     }
     /// <summary>

@@ -59,8 +59,8 @@ internal sealed class PowerPointCopiedLayoutCheck : ICheck<PowerPointGradeContex
         // counts as a change.
         if (ignoreDateBold) foreach (var sp in c.Descendants(p + "sp").Where(e => (string)e.Element(p + "nvSpPr")?.Element(p + "nvPr")?.Element(p + "ph")?.Attribute("type") == "dt")) sp.Descendants().Attributes("b").Remove();
         // Runs in reverse so children are removed before their parents are tested, letting emptied
-        // parents go too.
-        foreach (var e in c.Descendants().Reverse().ToList()) if (!e.HasElements && String.IsNullOrEmpty(e.Value) && (e.Name.LocalName is "ext" or "extLst" || !e.HasAttributes && (e.Name.LocalName is "rPr" or "defRPr" or "endParaRPr" or "pPr" || e.Name.Namespace == a && Regex.IsMatch(e.Name.LocalName, "^lvl[1-9]pPr$")))) e.Remove();
+        // parents go too. Only ext entries of an extLst go; a:ext in a:xfrm holds the size.
+        foreach (var e in c.Descendants().Reverse().ToList()) if (!e.HasElements && String.IsNullOrEmpty(e.Value) && (e.Name.LocalName == "extLst" || e.Name.LocalName == "ext" && e.Parent?.Name.LocalName == "extLst" || !e.HasAttributes && (e.Name.LocalName is "rPr" or "defRPr" or "endParaRPr" or "pPr" || e.Name.Namespace == a && Regex.IsMatch(e.Name.LocalName, "^lvl[1-9]pPr$")))) e.Remove();
         return Tx(c).ToString(SaveOptions.DisableFormatting);
     }
     // Sort element attributes so their order does not affect the comparison.

@@ -57,14 +57,19 @@ internal sealed class PowerPointHighlighterCheck : ICheck<PowerPointGradeContext
             if (x + cw < bx - slop || x > right + slop || y + ch < by - slop || y > bottom + 2 * slop) continue;
             placed = true;
 
-            // If a brush property name appears twice, ToDictionary throws.
-            var props = cc.Descendants(Ink + "brushProperty").ToDictionary(
-                e => (string?)e.Attribute("name") ?? "", e => (string?)e.Attribute("value") ?? "");
-            // Only the maskPen raster op separates a highlighter from an ordinary pen.
-            bool highlighter = props.GetValueOrDefault("rasterOp") == "maskPen";
-            bool samecolor = string.Equals(props.GetValueOrDefault("color"), color, StringComparison.OrdinalIgnoreCase);
-            bool samewidth = Near(props.GetValueOrDefault("width"), width) && Near(props.GetValueOrDefault("height"), height);
-            if (!highlighter || !samecolor || !samewidth) continue;
+            // Each brush is read on its own, since an ink part with several brushes repeats the
+            // property names; one brush with the right pen is enough.
+            bool pen = cc.Descendants(Ink + "brush").Any(brush =>
+            {
+                var props = brush.Descendants(Ink + "brushProperty").ToDictionary(
+                    e => (string?)e.Attribute("name") ?? "", e => (string?)e.Attribute("value") ?? "");
+                // Only the maskPen raster op separates a highlighter from an ordinary pen.
+                bool highlighter = props.GetValueOrDefault("rasterOp") == "maskPen";
+                bool samecolor = string.Equals(props.GetValueOrDefault("color"), color, StringComparison.OrdinalIgnoreCase);
+                bool samewidth = Near(props.GetValueOrDefault("width"), width) && Near(props.GetValueOrDefault("height"), height);
+                return highlighter && samecolor && samewidth;
+            });
+            if (!pen) continue;
             present = true;
             // The centre line must sit between 60% of the box height and one slop below the box.
             // For example, with by=100 and bh=20, aly must fall between 112 and 140.

@@ -108,9 +108,10 @@ internal sealed class PowerPointInspectionCheck : ICheck<PowerPointGradeContext>
             }
         }
         // 指定対象の依存関係でカスタムXMLが削除される場合があるため、残ったXMLデータの内容保持だけを確認する。
-        foreach (string part in current.Names.Where(p => p.StartsWith("customXml/", System.StringComparison.Ordinal) && !p.Contains("/_rels/", System.StringComparison.Ordinal)))
+        // 削除の後は部品名が振り直されるので、残った部品は名前ではなく内容で元の部品と照合する。
+        foreach (string part in ctx.Xml.Names.Where(p => p.StartsWith("customXml/", System.StringComparison.Ordinal) && !p.Contains("/_rels/", System.StringComparison.Ordinal)))
         {
-            if (ctx.Xml.Part(part) is { } kept && !XNode.DeepEquals(current.Part(part), kept)) return new CheckResult(false, label, "指定されていないカスタムXMLデータは残してください。");
+            if (!current.Names.Where(p => p.StartsWith("customXml/", System.StringComparison.Ordinal)).Any(original => XNode.DeepEquals(current.Part(original), ctx.Xml.Part(part)))) return new CheckResult(false, label, "指定されていないカスタムXMLデータは残してください。");
         }
 
         return new CheckResult(true, label);

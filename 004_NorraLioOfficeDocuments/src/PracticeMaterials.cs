@@ -21,7 +21,8 @@ internal static class PracticeMaterials
             return folder;
         }
         // Copies overwrite and clear attributes so a read-only source still yields an editable
-        // working copy.
+        // working copy. An earlier manifest goes first, so only this copy's own can mark it done.
+        if (File.Exists(manifest)) File.Delete(manifest);
         foreach (var f in source) { Directory.CreateDirectory(Path.GetDirectoryName(f.To)!); File.Copy(f.From, f.To, true); File.SetAttributes(f.To, FileAttributes.Normal); }
         // The manifest is written last, so an interrupted copy leaves no manifest and cannot be
         // resumed.

@@ -71,9 +71,8 @@ internal sealed class WordDrawingResultCheck : ICheck<WordGradeContext>
         }
         var geometry = (string?)shape.Element(WordXml.A + "prstGeom")?.Attribute("prst");
         var softEdge = (WordXml.Long(shape.Element(WordXml.A + "effectLst")?.Element(WordXml.A + "softEdge"), "rad") ?? 0) > 0;
-        // Geometry and soft edge are compared only when the expected style asks for softEdge.
-        // Otherwise any picture passes.
-        if (JsonExt.Bool(expected, "softEdge") == true && (geometry != JsonExt.Str(expected, "geometry") || !softEdge))
+        // Geometry and soft edge are both compared, so a style without a soft edge is checked too.
+        if (geometry != JsonExt.Str(expected, "geometry") || softEdge != (JsonExt.Bool(expected, "softEdge") == true))
         {
             return "図のスタイルが指定と異なります。名前を確かめて、指定のスタイルを選んでください。";
         }

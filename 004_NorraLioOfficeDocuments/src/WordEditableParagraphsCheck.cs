@@ -26,9 +26,9 @@ internal sealed class WordEditableParagraphsCheck : ICheck<WordGradeContext>
         var starts = new Dictionary<string, int>(); var ids = new HashSet<string>(); var spans = new List<(int start, int end)>(); bool invalid = false;
         void Collect(XElement e)
         {
-            // Text boxes, deleted runs and Fallback alternates are skipped so offsets follow only
-            // the visible body text.
-            if (e.Name == w + "txbxContent" || e.Name == w + "del" || e.Name.LocalName == "Fallback") return;
+            // Text boxes, deleted runs, Fallback alternates and paragraph properties (whose tab
+            // stops are w:tab too) are skipped so offsets follow only the visible body text.
+            if (e.Name == w + "txbxContent" || e.Name == w + "del" || e.Name.LocalName == "Fallback" || e.Name == w + "pPr") return;
             if (e.Name == w + "permStart")
             {
                 string? id = (string?)e.Attribute(w + "id");

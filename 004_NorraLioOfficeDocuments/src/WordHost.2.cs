@@ -37,7 +37,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
             // Auto macros and forced-disable automation security are set before any exam file is
             // opened, so no macro in the document runs on open.
             a2.WordBasic.DisableAutoMacros(1);
-            a2.AutomationSecurity=1;
+            a2.AutomationSecurity=3; // msoAutomationSecurityForceDisable
             var source = CopyWorkingFile(project, resume);
             object readPassword = project.Setup.Select(s => s.Str("openPassword")).FirstOrDefault(s => s is not null) ?? Type.Missing;
             if (resume is not null)

@@ -41,7 +41,7 @@ internal sealed class WordMailMergeCheck : ICheck<WordGradeContext>
                     return Fail("差し込みフィールドを指定の位置に1つ挿入してください。");
                 return new WordFieldChecks.FieldCheck().Run(ctx, d, label);
             case "preview":
-                if ((int)document.ViewMailMergeFieldCodes != 0)
+                if ((int)m.ViewMailMergeFieldCodes != 0)
                     return Fail("結果のプレビューを表示してください。");
                 int actual = ds.ActiveRecord;
                 int count = WordMailMergeState.CountRecords((object)ds);

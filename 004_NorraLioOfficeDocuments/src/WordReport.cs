@@ -44,6 +44,8 @@ public static class WordReport
 		{
 			new XDocument(types).Save(stream);
 		}
+		// The archive is closed first, so the step below works on the finished file.
+		zip.Dispose();
 		ReportFile.StripPersonalInfo(path);
 	}
 }

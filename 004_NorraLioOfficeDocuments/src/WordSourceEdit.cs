@@ -77,9 +77,10 @@ internal sealed class WordMergeSourceEditCheck : ICheck<WordGradeContext>
         // difference.
         if (Plain(a) == Plain(b)) return true;
         var inv = System.Globalization.CultureInfo.InvariantCulture;
+        // Two numbers are compared only as numbers, so fractions on the same serial day still differ.
         if (double.TryParse(a, System.Globalization.NumberStyles.Float, inv, out double na)
-            && double.TryParse(b, System.Globalization.NumberStyles.Float, inv, out double nb)
-            && Math.Abs(na - nb) < 0.000000001) return true;
+            && double.TryParse(b, System.Globalization.NumberStyles.Float, inv, out double nb))
+            return Math.Abs(na - nb) < 0.000000001;
         DateTime? da = SerialDate(a, inv), db = SerialDate(b, inv);
         return da != null && da == db;
     }

@@ -162,15 +162,15 @@ public sealed class WordUserSettings
         foreach (var (slot, (key, name)) in _registryKeys) state[slot] = _read(_saved.Version, key, name);
         if (_qatIds.Count > 0)
         {
-            string? qat = null;
+            string? qat = null; bool unreadable = false;
             try
             {
                 if (File.Exists(_officeUi)) qat = File.ReadAllText(_officeUi);
             }
-            catch (Exception exception) { AppPaths.Log("Word.officeUI の読み取り: " + exception.Message); }
+            catch (Exception exception) { unreadable = true; AppPaths.Log("Word.officeUI の読み取り: " + exception.Message); }
             // A file that cannot be read gives null for every control. A readable file, or a
             // missing one, gives 1 or 0.
-            foreach (var id in _qatIds) state[QatPrefix + id] = QatVisible(qat, id) is { } v ? v ? 1 : 0 : null;
+            foreach (var id in _qatIds) state[QatPrefix + id] = !unreadable && QatVisible(qat, id) is { } v ? v ? 1 : 0 : null;
         }
         return state;
     }

@@ -88,6 +88,17 @@ public sealed class ExcelGradingTests
         Assert.Equal((detail is null, detail), (result.Ok, result.Detail));
     }
 
+    [Fact]
+    public void GeneralFormula_reads_a_value_in_exponent_form_as_a_number()
+    {
+        var ctx = new Book().Sheet("Sheet1", Book.Data("B1", 0.00001, "B2", new F("B1*2", 0.00002))).Context();
+        string? Detail(string sources) => Run(ctx, $$$"""{"type":"excel.general.formula","sheet":"Sheet1","range":"B2","sources":["{{{sources}}}"],"probes":[{"inputs":{},"outputs":{}}]}""").Detail;
+
+        Assert.Equal("B2 の参照範囲が違います", Detail("A1"));
+        // With B1 allowed the formula goes on to Excel, which answers on Windows only.
+        Assert.NotEqual("B2 の参照範囲が違います", Detail("B1"));
+    }
+
     [Theory]
     [InlineData("""{"type":"excel.cells.values","sheet":"Sheet1","anchor":{"text":"合計","at":"A6"},"cells":{"B2":7,"B6":400}}""", true, null)]
     [InlineData("""{"type":"excel.cells.values","sheet":"Sheet1","anchor":{"text":"合計","at":"A6"},"valuesRange":"B6","values":[400]}""", true, null)]

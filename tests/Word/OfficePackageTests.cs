@@ -75,4 +75,23 @@ public class OfficePackageTests
         var run = WordXml.Paragraphs(Package(P("x", rPr: rPr))).Single().Descendants(WordXml.W + "r").Single();
         Assert.Equal(on, WordXml.On(run.Element(WordXml.W + "rPr")?.Element(WordXml.W + "b")));
     }
+
+    [Fact]
+    public void WordReport_writes_the_package_without_author_names()
+    {
+        const string Pkg = "http://schemas.microsoft.com/office/2006/xmlPackage";
+        string Part(string name, string type, string xml) => $"<pkg:part pkg:name=\"{name}\" pkg:contentType=\"{type}\"><pkg:xmlData>{xml}</pkg:xmlData></pkg:part>";
+        var flat = $"<pkg:package xmlns:pkg=\"{Pkg}\">"
+            + Part("/word/document.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml", $"<w:document {Ns}><w:body><w:p><w:ins w:id=\"1\" w:author=\"青木\"><w:r><w:t>追記</w:t></w:r></w:ins></w:p></w:body></w:document>")
+            + Part("/docProps/core.xml", "application/vnd.openxmlformats-package.core-properties+xml", "<cp:coreProperties xmlns:cp=\"cp\" xmlns:dc=\"dc\"><dc:creator>青木</dc:creator></cp:coreProperties>")
+            + "</pkg:package>";
+        var path = Path.Combine(Directory.CreateTempSubdirectory("norralio-report-").FullName, "report.docx");
+
+        WordReport.Write(flat, path);
+
+        using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+        var text = zip.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open()).ReadToEnd());
+        Assert.Equal(["[Content_Types].xml", "docProps/core.xml", "word/document.xml"], text.Keys.Order());
+        Assert.DoesNotContain(text.Values, t => t.Contains("青木"));
+    }
 }

@@ -68,6 +68,18 @@ public class WordEvaluateTests
     }
 
     [Theory]
+    [InlineData("ellipse", null)]
+    [InlineData("rect", "図のスタイルが指定と異なります。名前を確かめて、指定のスタイルを選んでください。")]
+    public void DrawingResult_picture_style_without_soft_edge(string geometry, string? expected)
+    {
+        static OfficePackage Picture(string prst) => Package("<w:p><w:r><w:drawing><wp:inline xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\"><wp:docPr id=\"5\"/>"
+            + "<a:graphic xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:graphicData><pic:pic xmlns:pic=\"http://schemas.openxmlformats.org/drawingml/2006/picture\">"
+            + $"<pic:spPr><a:prstGeom prst=\"{prst}\"/></pic:spPr></pic:pic></a:graphicData></a:graphic></wp:inline></w:drawing></w:r></w:p>");
+        Assert.Equal(expected, WordDrawingResultCheck.Evaluate(Picture(geometry), Picture("rect"),
+            Json("""{"target":{"drawingId":5},"pictureStyle":{"geometry":"ellipse","softEdge":false}}""")));
+    }
+
+    [Theory]
     [InlineData("/d/名簿.xlsx", "101", null)]
     [InlineData("/d/名簿.xlsx", "111", "番号「2」の宛先のチェックを外してください。")]
     [InlineData("/d/名簿.xlsx", "100", "番号「3」の宛先のチェックは外さないでください。")]

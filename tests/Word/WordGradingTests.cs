@@ -38,4 +38,35 @@ public class WordGradingTests
         Assert.Equal("書式の変更が元に戻っていません。承諾（反映）ではなく、拒否（元に戻す）してください。", results[4].Checks[0].Detail);
         Assert.Equal("〈編集の制限〉の設定がありません。", results[5].Checks[0].Detail);
     }
+
+    [Fact]
+    public void EditableParagraphs_open_to_everyone_with_tab_stops_in_their_numbering()
+    {
+        const string Numbered = "<w:numPr><w:ilvl w:val=\"0\"/><w:numId w:val=\"1\"/></w:numPr><w:tabs><w:tab w:val=\"left\" w:pos=\"840\"/></w:tabs>";
+        var body = P("はじめに") + $"<w:p><w:pPr>{Numbered}</w:pPr><w:permStart w:id=\"1\" w:edGrp=\"everyone\"/><w:r><w:t>目的</w:t></w:r></w:p>"
+            + $"<w:p><w:pPr>{Numbered}</w:pPr><w:r><w:t>範囲</w:t></w:r><w:permEnd w:id=\"1\"/></w:p>" + P("本文");
+        static object Paragraph(string text, int level, int number = 0) => Com.Obj(("OutlineLevel", level), ("Range", Com.Obj(("Text", text + "\r"),
+            ("ListFormat", Com.Obj(("ListType", number == 0 ? 0 : 2), ("ListValue", number))))));
+        var document = Com.Obj(("ProtectionType", 3), ("WordOpenXML", FlatOpc(Parts(body))),
+            ("Paragraphs", new Items(Paragraph("はじめに", 1), Paragraph("目的", 10, 1), Paragraph("範囲", 10, 2), Paragraph("本文", 1))));
+        var ctx = new WordGradeContext(new object(), (object)document, new ProjectDef());
+
+        var result = WordChecks.CreateRegistry().Grade(ctx, Task("""{"type":"word.editableParagraphs","paragraphs":["目的","範囲"]}"""));
+
+        Assert.True(result.Ok, result.Checks[0].Detail);
+    }
+
+    [Fact]
+    public void MailMerge_preview_needs_the_merge_to_show_results()
+    {
+        var book = Path.Combine(Directory.CreateTempSubdirectory("norralio-merge-").FullName, "名簿.xlsx");
+        File.WriteAllBytes(book, []);
+        var source = Com.Obj(("Name", book), ("DataFields", new Items(Com.Obj(("Name", "氏名")))));
+        var document = Com.Obj(("MailMerge", Com.Obj(("State", 2), ("DataSource", source), ("ViewMailMergeFieldCodes", -1))));
+        var ctx = new WordGradeContext(new object(), (object)document, new ProjectDef());
+
+        var result = WordChecks.CreateRegistry().Grade(ctx, Task("""{"type":"word.mailMerge","source":"名簿.xlsx","columns":["氏名"],"operation":"preview"}"""));
+
+        Assert.Equal("結果のプレビューを表示してください。", result.Checks[0].Detail);
+    }
 }
