@@ -114,7 +114,7 @@ public static class ExamResult
 
         var sb = new System.Text.StringBuilder();
         sb.Append($@"<!doctype html><html lang=""ja""><head><meta charset=""utf-8""><meta name=""viewport"" content=""width=device-width,initial-scale=1"">
-<title>{Du(title)} 結果</title>
+<title>{Html(title)} 結果</title>
 <style>
 body{{margin:0;background:#f7f8fa;color:#1f2937;font-family:""Yu Gothic UI"",Meiryo,system-ui,sans-serif;line-height:1.6}}
 .w{{max-width:980px;margin:0 auto;padding:24px 16px 40px}}
@@ -143,7 +143,7 @@ details{{margin:6px 0 0 36px}} summary{{cursor:pointer}} .ex{{white-space:pre-wr
 @media print{{body{{background:#fff}} .card{{break-inside:avoid}}}}
 </style></head><body><div class=""w"">
 <p class=""score"">{(pass ? "合格" : "不合格")}　{score.Ok} / {score.Total} 正解（{Math.Round(score.Rate * 100)}%）</p>
-<p class=""sub"">{Du(subtitle)}</p>
+<p class=""sub"">{Html(subtitle)}</p>
 <div class=""sum""><h3>タスクごとの結果<span>○ 正解　× 不正解　－ 自己採点　／　マスを押すと、そのタスクへ移動</span></h3>");
         int pn = 0;
         foreach (var g in groups)
@@ -168,27 +168,27 @@ details{{margin:6px 0 0 36px}} summary{{cursor:pointer}} .ex{{white-space:pre-wr
         {
             pn++;
             var rs = GroupList(g);
-            sb.Append($"<h2>プロジェクト {pn}　{Du(g.Project.Title)}　{rs.Count(r => r.Ok)} / {rs.Count(r => !r.Manual)} 正解</h2>");
+            sb.Append($"<h2>プロジェクト {pn}　{Html(g.Project.Title)}　{rs.Count(r => r.Ok)} / {rs.Count(r => !r.Manual)} 正解</h2>");
             int tn = 0;
             foreach (var r in rs)
             {
                 tn++;
                 var url = r.Task.VideoFor(reviewVideo);
-                // Every text taken from the data passes through Du before it goes into the HTML.
-                sb.Append($@"<div class=""card {Cls(r)}"" id=""p{pn}t{tn}""><div class=""hd""><span class=""mk"">{Mark(r)}</span><span class=""t"">タスク{tn}{(QuestionNo.Source(g.Project, r.Task) is { } qn ? "　" + Du(qn) : "")}</span>");
+                // Every text taken from the data passes through Html before it goes into the HTML.
+                sb.Append($@"<div class=""card {Cls(r)}"" id=""p{pn}t{tn}""><div class=""hd""><span class=""mk"">{Mark(r)}</span><span class=""t"">タスク{tn}{(QuestionNo.Source(g.Project, r.Task) is { } qn ? "　" + Html(qn) : "")}</span>");
                 if (!string.IsNullOrEmpty(url))
-                    sb.Append($@"<a class=""v"" href=""{Du(url)}"" target=""_blank"" rel=""noopener"">▶ 解答動画</a>");
-                sb.Append($@"</div><p class=""q"">{Du(r.Task.Text)}</p>");
+                    sb.Append($@"<a class=""v"" href=""{Html(url)}"" target=""_blank"" rel=""noopener"">▶ 解答動画</a>");
+                sb.Append($@"</div><p class=""q"">{Html(r.Task.Text)}</p>");
                 foreach (var c in r.Checks)
                 {
                     var cls = c.Manual ? "m" : (c.Ok ? "o" : "x");
                     var mark = c.Manual ? "－" : (c.Ok ? "✓" : "✗");
                     // Details are shown only for failed checks.
-                    var note = c.Ok || string.IsNullOrEmpty(c.Detail) ? "" : "　… " + Du(c.Detail);
-                    sb.Append($"<p class=\"ck {cls}\">{mark} {Du(c.Label)}{note}</p>");
+                    var note = c.Ok || string.IsNullOrEmpty(c.Detail) ? "" : "　… " + Html(c.Detail);
+                    sb.Append($"<p class=\"ck {cls}\">{mark} {Html(c.Label)}{note}</p>");
                 }
                 if (r.Task.ShowSteps && !string.IsNullOrWhiteSpace(r.Task.Explain))
-                    sb.Append($@"<details{(r.Ok ? "" : " open")}><summary>解説（操作手順）</summary><div class=""ex"">{Du(r.Task.Explain)}</div></details>");
+                    sb.Append($@"<details{(r.Ok ? "" : " open")}><summary>解説（操作手順）</summary><div class=""ex"">{Html(r.Task.Explain)}</div></details>");
                 sb.Append("</div>");
             }
         }
@@ -199,7 +199,7 @@ details{{margin:6px 0 0 36px}} summary{{cursor:pointer}} .ex{{white-space:pre-wr
     /// <summary>
     /// A null value is encoded as an empty string.
     /// </summary>
-    internal static string Du(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
+    internal static string Html(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
 
     /// <summary>判定のリスト。未解答（null）は全不正解に見せる。</summary>
     internal static List<TaskResult> GroupList((ProjectDef Project, IReadOnlyList<TaskResult>? Results) g)
