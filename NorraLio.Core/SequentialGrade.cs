@@ -27,7 +27,7 @@ public static class SequentialGrade
     /// </summary>
     public static IReadOnlyList<TaskResult> Apply(IReadOnlyList<TaskResult> current, IReadOnlyDictionary<int, bool?> recorded) =>
         current.Select(r => r.Task.GradeBefore is int b && !r.Ok &&
-                            recorded.TryGetValue(r.Task.No, out var btx) == true && btx == true
+                            recorded.TryGetValue(r.Task.No, out var verdict) && verdict == true
                 ? new TaskResult(r.Task, new[] { new CheckResult(true, "都度採点で確認済み",
                     $"問{b}の操作前に記録した○を保持しています。現在の状態を確認し直すには、この問題の［採点］を押してください。") })
                 : r)
