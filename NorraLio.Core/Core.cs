@@ -407,7 +407,7 @@ public static class MaterialLink
     public static string WithTracking(string url, string subject, string from)
     {
         var add = new List<string>();
-        void K(string key, string value)
+        void AddParam(string key, string value)
         {
             // Parameters already in the URL are left as they are. The substring check also matches
             // a key that ends with the same name.
@@ -415,10 +415,10 @@ public static class MaterialLink
                 add.Add($"{key}={Uri.EscapeDataString(value)}");
         }
 
-        K("utm_source", "gallevan_app");
-        K("utm_medium", "app");
-        K("utm_campaign", "material");
-        K("utm_content", subject + "_" + from);
+        AddParam("utm_source", "gallevan_app");
+        AddParam("utm_medium", "app");
+        AddParam("utm_campaign", "material");
+        AddParam("utm_content", subject + "_" + from);
         if (add.Count == 0) return url;
         // The parameters must go before any fragment. For "p#a" the result is "p?utm_source=…#a",
         // and for "p?x=1" the parameters are appended with "&".
