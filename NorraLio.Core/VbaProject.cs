@@ -29,7 +29,7 @@ public static class VbaProject
         // Stays 1252 unless a PROJECTCODEPAGE record appears, and names are decoded with whatever
         // page is current when they are read.
         var cp = 1252;                                   // CP932 入りなら 932 のはず
-        var modules = new List<(string Name, string Stream, int Text)>();
+        var modules = new List<(string Name, string Stream, int TextOffset)>();
         string? name = null, stream = null;
         int textOff = 0;
         int off = 0;
@@ -169,7 +169,7 @@ public static class VbaProject
     sealed class Cfb
     {
         readonly byte[] _d;
-        readonly int _sector, _mini, _cutoff;
+        readonly int _sectorSize, _miniSectorSize, _cutoff;
         readonly List<int> _fat = new();
         readonly List<int> _miniFat = new();
         readonly List<Entry> _entries = new();
@@ -181,8 +181,8 @@ public static class VbaProject
             // Header signature of a compound file; anything else is rejected up front.
             if (BitConverter.ToUInt64(d, 0) != 0xE11AB1A1E011CFD0)
                 throw new InvalidDataException("複合ファイルではありません");
-            _sector = 1 << BitConverter.ToUInt16(d, 0x1E);
-            _mini = 1 << BitConverter.ToUInt16(d, 0x20);
+            _sectorSize = 1 << BitConverter.ToUInt16(d, 0x1E);
+            _miniSectorSize = 1 << BitConverter.ToUInt16(d, 0x20);
             int dirStart = BitConverter.ToInt32(d, 0x30);
             _cutoff = BitConverter.ToInt32(d, 0x38);
             int miniFatStart = BitConverter.ToInt32(d, 0x3C);
@@ -197,9 +197,9 @@ public static class VbaProject
             }
             // Each DIFAT sector holds sector/4 - 1 FAT sector numbers, the last slot chaining to
             // the next DIFAT sector; negative values end the chain.
-            for (int ds = difStart; ds >= 0 && Off(ds) + _sector <= d.Length; )
+            for (int ds = difStart; ds >= 0 && Off(ds) + _sectorSize <= d.Length; )
             {
-                int n = _sector / 4 - 1;
+                int n = _sectorSize / 4 - 1;
                 for (int i = 0; i < n; i++)
                 {
                     int s = BitConverter.ToInt32(d, Off(ds) + i * 4);
@@ -208,7 +208,7 @@ public static class VbaProject
                 ds = BitConverter.ToInt32(d, Off(ds) + n * 4);
             }
             foreach (int s in fatSecs)
-                for (int i = 0; i < _sector / 4; i++)
+                for (int i = 0; i < _sectorSize / 4; i++)
                     _fat.Add(BitConverter.ToInt32(d, Off(s) + i * 4));
 
             var dir = Chain(dirStart);
@@ -237,7 +237,7 @@ public static class VbaProject
         /// Sector 0 starts after the header, which occupies one sector, e.g. 512-byte sectors put
         /// sector 3 at 2048.
         /// </summary>
-        int Off(int sector) => (sector + 1) * _sector;
+        int Off(int sector) => (sector + 1) * _sectorSize;
 
         byte[] Chain(int start, long size = -1)
         {
@@ -248,7 +248,7 @@ public static class VbaProject
             {
                 int o = Off(s);
                 if (o >= _d.Length) break;
-                ms.Write(_d, o, Math.Min(_sector, _d.Length - o));
+                ms.Write(_d, o, Math.Min(_sectorSize, _d.Length - o));
                 if (s >= _fat.Count) break;
                 s = _fat[s];
             }
@@ -263,9 +263,9 @@ public static class VbaProject
             int s = start, guard = 0;
             while (s >= 0 && guard++ < 1_000_000)
             {
-                int o = s * _mini;
+                int o = s * _miniSectorSize;
                 if (o >= _miniStream.Length) break;
-                ms.Write(_miniStream, o, Math.Min(_mini, _miniStream.Length - o));
+                ms.Write(_miniStream, o, Math.Min(_miniSectorSize, _miniStream.Length - o));
                 if (s >= _miniFat.Count) break;
                 s = _miniFat[s];
             }
