@@ -10,7 +10,7 @@ namespace NorraLio.Core;
 public static class VbaMacroCode
 {
     // 全角・半角の違いと大文字・小文字の違いを無視して名前を比べる
-    public static string Name(string name) => name.Normalize(NormalizationForm.FormKC).ToUpperInvariant();
+    public static string NameKey(string name) => name.Normalize(NormalizationForm.FormKC).ToUpperInvariant();
 
     /// <summary>全モジュールからマクロを取る</summary>
     public static Dictionary<string, string> Procedures(IEnumerable<string> modules)
@@ -26,9 +26,9 @@ public static class VbaMacroCode
                 // 空行・コメント行・Attribute 行は比べない
                 var code = m.Groups[2].Value.Split('\n').Select(l => l.Trim())
                     .Where(l => l.Length > 0 && !l.StartsWith("'") && !l.StartsWith("Attribute ", StringComparison.OrdinalIgnoreCase));
-                // Names go through Name, so a sub declared twice under names that differ only in
+                // Names go through NameKey, so a sub declared twice under names that differ only in
                 // width or case keeps just the body found last.
-                procs[Name(m.Groups[1].Value)] = string.Join("\n", code);
+                procs[NameKey(m.Groups[1].Value)] = string.Join("\n", code);
             }
         }
         return procs;
@@ -46,10 +46,10 @@ public static class VbaMacroCode
             Regex.Replace(Regex.Replace(code, @"[ \t]*([=(),])[ \t]*", "$1"), @"[ \t]+", " ");
         var procs = Procedures(actualModules.Values);
         var name = d.Str("sub");
-        if (!procs.TryGetValue(Name(name), out var code))
+        if (!procs.TryGetValue(NameKey(name), out var code))
             return $"現在の{noun}にマクロ「{name}」がありません。マクロの保存先は、この{noun}にしてください。";
         var absent = d.Str("absent");
-        if (absent != null && procs.ContainsKey(Name(absent)))
+        if (absent != null && procs.ContainsKey(NameKey(absent)))
             return $"元のマクロ「{absent}」が残っています。名前を変更してください。";
         foreach (var re in d.Get("contains")?.EnumerateArray() ?? Enumerable.Empty<JsonElement>())
         {
@@ -61,7 +61,7 @@ public static class VbaMacroCode
         {
             // A missing source macro means the exercise data is broken, not the answer, so it
             // throws rather than marking the answer wrong.
-            if (!Procedures(originalModules.Values).TryGetValue(Name(origin), out var original))
+            if (!Procedures(originalModules.Values).TryGetValue(NameKey(origin), out var original))
                 throw new InvalidDataException($"元のマクロが教材にありません: {origin}");
             // Each replacement runs in JSON order on the result of the one before, so a later
             // pattern must match text as the earlier ones left it.
