@@ -134,8 +134,8 @@ namespace NorraLio
         {
             // Hyperlink is a FrameworkContentElement, not a FrameworkElement, so the Tag bound to
             // Url is read through that type.
-            if (sender is System.Windows.FrameworkContentElement { Tag: string ft })
-                PanelWindow.OpenUrl(ft);
+            if (sender is System.Windows.FrameworkContentElement { Tag: string url })
+                PanelWindow.OpenUrl(url);
         }
 
         /// <summary>

@@ -188,13 +188,13 @@ public partial class PracticeWindow : Window
             }
             // Manual tasks never show a tick, even if their number is in the ok set.
             var ok = !t.IsManual && r.Ok.Contains(t.No);
-            var p = new StackPanel();
-            p.Children.Add(new TextBlock
+            var content = new StackPanel();
+            content.Children.Add(new TextBlock
             {
                 Text = QuestionNo.Short(t).ToString(), FontSize = 11, Foreground = Mute,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
-            p.Children.Add(new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = ok ? "✔" : t.IsManual ? "－" : "",
                 FontSize = 15, Height = 20, FontWeight = FontWeights.Bold,
@@ -207,7 +207,7 @@ public partial class PracticeWindow : Window
                 CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(1),
                 Background = ok ? CellOkBack : Brushes.White,
                 BorderBrush = ok ? CellOkLine : CellLine,
-                Child = p,
+                Child = content,
                 ToolTip = QuestionNo.Label(r.Project, t) + "\n" + (t.IsManual ? "（自動採点の対象外）" : "")
                           + Shorten(t.Text)
             });

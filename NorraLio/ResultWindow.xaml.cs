@@ -168,11 +168,11 @@ public partial class ResultWindow : Window
             var list = results != null ? results.ToList() : project.Tasks.Select(t => new TaskResult(t, new[] { new CheckResult(false, "未解答") })).ToList();
             // Counts the self-graded tasks out of the denominator: with 10 tasks, 2 of them manual
             // and 6 correct, this reads "6 / 8 正解".
-            var log = results != null ? $"{list.Count(r => r.Ok)} / {list.Count(r => !r.Manual)} 正解" : "（未解答）";
+            var tally = results != null ? $"{list.Count(r => r.Ok)} / {list.Count(r => !r.Manual)} 正解" : "（未解答）";
 
             ResultList.Children.Add(new TextBlock
             {
-                Text = $"プロジェクト {number}　{project.Title}　{log}",
+                Text = $"プロジェクト {number}　{project.Title}　{tally}",
                 FontSize = 17,
                 FontWeight = FontWeights.Bold,
                 Foreground = (Brush)FindResource("Navy"),
@@ -189,7 +189,7 @@ public partial class ResultWindow : Window
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = (Brush)FindResource("Navy")
             });
-            var index = new WrapPanel();
+            var cells = new WrapPanel();
             var n = 0;
             foreach (var result in list)
             {
@@ -227,14 +227,14 @@ public partial class ResultWindow : Window
                 // The cell captures its own card, so clicking scrolls that exact card into view in
                 // the outer ScrollViewer.
                 cell.MouseLeftButtonUp += (_, _) => card.BringIntoView();
-                index.Children.Add(cell);
+                cells.Children.Add(cell);
             }
-            var pct = new TextBlock { Text = results != null ? $"{list.Count(r => r.Ok)} / {list.Count(r => !r.Manual)}" : "未解答", Foreground = Mute, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
+            var countText = new TextBlock { Text = results != null ? $"{list.Count(r => r.Ok)} / {list.Count(r => !r.Manual)}" : "未解答", Foreground = Mute, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
             // The count is docked right and added before the WrapPanel, because DockPanel lets the
             // last child fill what remains.
-            DockPanel.SetDock(pct, Dock.Right);
-            row.Children.Add(pct);
-            row.Children.Add(index);
+            DockPanel.SetDock(countText, Dock.Right);
+            row.Children.Add(countText);
+            row.Children.Add(cells);
             host.Children.Add(row);
         }
 

@@ -357,10 +357,10 @@ public partial class StartWindow : Window {
         if (item.Practice != null) {
             // The practice window has no owner so that hiding this window does not hide it as
             // well. Closing it brings this window back and refreshes progress.
-            var second = new PracticeWindow(item.Practice, _subject!, CurrentTrial) { Owner = null };
-            second.Closed += (_, _) => { Show(); Refresh(); };
-            WindowPlacement.CenterOnSameDisplay(second, this);
-            second.Show();
+            var practice = new PracticeWindow(item.Practice, _subject!, CurrentTrial) { Owner = null };
+            practice.Closed += (_, _) => { Show(); Refresh(); };
+            WindowPlacement.CenterOnSameDisplay(practice, this);
+            practice.Show();
             Hide();
         }
         else if (item.Exam != null) LaunchExam(item.Exam);
