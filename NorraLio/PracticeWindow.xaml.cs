@@ -276,8 +276,7 @@ public partial class PracticeWindow : Window
 
     private void ResetProgress_Click(object sender, RoutedEventArgs e)
     {
-        var subject = App.SubjectName(_subject);
-        if (MessageBox.Show(this, $"{subject}の演習の進捗（✔）をすべて消します。\n（途中のファイルは残ります）\n\nよろしいですか？",
+        if (MessageBox.Show(this, $"{App.SubjectName(_subject)}の演習の進捗（✔）をすべて消します。\n（途中のファイルは残ります）\n\nよろしいですか？",
             "進捗をリセット", MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel) != MessageBoxResult.OK) return;
         _store?.ClearHistory();
         Refresh(selectLast: false);

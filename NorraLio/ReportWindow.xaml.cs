@@ -67,8 +67,7 @@ public partial class ReportWindow : Window
                 try
                 {
                     copy = _host.SaveReportCopy();
-                    var bytes = await File.ReadAllBytesAsync(copy);
-                    fileBase64 = Convert.ToBase64String(bytes);
+                    fileBase64 = Convert.ToBase64String(await File.ReadAllBytesAsync(copy));
                     fileExt = Path.GetExtension(copy);
                 }
                 catch (System.Runtime.InteropServices.COMException ex) when (ExcelHost.IsBusy(ex))
