@@ -48,7 +48,7 @@ public partial class StartWindow : Window {
 
         var subjects = _projects.Select(p => p.Subject)
             .Concat(_exams.Select(e => e.Subject));
-        // 体験版でも未購入科目をグレーで置く（ADR052）。ここに無いと表示順に入らず、🔒本文へ進めない
+        // 体験版でも未購入科目をグレーで置く。ここに無いと表示順に入らず、🔒本文へ進めない
         var locked = _edition.IsTrial ? _edition.Locked.Select(l => l.Subject) : Enumerable.Empty<string>();
         // Empty subject names are removed and duplicates collapsed before the shown/order settings
         // are applied. The list can therefore be empty, and the constructor checks for that.
