@@ -116,7 +116,7 @@ namespace NorraLio
             string? root = Core.ProjectCatalog.FindContentRoot(AppContext.BaseDirectory);
             // Subjects whose link comes back null are dropped, and the bonus box stays hidden when
             // none are left.
-            var bonuses = (_subjects ?? license.Subjects).Select(s => (s, url: Core.MaterialLink.For(root, s, license.Owns(s), "activation")))
+            var bonuses = (_subjects ?? license.Subjects).Select(s => (s, url: Core.MaterialLink.For(root, s, license.Owns(s), Core.MaterialLink.FromActivation)))
                 .Where(x => x.url is not null)
                 .Select(x => new BonusRow(App.SubjectName(x.s), x.url!)).ToList();
             BonusList.ItemsSource = bonuses;

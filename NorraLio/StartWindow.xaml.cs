@@ -287,14 +287,14 @@ public partial class StartWindow : Window {
 
     private void RefreshMaterialLink(bool full) {
         var url = MaterialLink.For(ProjectCatalog.FindContentRoot(AppContext.BaseDirectory), _subject,
-            full && _subject != null && License.Current.Owns(_subject), "start");
+            full && _subject != null && License.Current.Owns(_subject), MaterialLink.FromStart);
         MaterialLinkText.Visibility = url != null ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void Material_Click(object sender, RoutedEventArgs e) {
         if (_subject == null) return;
         var url = MaterialLink.For(ProjectCatalog.FindContentRoot(AppContext.BaseDirectory), _subject,
-            CurrentTrial == null && License.Current.Owns(_subject), "start");
+            CurrentTrial == null && License.Current.Owns(_subject), MaterialLink.FromStart);
         if (url != null) PanelWindow.OpenUrl(url);
     }
 
