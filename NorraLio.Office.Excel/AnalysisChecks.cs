@@ -82,21 +82,21 @@ internal sealed class ScenarioReportCheck : XmlCheck
     {
         // Every sheet whose name starts with the configured prefix is tried, and the first one
         // that passes ends the check with success.
-        foreach (string name in xml.Workbook.Descendants(X.M + "sheet").Select(s => (string)s.Attribute("name")!).Where(n => n.StartsWith(Req(def, "name"), StringComparison.Ordinal)))
+        foreach (string name in xml.Workbook.Descendants(CheckHelpers.M + "sheet").Select(s => (string)s.Attribute("name")!).Where(n => n.StartsWith(Req(def, "name"), StringComparison.Ordinal)))
         {
             var sheet = xml.Sheet(name);
-            var cells = sheet.Descendants(X.M + "c").Select(c => (string)c.Attribute("r")!).ToList();
+            var cells = sheet.Descendants(CheckHelpers.M + "c").Select(c => (string)c.Attribute("r")!).ToList();
             var results = def.GetProperty("results").EnumerateObject().ToList();
             var scenarioValues = def.GetProperty("scenarioValues").EnumerateArray().ToList();
             // A cell holding the expected input reference marks the changing-cells row; its
             // scenario values start two columns to its right.
-            foreach (string input in cells.Where(a => X.Norm(xml.Value(name, a)) == X.Norm(def.GetProperty("input").GetString())))
+            foreach (string input in cells.Where(a => CheckHelpers.Norm(xml.Value(name, a)) == CheckHelpers.Norm(def.GetProperty("input").GetString())))
             {
                 CellRect at = CellRect.Parse(input);
                 if (scenarioValues.Select((v, i) => Values.Same(xml.Value(name, CellRect.ColName(at.C1 + 2 + i) + at.R1), v, 1e-6)).All(b => b)
                     && results.All(e => cells.Any(a =>
                     {
-                        if (X.Norm(xml.Value(name, a)) != X.Norm(e.Name))
+                        if (CheckHelpers.Norm(xml.Value(name, a)) != CheckHelpers.Norm(e.Name))
                         {
                             return false;
                         }
@@ -175,7 +175,7 @@ internal sealed class HistogramCheck : XmlCheck
     /// </summary>
     private static string DefName(XlsxXml xml, string formula)
     {
-        string value = X.NormFormula(xml.Workbook.Descendants(X.M + "definedName")
+        string value = CheckHelpers.NormFormula(xml.Workbook.Descendants(CheckHelpers.M + "definedName")
             .FirstOrDefault(n => (string?)n.Attribute("name") == formula)?.Value ?? formula);
         return value.Replace("$", "");
     }

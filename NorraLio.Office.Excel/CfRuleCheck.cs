@@ -16,7 +16,7 @@ internal sealed class CfRuleCheck : XmlCheck
     internal static List<Rule> Rules(XlsxXml xml, XElement root)
     {
         List<Rule> rules = [];
-        XNamespace m = X.M, x14 = X.X14, xm = X.XM;
+        XNamespace m = CheckHelpers.M, x14 = CheckHelpers.X14, xm = CheckHelpers.XM;
         foreach (XElement cf in root.Elements(m + "conditionalFormatting"))
         {
             string sqref = (string?)cf.Attribute("sqref") ?? "";
@@ -44,7 +44,7 @@ internal sealed class CfRuleCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         string sheet = Req(def, "sheet");
-        XElement ws = X.Sheet(xml, sheet);
+        XElement ws = CheckHelpers.Sheet(xml, sheet);
         CellRect covers = CheckRanges.Target(xml, def, "covers");
         string type = Req(def, "cfType");
 
@@ -123,14 +123,14 @@ internal sealed class CfRuleCheck : XmlCheck
             // The IF(...,TRUE,FALSE) wrapper is removed only for expression rules, where the
             // formula itself is the condition. For a cellIs value it would change the meaning.
             bool predicate = (string?)ele.Attribute("type") == "expression";
-            string norm(string x) => Plain(def.Bool("ignoreDollar") == true ? X.NormFormula(x).Replace("$", "") : X.NormFormula(x), predicate);
+            string norm(string x) => Plain(def.Bool("ignoreDollar") == true ? CheckHelpers.NormFormula(x).Replace("$", "") : CheckHelpers.NormFormula(x), predicate);
             List<string> wanted = def.Get("formulaAnyOf") is { } arr
                 ? [.. arr.EnumerateArray().Select(v => v.GetString()!)] : [def.Str("formula")!];
             if (!wanted.Any(f => norm(f) == norm(actual))) return $"条件の値・数式が違います（現在: {actual}）";
         }
-        if (def.Bool("bottom") is { } bo && bo != X.Bool(ele, "bottom", false))
+        if (def.Bool("bottom") is { } bo && bo != CheckHelpers.Bool(ele, "bottom", false))
             return bo ? "下位ではなく上位のルールです" : "上位ではなく下位のルールです";
-        if (def.Bool("percent") is { } pe && pe != X.Bool(ele, "percent", false)) return "％指定かどうかが違います";
+        if (def.Bool("percent") is { } pe && pe != CheckHelpers.Bool(ele, "percent", false)) return "％指定かどうかが違います";
         // A missing rank attribute is treated as 10.
         if (def.Get("rank") is { } rk && rk.GetInt32() != ((int?)ele.Attribute("rank") ?? 10))
             return $"順位（{(int?)ele.Attribute("rank")}）が違います";

@@ -20,7 +20,7 @@ internal sealed class ChartSourceCheck : XmlCheck
             // names no definedName comes back unchanged.
             string? F(string? formula) =>
                 formula == null ? "" :
-                xml.Workbook.Descendants(X.M + "definedName").FirstOrDefault(
+                xml.Workbook.Descendants(CheckHelpers.M + "definedName").FirstOrDefault(
                     n => (string?)n.Attribute("name") == formula)?.Value ?? formula;
 
             var ns = chart.Name.Namespace;
@@ -218,7 +218,7 @@ internal sealed class ComCheck : ICheck<ExcelGradeContext>
         if (c.Get("equals") is { } eq)
             ok &= Same(v, eq, c);
         if (c.Str("formulaEquals") is { } formulaEq)
-            ok &= X.NormFormula(Text(v)) == X.NormFormula(formulaEq);
+            ok &= CheckHelpers.NormFormula(Text(v)) == CheckHelpers.NormFormula(formulaEq);
         if (c.Get("notEquals") is { } neq)
             ok &= !Same(v, neq, c);
         if (c.Get("in") is { } ins)

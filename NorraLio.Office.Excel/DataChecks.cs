@@ -20,13 +20,13 @@ sealed internal class PivotGroupCheck : XmlCheck
         // With a sheet, pivots are optionally narrowed to the one whose location starts at the
         // anchor's top-left cell. Without a sheet, every pivot cache in the workbook is tried.
         foreach (var (p, cache) in (def.Str("sheet") is string sheet
-            ? xml.Roots($"{X.Pivots}:{sheet}").Where(p => def.Str("anchor") is not string a
-                || p.Element(X.M + "location")?.Attribute("ref") is { } r && CellRect.Parse(r.Value).C1 == CellRect.Parse(a).C1 && CellRect.Parse(r.Value).R1 == CellRect.Parse(a).R1)
+            ? xml.Roots($"{CheckHelpers.Pivots}:{sheet}").Where(p => def.Str("anchor") is not string a
+                || p.Element(CheckHelpers.M + "location")?.Attribute("ref") is { } r && CellRect.Parse(r.Value).C1 == CellRect.Parse(a).C1 && CellRect.Parse(r.Value).R1 == CellRect.Parse(a).R1)
                 .Select(p => (Element: (XElement?)p, Cache: xml.CacheForPivot(p))).ToList()
             : xml.PivotCaches().Select(c => ((XElement?)null, c)).ToList()))
         {
             if (cache is null) continue;
-            var cacheFields = cache.Root!.Element(X.M + "cacheFields")?.Elements(X.M + "cacheField").ToList() ?? [];
+            var cacheFields = cache.Root!.Element(CheckHelpers.M + "cacheFields")?.Elements(CheckHelpers.M + "cacheField").ToList() ?? [];
             int fi = cacheFields.FindIndex(f => (string?)f.Attribute("name") == field);
             if (fi < 0) continue;
             found = true;
@@ -35,8 +35,8 @@ sealed internal class PivotGroupCheck : XmlCheck
             var groupLevels = new List<int>();
             foreach (var f in cacheFields)
             {
-                var fg = f.Element(X.M + "fieldGroup");
-                string? gb = (string?)fg?.Element(X.M + "rangePr")?.Attribute("groupBy");
+                var fg = f.Element(CheckHelpers.M + "fieldGroup");
+                string? gb = (string?)fg?.Element(CheckHelpers.M + "rangePr")?.Attribute("groupBy");
                 if (gb is null) continue;
                 // A derived grouping field (such as a second date level added by grouping) points
                 // back to the grouped field through its base index, so it counts as the same field
@@ -45,10 +45,10 @@ sealed internal class PivotGroupCheck : XmlCheck
                 if (!matches) continue;
                 got.Add(gb!);
                 groupLevels.Add(cacheFields.IndexOf(f));
-                var rp = fg!.Element(X.M + "rangePr")!;
+                var rp = fg!.Element(CheckHelpers.M + "rangePr")!;
                 // Both autoStart and autoEnd default to true when absent. Clearing either one
                 // means the user changed the start or end value.
-                if (auto && !(X.Bool(rp, "autoStart", true) && X.Bool(rp, "autoEnd", true))) bounds = false;
+                if (auto && !(CheckHelpers.Bool(rp, "autoStart", true) && CheckHelpers.Bool(rp, "autoEnd", true))) bounds = false;
                 // A missing groupInterval is treated as 1.
                 if (def.Get("interval") is { } iv && ((int?)rp.Attribute("groupInterval") ?? 1) != iv.GetInt32()) interval = false;
             }
@@ -56,7 +56,7 @@ sealed internal class PivotGroupCheck : XmlCheck
             // this pivot.
             if (!got.SetEquals(groupBys)) continue;
             // axis check: grouped field sits on the requested axis
-            if (def.Str("axis") is { } axis && (p?.Element(X.M + "pivotFields")?.Elements().ToList() is not { } pf
+            if (def.Str("axis") is { } axis && (p?.Element(CheckHelpers.M + "pivotFields")?.Elements().ToList() is not { } pf
                 || !groupLevels.Any(i => i < pf.Count && (string?)pf[i].Attribute("axis") == axis))) continue;
             // The first pivot that passes wins. The bounds and interval flags only matter when no
             // pivot passes at all.
@@ -84,11 +84,11 @@ sealed internal class ConsolidationCheck : XmlCheck
 {
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
-        var cons = X.Sheet(xml, Req(def, "sheet")).Element(X.M + "dataConsolidate");
+        var cons = CheckHelpers.Sheet(xml, Req(def, "sheet")).Element(CheckHelpers.M + "dataConsolidate");
         if (cons is null) return "データの統合が実行されていません";
         // An absent function attribute means sum. Absent label flags mean false.
         if (((string?)cons.Attribute("function") ?? "sum") != Req(def, "function")
-            || X.Bool(cons, "topLabels", false) != def.Bool("topLabels") || X.Bool(cons, "leftLabels", false) != def.Bool("leftLabels"))
+            || CheckHelpers.Bool(cons, "topLabels", false) != def.Bool("topLabels") || CheckHelpers.Bool(cons, "leftLabels", false) != def.Bool("leftLabels"))
             return "統合の集計方法・上端行・左端列を確認してください";
         if (def.Bool("leftLabels") == true)
         {
@@ -96,7 +96,7 @@ sealed internal class ConsolidationCheck : XmlCheck
                 if (!Values.Same(xml.Value(Req(def, "sheet"), kv.Name), kv.Value))
                     return "統合結果の左端列の項目・位置が違います";
         }
-        var refs = cons.Element(X.M + "dataRefs")?.Elements(X.M + "dataRef").ToList() ?? [];
+        var refs = cons.Element(CheckHelpers.M + "dataRefs")?.Elements(CheckHelpers.M + "dataRef").ToList() ?? [];
         var sources = def.GetProperty("sources").EnumerateArray().ToList();
         // Each expected source must match exactly one dataRef, so duplicates fail. The $ signs are
         // stripped so absolute references compare equal to plain ranges. Refs carrying an id
@@ -112,23 +112,23 @@ internal sealed class PivotFilterCheck : XmlCheck
 {
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
-        var pivot = xml.Roots($"{X.Pivots}:{Req(def, "sheet")}").SingleOrDefault(p => (string?)p.Attribute("name") == Req(def, "pivot"));
+        var pivot = xml.Roots($"{CheckHelpers.Pivots}:{Req(def, "sheet")}").SingleOrDefault(p => (string?)p.Attribute("name") == Req(def, "pivot"));
         if (pivot is null) return "対象のピボットテーブルが見つかりません";
         string? cacheId = (string?)pivot.Attribute("cacheId");
-        var pcache = xml.Workbook.Descendants(X.M + "pivotCache").FirstOrDefault(c => (string?)c.Attribute("cacheId") == cacheId);
+        var pcache = xml.Workbook.Descendants(CheckHelpers.M + "pivotCache").FirstOrDefault(c => (string?)c.Attribute("cacheId") == cacheId);
         string? rid = (string?)pcache?.Attribute(XNamespace.Get("http://schemas.openxmlformats.org/officeDocument/2006/relationships") + "id");
         string? defPart = xml.Rels("xl/workbook.xml").FirstOrDefault(r => r.Item3 == rid && r.Item1 == "pivotCacheDefinition").Item2;
-        var cacheFields = defPart is null ? null : xml.Part(defPart)?.Root?.Element(X.M + "cacheFields")?.Elements().ToList();
+        var cacheFields = defPart is null ? null : xml.Part(defPart)?.Root?.Element(CheckHelpers.M + "cacheFields")?.Elements().ToList();
         int field = cacheFields?.FindIndex(f => (string?)f.Attribute("name") == Req(def, "field")) ?? -1;
         if (field < 0) return "対象フィールドが見つかりません";
-        var sharedItems = cacheFields![field].Element(X.M + "sharedItems")?.Elements().ToList() ?? [];
-        var items = pivot.Element(X.M + "pivotFields")?.Elements().Skip(field).FirstOrDefault()?
-            .Element(X.M + "items")?.Elements().ToList();
+        var sharedItems = cacheFields![field].Element(CheckHelpers.M + "sharedItems")?.Elements().ToList() ?? [];
+        var items = pivot.Element(CheckHelpers.M + "pivotFields")?.Elements().Skip(field).FirstOrDefault()?
+            .Element(CheckHelpers.M + "items")?.Elements().ToList();
         if (items is null) return "対象フィールドの絞り込みが確認できません";
         var selected = new List<string>();
         // Hidden items (h) and non-data rows such as subtotals are left out, so only visible
         // values are collected.
-        foreach (var item in items.Where(i => !X.Bool(i, "h", false) && ((string?)i.Attribute("t") ?? "data") == "data"))
+        foreach (var item in items.Where(i => !CheckHelpers.Bool(i, "h", false) && ((string?)i.Attribute("t") ?? "data") == "data"))
         {
         // x indexes the field's sharedItems. A missing or out-of-range index cannot be resolved.
         if (!int.TryParse((string?)item.Attribute("x"), out int x) || x < 0 || x >= sharedItems.Count) return "絞り込み項目を確認できません";

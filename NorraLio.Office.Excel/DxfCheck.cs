@@ -27,13 +27,13 @@ internal static class DxfCheck
             XElement? fb = font?.Elements().FirstOrDefault(x => x.Name.LocalName == "b");
             // A b element with no val attribute means bold. Only an explicit false value turns it
             // off.
-            bool have = fb != null && X.Bool(fb, "val", true);
+            bool have = fb != null && CheckHelpers.Bool(fb, "val", true);
             if (b != have) return b ? "太字になっていません" : "太字になっています";
         }
         // Under onlyBoldAndFill, a font child other than b fails, except an italic element that
         // explicitly sets italic off. Any dxf child besides font and fill also fails.
         if (fmt.Bool("onlyBoldAndFill") == true &&
-            (font?.Elements().Any(e => e.Name.LocalName != "b" && (e.Name.LocalName != "i" || X.Bool(e, "val", true))) == true
+            (font?.Elements().Any(e => e.Name.LocalName != "b" && (e.Name.LocalName != "i" || CheckHelpers.Bool(e, "val", true))) == true
                 || dxf?.Elements().Any(e => e.Name.LocalName is not ("font" or "fill")) == true))
             return "太字と塗りつぶし以外の書式が変更されています";
         if (fmt.Obj("fontColor") is { } fc

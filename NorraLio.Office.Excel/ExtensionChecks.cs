@@ -13,7 +13,7 @@ internal sealed class CellStyleCheck : XmlCheck
 {
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
-        var sheet = Req(def, "sheet"); X.Sheet(xml, sheet);
+        var sheet = Req(def, "sheet"); CheckHelpers.Sheet(xml, sheet);
         var rect = CellRect.Parse(Req(def, "range"));
         IEnumerable<string> cells = rect.Cells();
         if (def.Bool("dataRows") is true)
@@ -36,7 +36,7 @@ internal sealed class CellStyleCheck : XmlCheck
         foreach (var addr in cells)
         {
             var (cellXfs, font, fill) = xml.Style(sheet, addr);
-            var align = cellXfs?.Element(X.M + "alignment");
+            var align = cellXfs?.Element(CheckHelpers.M + "alignment");
 
             if (def.Obj("preserve") is { } pr)
             {
@@ -44,17 +44,17 @@ internal sealed class CellStyleCheck : XmlCheck
                 // not matter. A JSON null means the part must be absent, because Sig(null) is the
                 // empty string.
                 foreach (var (key, cur) in new[] { ("font", font), ("fill", fill), ("border", xml.Border(sheet, addr)),
-                                                   ("alignment", align), ("protection", cellXfs?.Element(X.M + "protection")) })
+                                                   ("alignment", align), ("protection", cellXfs?.Element(CheckHelpers.M + "protection")) })
                     if (pr.Get(key) is { } exp && Sig(cur) != Sig(exp.ValueKind == JsonValueKind.Null ? null! : XElement.Parse(exp.GetString()!)))
                         return $"{addr} の元の書式が変わっています（書式なしでコピーしてください）";
                 // Passing false here turns off the positiveFormatOnly option, so the format in
                 // effect is compared in full.
-                if (pr.Str("format") is { } pf && !X.FormatMatches(xml.FormatCode(sheet, addr), pf, false)) return $"{addr} の表示形式が変わっています";
+                if (pr.Str("format") is { } pf && !CheckHelpers.FormatMatches(xml.FormatCode(sheet, addr), pf, false)) return $"{addr} の表示形式が変わっています";
             }
 
-            if (def.Obj("fontColor") is { } fc && !ColorOk(font?.Element(X.M + "color"), fc)) return $"{addr} の文字の色が違います";
-            if (def.Obj("fill") is { } fgc && !ColorOk(fill?.Element(X.M + "patternFill")?.Element(X.M + "fgColor"), fgc)) return $"{addr} の塗りつぶしの色が違います";
-            if (def.Bool("bold") is { } b && b != (font?.Element(X.M + "b") is { } bx && X.Bool(bx, "val", true)))
+            if (def.Obj("fontColor") is { } fc && !ColorOk(font?.Element(CheckHelpers.M + "color"), fc)) return $"{addr} の文字の色が違います";
+            if (def.Obj("fill") is { } fgc && !ColorOk(fill?.Element(CheckHelpers.M + "patternFill")?.Element(CheckHelpers.M + "fgColor"), fgc)) return $"{addr} の塗りつぶしの色が違います";
+            if (def.Bool("bold") is { } b && b != (font?.Element(CheckHelpers.M + "b") is { } bx && CheckHelpers.Bool(bx, "val", true)))
                 return $"{addr} の太字が違います";
             // When the alignment attribute is missing, the defaults are used: "general" for
             // horizontal and "bottom" for vertical.
@@ -66,15 +66,15 @@ internal sealed class CellStyleCheck : XmlCheck
                 return $"{addr} の文字の方向が違います";
             if (def.Get("indent") is { } ind && ind.GetInt32() != ((int?)align?.Attribute("indent") ?? 0))
                 return $"{addr} のインデントが違います（現在: {(int?)align?.Attribute("indent") ?? 0}）";
-            if (def.Bool("wrapText") is { } w && w != (align is { } wx && X.Bool(wx, "wrapText", false)))
+            if (def.Bool("wrapText") is { } w && w != (align is { } wx && CheckHelpers.Bool(wx, "wrapText", false)))
                 return $"{addr} の折り返しが違います";
             // styleName: 見出し等の組み込みスタイル
-            if (def.Str("styleName") is { } sn && X.Norm(sn) != X.Norm(xml.CellStyleName(sheet, addr)))
+            if (def.Str("styleName") is { } sn && CheckHelpers.Norm(sn) != CheckHelpers.Norm(xml.CellStyleName(sheet, addr)))
                 return $"{addr} のスタイルが違います（現在: {xml.CellStyleName(sheet, addr) ?? "標準"}）";
             // At least one listed format must match. Later checks compare FormatCode directly, so
             // they rely on it returning non-null.
             if (def.Get("formatIn") is { } fi && !fi.EnumerateArray().Any(x =>
-                    X.FormatMatches(xml.FormatCode(sheet, addr), x.GetString() ?? "", def.Bool("positiveFormatOnly") == true)))
+                    CheckHelpers.FormatMatches(xml.FormatCode(sheet, addr), x.GetString() ?? "", def.Bool("positiveFormatOnly") == true)))
                 return $"{addr} の表示形式が違います（現在: {xml.FormatCode(sheet, addr)}）";
             if (def.Get("formatContains") is { } fcs && !fcs.EnumerateArray().Any(x =>
                     xml.FormatCode(sheet, addr).Contains(x.GetString() ?? "", StringComparison.OrdinalIgnoreCase)))
@@ -92,7 +92,7 @@ internal sealed class CellStyleCheck : XmlCheck
                 var bdr = xml.Border(sheet, addr);
                 foreach (var d in bd.EnumerateObject())
                 {
-                    var style = (string?)bdr?.Element(X.M + d.Name)?.Attribute("style");
+                    var style = (string?)bdr?.Element(CheckHelpers.M + d.Name)?.Attribute("style");
                     // Each JSON property names a border side and says whether it must have a line.
                     // A style of "none" counts the same as no style.
                     if ((style is not null && style != "none") != d.Value.GetBoolean())
@@ -109,8 +109,8 @@ internal sealed class CellStyleCheck : XmlCheck
                 // The cell passes as plain only when it has no bold element, no fill pattern other
                 // than "none", and no alignment element. Font colour and borders are not looked
                 // at.
-                if (font?.Element(X.M + "b") is null
-                    && (Att(fill?.Element(X.M + "patternFill"), "patternType") ?? "none") == "none"
+                if (font?.Element(CheckHelpers.M + "b") is null
+                    && (Att(fill?.Element(CheckHelpers.M + "patternFill"), "patternType") ?? "none") == "none"
                     && align is null) continue;
                 return $"{addr} の書式が残っています";
             }
@@ -128,7 +128,7 @@ internal sealed class CellStyleCheck : XmlCheck
 
     /// <summary>書式（cellXfs の 1 要素）の比較用。</summary>
     internal static string Cxf(XElement? e) => e is null ? "" : string.Join("|", new[] { "numFmtId", "fontId", "fillId", "borderId", "xfId" }
-        .Select(a => (string?)e.Attribute(a) ?? "0")) + "|" + e.Element(X.M + "alignment")?.ToString(SaveOptions.DisableFormatting);
+        .Select(a => (string?)e.Attribute(a) ?? "0")) + "|" + e.Element(CheckHelpers.M + "alignment")?.ToString(SaveOptions.DisableFormatting);
 
     /// <summary>セルの色が期待どおりか。theme 指定はテーマ番号と tint（明るさ）で見る</summary>
     private static bool ColorOk(XElement? c, JsonElement want)
@@ -157,16 +157,16 @@ internal sealed class HyperlinkCheck : XmlCheck
     private static readonly XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
-        var sheet = Req(def, "sheet"); var sx = X.Sheet(xml, sheet);
+        var sheet = Req(def, "sheet"); var sx = CheckHelpers.Sheet(xml, sheet);
         var cell = Req(def, "cell");
         // A link matches when any range in its ref contains the cell, so a link on A1:C3 counts
         // for B2.
-        var link = sx.Element(X.M + "hyperlinks")?.Elements(X.M + "hyperlink")
+        var link = sx.Element(CheckHelpers.M + "hyperlinks")?.Elements(CheckHelpers.M + "hyperlink")
             .FirstOrDefault(h => CellRect.ParseMany((string?)h.Attribute("ref") ?? "").Any(r => r.Contains(CellRect.Parse(cell))));
         if (def.Bool("absent") == true) return link is null ? null : $"{cell} にハイパーリンクが残っています";
         if (link is null) return $"{cell} にハイパーリンクがありません";
         // Quotes are removed so that 'Sheet 1'!A1 and Sheet 1!A1 compare equal.
-        if (def.Str("location") is { } loc && X.Norm(loc).Replace("'", "") != X.Norm((string?)link.Attribute("location")).Replace("'", ""))
+        if (def.Str("location") is { } loc && CheckHelpers.Norm(loc).Replace("'", "") != CheckHelpers.Norm((string?)link.Attribute("location")).Replace("'", ""))
             return $"リンク先が違います（現在: {(string?)link.Attribute("location") ?? "なし"}）";
         if (def.Str("target") is { } tgt)
         {
@@ -178,7 +178,7 @@ internal sealed class HyperlinkCheck : XmlCheck
             if (!string.Equals((url ?? "").TrimEnd('/'), tgt.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
                 return $"リンク先が違います（現在: {url ?? "なし"}）";
         }
-        if (def.Str("tooltip") is { } tip && X.Norm(tip) != X.Norm((string?)link.Attribute("tooltip")))
+        if (def.Str("tooltip") is { } tip && CheckHelpers.Norm(tip) != CheckHelpers.Norm((string?)link.Attribute("tooltip")))
             return $"ヒントが違います（現在: {(string?)link.Attribute("tooltip") ?? "なし"}）";
         return null;
     }
@@ -189,11 +189,11 @@ internal sealed class DefinedNameCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         var name = Req(def, "name");
-        var dn = xml.Workbook.Root!.Element(X.M + "definedNames")?.Elements(X.M + "definedName").FirstOrDefault(d => (string?)d.Attribute("name") == name);
+        var dn = xml.Workbook.Root!.Element(CheckHelpers.M + "definedNames")?.Elements(CheckHelpers.M + "definedName").FirstOrDefault(d => (string?)d.Attribute("name") == name);
         if (dn is null) return $"名前「{name}」がありません";
         // Dollar signs are removed, so absolute and relative references are treated as the same
         // range.
-        if (def.Str("refersTo") is { } refs && X.NormFormula(refs).Replace("$", "") != X.NormFormula(dn.Value).Replace("$", ""))
+        if (def.Str("refersTo") is { } refs && CheckHelpers.NormFormula(refs).Replace("$", "") != CheckHelpers.NormFormula(dn.Value).Replace("$", ""))
             return $"名前の範囲が違います（現在: {dn.Value}）";
         return null;
     }

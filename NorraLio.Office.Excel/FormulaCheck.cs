@@ -20,9 +20,9 @@ sealed class FormulaCheck : XmlCheck {
     internal static bool DateSumMatches(string formula, JsonElement def, string sheet = null) {
         string Bare(string s) {
             s = FormulaSyntax.Unwrap(s);
-            var n = X.NormFormula(s).Replace("$", "");
+            var n = CheckHelpers.NormFormula(s).Replace("$", "");
             if (sheet != null)
-                n = Regex.Replace(n, $@"(?<![A-Z0-9_.\p{{L}}]){Regex.Escape(X.NormFormula(sheet))}!", "");
+                n = Regex.Replace(n, $@"(?<![A-Z0-9_.\p{{L}}]){Regex.Escape(CheckHelpers.NormFormula(sheet))}!", "");
             return n;
         }
         string Ir(string s) {
@@ -156,7 +156,7 @@ sealed class FormulaCheck : XmlCheck {
 
     internal static bool HasReference(string formula, string reference, string sheet = null) {
         string Normalize(string s) {
-            return UnwrapAtoms(X.NormFormula(s).Replace("$", "")
+            return UnwrapAtoms(CheckHelpers.NormFormula(s).Replace("$", "")
                 .Replace("_XLPM.", "")
                 .Replace("[[#THISROW],[", "[@").Replace("[[#DATA],[", "[")
                 .Replace("[@[", "[@").Replace("]]", "]"));
@@ -190,7 +190,7 @@ sealed class FormulaCheck : XmlCheck {
 
     internal static bool NeutralEquivalent(string formula, string expected) {
         string Reduce(string s) {
-            s = X.NormFormula(s);
+            s = CheckHelpers.NormFormula(s);
             // 結果を変えない囲み括弧と、足し算・掛け算の 0 や 1 を消す
             for (int i = 0; i < 20; i++) {
                 var before = s;
@@ -218,7 +218,7 @@ sealed class FormulaCheck : XmlCheck {
 
     protected override string Check(XlsxXml xml, JsonElement def) {
         var sheet = Req(def, "sheet");
-        X.Sheet(xml, sheet);
+        CheckHelpers.Sheet(xml, sheet);
         var need = JsonExt.Get(def, "functions")?.EnumerateArray()
             .Select(v => v.GetString().ToUpperInvariant()).ToList() ?? [];
         var anyOf = JsonExt.Get(def, "anyOf")?.EnumerateArray()
@@ -240,7 +240,7 @@ sealed class FormulaCheck : XmlCheck {
             var actual = Functions(f);
             if (JsonExt.Bool(def, "noLookupFallback") == true && FormulaSyntax.Calls(f).Any(call =>
                     call.NameUpper == "XLOOKUP" && call.Args.Count > 3 && call.Args[3].Length > 0
-                    && X.NormFormula(call.Args[3]) != "NA()"))
+                    && CheckHelpers.NormFormula(call.Args[3]) != "NA()"))
                 return $"{addr} の「見つからない場合」に指示のない値が設定されています";
             if (JsonExt.Bool(def, "exactLookup") == true && !FormulaSyntax.ExactLookups(f))
                 return $"{addr} の検索・照合方法を完全一致にしてください";
@@ -284,7 +284,7 @@ sealed class FormulaCheck : XmlCheck {
                 && !FormulaSyntax.AndConditionsMatch(f, requirements, addr, sheet, xml))
                 return $"{addr} の{JsonExt.Str(def, "andConditionsNg") ?? "AND の比較条件が違います"}";
             if (JsonExt.Str(def, "formulaPattern") is { } pattern
-                && !Regex.IsMatch(X.NormFormula(f).Replace("$", ""), pattern))
+                && !Regex.IsMatch(CheckHelpers.NormFormula(f).Replace("$", ""), pattern))
                 return $"{addr} の{JsonExt.Str(def, "formulaPatternNg") ?? "数式の書き方が違います"}";
             // The checks in this block compare against one fixed formula or set of references, so
             // they run only for the first cell. The cells after it are checked only by the
@@ -305,14 +305,14 @@ sealed class FormulaCheck : XmlCheck {
                         => !alternatives.EnumerateArray().Any(reference => HasReference(f, reference.GetString(), sheet))))
                     return $"{addr} の数式に必要なセル参照がありません";
                 if (JsonExt.Obj(def, "dateSum") is { } dateSum && !DateSumMatches(f, dateSum, sheet)) return $"{addr} の日付条件・合計範囲が違います";
-                if (formula != null && X.NormFormula(formula) != X.NormFormula(f))
+                if (formula != null && CheckHelpers.NormFormula(formula) != CheckHelpers.NormFormula(f))
                     return $"{addr} の数式が違います（現在: ={f}）";
             }
         }
         // A cell in everyCell passes if it sits inside an array or spill range whose formula uses
         // all the needed functions, even when the cell has no formula of its own.
         if (JsonExt.Str(def, "everyCell") is { } every) {
-            var spills = X.Sheet(xml, sheet).Descendants(X.M + "f")
+            var spills = CheckHelpers.Sheet(xml, sheet).Descendants(CheckHelpers.M + "f")
                 .Where(f => (string)f.Attribute("t") == "array" && f.Attribute("ref") != null && f.Value.Length > 0)
                 .Select(f => (range: CellRect.Parse((string)f.Attribute("ref")), fns: Functions(f.Value)))
                 .ToList();

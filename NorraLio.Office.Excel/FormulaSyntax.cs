@@ -94,12 +94,12 @@ internal static class FormulaSyntax
         if (candidates.Count != wanted.Count) return false;
         var tables = xml.Roots("tables:" + sheet)
             .Where(t => (string)t.Attribute("ref") is { } tableRef && CellRect.Parse(tableRef).Contains(CellRect.Parse(address)))
-            .Select(t => X.NormFormula((string)t.Attribute("name")))
+            .Select(t => CheckHelpers.NormFormula((string)t.Attribute("name")))
             .ToList();
 
         string Normalize(string v)
         {
-            v = X.NormFormula(Unwrap(v)).Replace("$", "").Replace("[[#THISROW],[", "[@").Replace("[@[", "[@").Replace("]]", "]");
+            v = CheckHelpers.NormFormula(Unwrap(v)).Replace("$", "").Replace("[[#THISROW],[", "[@").Replace("[@[", "[@").Replace("]]", "]");
             foreach (var table in tables)
                 if (v.StartsWith(table + "[@", StringComparison.Ordinal)) return v[table.Length..];
             return v;

@@ -13,7 +13,7 @@ internal sealed class IconSetCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         var sheet = Req(def, "sheet");
-        var ws = X.Sheet(xml, sheet);
+        var ws = CheckHelpers.Sheet(xml, sheet);
         var covers = CheckRanges.Target(xml, def, "covers");
         var rules =
             CfRuleCheck.Rules(xml, ws)
@@ -37,7 +37,7 @@ internal sealed class IconSetCheck : XmlCheck
     {
         var set = rule.Elements().First(x => x.Name.LocalName == "iconSet");
         var setName = (string?)set.Attribute("iconSet") ?? "3TrafficLights1";
-        var reverse = X.Bool(set, "reverse", false);
+        var reverse = CheckHelpers.Bool(set, "reverse", false);
         var cfvos = set.Elements().Where(x => x.Name.LocalName == "cfvo").ToList();
         var icons = set.Elements().Where(x => x.Name.LocalName == "cfIcon")
             .Select(x => (string?)x.Attribute("iconSet") + ":" + (string?)x.Attribute("iconId")).ToList();
@@ -60,9 +60,9 @@ internal sealed class IconSetCheck : XmlCheck
                 var type = (string?)node.Attribute("type");
                 var val = (string?)node.Attribute("val") ?? node.Elements().FirstOrDefault(x => x.Name.LocalName == "f")?.Value;
                 // gte defaults to true when the attribute is absent.
-                var gte = X.Bool(node, "gte", true);
+                var gte = CheckHelpers.Bool(node, "gte", true);
                 if (list[i].Str("type") is { } et && et != type) return $"しきい値の種類が違います（現在: {type}）";
-                if (list[i].Str("value") is { } ev && X.NormFormula(ev) != X.NormFormula(val))
+                if (list[i].Str("value") is { } ev && CheckHelpers.NormFormula(ev) != CheckHelpers.NormFormula(val))
                     return $"しきい値が違います（現在: {val}）";
                 if (list[i].Bool("gte") is { } eg && eg != gte) return $"「以上」「より大きい」の指定が違います";
             }

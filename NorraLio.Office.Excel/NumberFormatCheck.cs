@@ -15,12 +15,12 @@ internal sealed class NumberFormatCheck : XmlCheck
         var sheet = Req(def, "sheet");
         // Called only for its effect of resolving the sheet; the returned element is not needed
         // here.
-        X.Sheet(xml, sheet);
+        CheckHelpers.Sheet(xml, sheet);
         var accept = def.Get("accept")?.EnumerateArray().Select(a => a.GetString() ?? "").ToList() ?? [];
         foreach (var c in CellRect.Parse(Req(def, "range")).Cells())
         {
             var code = xml.FormatCode(sheet, c);
-            if (!accept.Any(expected => X.FormatMatches(code, expected, def.Bool("positiveFormatOnly") == true)))
+            if (!accept.Any(expected => CheckHelpers.FormatMatches(code, expected, def.Bool("positiveFormatOnly") == true)))
                 return $"{c} の表示形式が違います（現在: {(code == "General" ? "標準" : code)}）";
         }
         return null;

@@ -9,7 +9,7 @@ internal sealed class OutlineCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         var sheet = Req(def, "sheet");
-        X.Sheet(xml, sheet);
+        CheckHelpers.Sheet(xml, sheet);
         if (def.Obj("columns") is { } cols)
             foreach (var p in cols.EnumerateObject())
             {

@@ -9,7 +9,7 @@ internal sealed class OutlineRowsByValueCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         var sheet = Req(def, "sheet");
-        X.Sheet(xml, sheet);
+        CheckHelpers.Sheet(xml, sheet);
         var col = Req(def, "column");
         var target = CellRect.Parse(Req(def, "rows"));
         // Row values are compared trimmed and exactly, so case or numeric formatting differences

@@ -9,18 +9,18 @@ internal sealed class SubtotalCheck : XmlCheck
 	protected override string? Check(XlsxXml xml, JsonElement def)
 	{
 		var sheet = Req(def, "sheet");
-		X.Sheet(xml, sheet);
+		CheckHelpers.Sheet(xml, sheet);
 		var groupCol = Req(def, "groupColumn");
-		var suffix = X.Norm(def.Str("labelSuffix") ?? "平均");
-		var grandLabel = X.Norm(def.Str("grandLabel") ?? "全体の平均");
+		var suffix = CheckHelpers.Norm(def.Str("labelSuffix") ?? "平均");
+		var grandLabel = CheckHelpers.Norm(def.Str("grandLabel") ?? "全体の平均");
 		var func = def.Get("function")?.GetInt32() ?? 1;
 		var values = def.Get("valueColumns")?.EnumerateArray().Select(v => v.GetString()!).ToList() ?? new List<string>();
-		var groups = def.Get("groups")?.EnumerateArray().Select(v => X.Norm(v.GetString())).ToList() ?? new List<string>();
+		var groups = def.Get("groups")?.EnumerateArray().Select(v => CheckHelpers.Norm(v.GetString())).ToList() ?? new List<string>();
 
 		var labelRows = new Dictionary<string, List<int>>();
 		foreach (var r in xml.UsedRows(sheet))
 		{
-			var g = X.Norm(xml.Value(sheet, groupCol + r));
+			var g = CheckHelpers.Norm(xml.Value(sheet, groupCol + r));
 			if (g.Length == 0) continue;
 			// Maps each normalized group-column label to every row carrying it, in sheet order.
 			if (!labelRows.TryGetValue(g, out var lr)) labelRows[g] = lr = new List<int>();
@@ -29,7 +29,7 @@ internal sealed class SubtotalCheck : XmlCheck
 
 		if (def.Get("groupOrder") is { } groupOrder)
 		{
-			var order = groupOrder.EnumerateArray().Select(v => X.Norm(v.GetString())).ToList();
+			var order = groupOrder.EnumerateArray().Select(v => CheckHelpers.Norm(v.GetString())).ToList();
 			// Listed groups are sorted by the first row carrying their label, with absent groups
 			// last, and must match groupOrder exactly.
 			if (order.Any(g => !labelRows.ContainsKey(g)) || !groups.OrderBy(g => labelRows.GetValueOrDefault(g)?.Min() ?? int.MaxValue).SequenceEqual(order))
@@ -44,7 +44,7 @@ internal sealed class SubtotalCheck : XmlCheck
 			if (rows.Count > 1) return $"集計行「{label}」が {rows.Count} 行あります（先に並べ替えが必要です）";
 			foreach (var c in values)
 			{
-				var f = X.NormFormula(xml.Formula(sheet, c + rows[0]));
+				var f = CheckHelpers.NormFormula(xml.Formula(sheet, c + rows[0]));
 				if (!f.StartsWith($"SUBTOTAL({func},")) return $"{c}{rows[0]} が集計（SUBTOTAL({func}, …)）になっていません";
 				if (def.Bool("verifyRanges") != true) continue;
 				HashSet<int> targets;
@@ -62,7 +62,7 @@ internal sealed class SubtotalCheck : XmlCheck
 				if (rg.C1 != col || rg.C2 != col || (rg.R1 <= rows[0] && rows[0] <= rg.R2)) return $"{c}{rows[0]} の集計対象範囲が違います";
 				// Rows inside the range that hold their own SUBTOTAL are dropped, so the rest must
 				// equal the group's label rows, or every listed group's rows for the grand total.
-				if (!Enumerable.Range(rg.R1, rg.R2 - rg.R1 + 1).Where(r => !X.NormFormula(xml.Formula(sheet, c + r)).StartsWith("SUBTOTAL(")).ToHashSet().SetEquals(targets))
+				if (!Enumerable.Range(rg.R1, rg.R2 - rg.R1 + 1).Where(r => !CheckHelpers.NormFormula(xml.Formula(sheet, c + r)).StartsWith("SUBTOTAL(")).ToHashSet().SetEquals(targets))
 					return $"{c}{rows[0]} の集計対象に不足または余分な行があります";
 				if (def.Bool("summaryBelow") == true && targets.Max() >= rows[0]) return "集計行がデータの下にありません";
 			}

@@ -11,15 +11,15 @@ internal sealed class ValidationCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         var sheet = Req(def, "sheet");
-        var el = X.Sheet(xml, sheet);
+        var el = CheckHelpers.Sheet(xml, sheet);
         var target = CellRect.Parse(Req(def, "range"));
         var dvs = new List<Dv>();
-        foreach (var d in (el.Element(X.M + "dataValidations")?.Elements(X.M + "dataValidation") ?? []))
+        foreach (var d in (el.Element(CheckHelpers.M + "dataValidations")?.Elements(CheckHelpers.M + "dataValidation") ?? []))
             dvs.Add(new Dv(CellRect.ParseMany((string?)d.Attribute("sqref") ?? ""), d,
-                d.Element(X.M + "formula1")?.Value, d.Element(X.M + "formula2")?.Value));
-        foreach (var d in el.Descendants(X.X14 + "dataValidation"))
-            dvs.Add(new Dv(CellRect.ParseMany(d.Element(X.XM + "sqref")?.Value ?? ""), d,
-                d.Element(X.X14 + "formula1")?.Element(X.XM + "f")?.Value, d.Element(X.X14 + "formula2")?.Element(X.XM + "f")?.Value));
+                d.Element(CheckHelpers.M + "formula1")?.Value, d.Element(CheckHelpers.M + "formula2")?.Value));
+        foreach (var d in el.Descendants(CheckHelpers.X14 + "dataValidation"))
+            dvs.Add(new Dv(CellRect.ParseMany(d.Element(CheckHelpers.XM + "sqref")?.Value ?? ""), d,
+                d.Element(CheckHelpers.X14 + "formula1")?.Element(CheckHelpers.XM + "f")?.Value, d.Element(CheckHelpers.X14 + "formula2")?.Element(CheckHelpers.XM + "f")?.Value));
         // 重なる規則（矩形の交差で判定。ダブルクォート付きシート名等の表記差に依存しない）
         var overlapping = dvs.Where(d => d.Rects.Any(r => CheckRanges.Overlaps(r, target))).ToList();
         // 許容セル全体を覆うだけの規則があれば合格（見本にダミーの規則が残っていても失格としない）
@@ -45,7 +45,7 @@ internal sealed class ValidationCheck : XmlCheck
         if (dvType != null && dvType != type) return $"入力値の種類が違います（現在: {TypeJa(type)}）";
         // Excel stores showDropDown="1" to hide the in-cell arrow, so equality with the expected
         // dropdown flag is a mismatch.
-        if (def.Bool("dropdown") is { } dd && dd == X.Bool(dv, "showDropDown", false)) return "ドロップダウンリストの表示設定が違います";
+        if (def.Bool("dropdown") is { } dd && dd == CheckHelpers.Bool(dv, "showDropDown", false)) return "ドロップダウンリストの表示設定が違います";
         var op = (string?)dv.Attribute("operator") ?? "between";
         var opExpected = def.Str("operator");
         if (opExpected != null && opExpected != op) return $"条件（{op}）が違います";
@@ -70,23 +70,23 @@ internal sealed class ValidationCheck : XmlCheck
         }
         // Dollar signs are dropped on both sides, so $A$1:$A$5 and A1:A5 compare equal here;
         // absoluteness is judged only by the list check above.
-        if (def.Str("formula1") is { } f1 && X.NormFormula(f1).Replace("$", "") != X.NormFormula(d.F1).Replace("$", "")) return $"値（{d.F1 ?? "なし"}）が違います";
-        if (def.Str("formula2") is { } f2 && X.NormFormula(f2).Replace("$", "") != X.NormFormula(d.F2).Replace("$", "")) return $"値（{d.F2 ?? "なし"}）が違います";
+        if (def.Str("formula1") is { } f1 && CheckHelpers.NormFormula(f1).Replace("$", "") != CheckHelpers.NormFormula(d.F1).Replace("$", "")) return $"値（{d.F1 ?? "なし"}）が違います";
+        if (def.Str("formula2") is { } f2 && CheckHelpers.NormFormula(f2).Replace("$", "") != CheckHelpers.NormFormula(d.F2).Replace("$", "")) return $"値（{d.F2 ?? "なし"}）が違います";
         // 既定属性（明示しない変更を拒む）
         foreach (var a in new[] { "allowBlank", "showInputMessage" })
-            if (def.Bool(a) is { } v && X.Bool(dv, a, false) != v) return "入力規則の既定の設定が変更されています";
+            if (def.Bool(a) is { } v && CheckHelpers.Bool(dv, a, false) != v) return "入力規則の既定の設定が変更されています";
         foreach (var a in new[] { "promptTitle", "prompt" })
-            if (def.Str(a) is { } expected && X.Norm((string?)dv.Attribute(a)) != X.Norm(expected)) return "指示のない入力時メッセージが設定されています";
+            if (def.Str(a) is { } expected && CheckHelpers.Norm((string?)dv.Attribute(a)) != CheckHelpers.Norm(expected)) return "指示のない入力時メッセージが設定されています";
         // Attribute defaults follow the spreadsheet schema: errorStyle stop, operator between,
         // imeMode noControl.
         var errorStyle = (string?)dv.Attribute("errorStyle") ?? "stop";
         if (def.Str("errorStyle") is { } es && es != errorStyle) return $"エラーメッセージのスタイルが違います（現在: {errorStyle}）";
-        if (def.Str("errorTitle") is { } et && X.Norm(et) != X.Norm((string?)dv.Attribute("errorTitle"))) return $"エラーメッセージのタイトルが違います（現在: {(string?)dv.Attribute("errorTitle") ?? "なし"}）";
+        if (def.Str("errorTitle") is { } et && CheckHelpers.Norm(et) != CheckHelpers.Norm((string?)dv.Attribute("errorTitle"))) return $"エラーメッセージのタイトルが違います（現在: {(string?)dv.Attribute("errorTitle") ?? "なし"}）";
         if (def.Str("error") is { } ee)
         {
             // An expected error text only counts if the message is actually shown.
-            if (!X.Bool(dv, "showErrorMessage", false)) return "エラーメッセージが表示されない設定です";
-            if (X.Norm(ee) != X.Norm((string?)dv.Attribute("error"))) return $"エラーメッセージが違います（現在: {(string?)dv.Attribute("error") ?? "なし"}）";
+            if (!CheckHelpers.Bool(dv, "showErrorMessage", false)) return "エラーメッセージが表示されない設定です";
+            if (CheckHelpers.Norm(ee) != CheckHelpers.Norm((string?)dv.Attribute("error"))) return $"エラーメッセージが違います（現在: {(string?)dv.Attribute("error") ?? "なし"}）";
         }
         if (def.Str("imeMode") is { } ime && ime != ((string?)dv.Attribute("imeMode") ?? "noControl")) return $"日本語入力の設定が違います（現在: {(string?)dv.Attribute("imeMode") ?? "コントロールなし"}）";
         return null;

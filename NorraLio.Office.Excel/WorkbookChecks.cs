@@ -25,13 +25,13 @@ internal sealed class ScenariosCheck : XmlCheck
 {
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
-        var found = X.Sheet(xml, Req(def, "sheet")).Element(X.M + "scenarios")?.Elements(X.M + "scenario").ToList() ?? [];
+        var found = CheckHelpers.Sheet(xml, Req(def, "sheet")).Element(CheckHelpers.M + "scenarios")?.Elements(CheckHelpers.M + "scenario").ToList() ?? [];
         foreach (var want in def.GetProperty("scenarios").EnumerateArray())
         {
             string name = Req(want, "name");
-            var scenario = found.FirstOrDefault(s => X.Norm((string?)s.Attribute("name") ?? "") == X.Norm(name));
+            var scenario = found.FirstOrDefault(s => CheckHelpers.Norm((string?)s.Attribute("name") ?? "") == CheckHelpers.Norm(name));
             if (scenario is null) return $"シナリオ「{name}」がありません";
-            var inputs = scenario.Elements(X.M + "inputCells")
+            var inputs = scenario.Elements(CheckHelpers.M + "inputCells")
                 .ToDictionary(c => ((string?)c.Attribute("r") ?? "").Replace("$", ""), c => (string?)c.Attribute("val"), StringComparer.OrdinalIgnoreCase);
             var cells = want.Obj("cells")?.EnumerateObject().ToList() ?? [];
             // The changing cells must be exactly the listed ones, each with its value.
@@ -78,9 +78,9 @@ internal sealed class LookupValuesCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         string sheet = Req(def, "sheet");
-        X.Sheet(xml, sheet);
+        CheckHelpers.Sheet(xml, sheet);
         string tableSheet = def.Str("tableSheet") ?? sheet;
-        X.Sheet(xml, tableSheet);
+        CheckHelpers.Sheet(xml, tableSheet);
         var cells = CellRect.Parse(Req(def, "range")).Cells().ToList();
         var keys = CellRect.Parse(Req(def, "keys")).Cells().ToList();
         if (keys.Count != cells.Count) throw new ArgumentException("keys と range の大きさが一致しません");
@@ -117,7 +117,7 @@ internal sealed class GeneralCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         string sheet = Req(def, "sheet");
-        X.Sheet(xml, sheet);
+        CheckHelpers.Sheet(xml, sheet);
         foreach (string addr in CellRect.Parse(Req(def, "range")).Cells())
         {
             if (string.IsNullOrEmpty(xml.Value(sheet, addr))) return $"{addr} が入力されていません";

@@ -6,7 +6,7 @@ using NorraLio.Core;
 
 namespace NorraLio.Office.Excel;
 
-internal static class X
+internal static class CheckHelpers
 {
     public static XNamespace M => XlsxXml.M;
     public static XNamespace X14 => XlsxXml.X14;
@@ -158,7 +158,7 @@ internal static class Anchor
         {
             // Takes the first used row whose normalized value in the anchor column equals the
             // normalized text.
-            if (X.Norm(xml.Value(sheet, col + r)) == X.Norm(text))
+            if (CheckHelpers.Norm(xml.Value(sheet, col + r)) == CheckHelpers.Norm(text))
             {
                 found = r;
                 break;
@@ -272,7 +272,7 @@ internal sealed class CellValuesCheck : XmlCheck
     {
         string sheet = Req(def, "sheet");
         // Called for its throw when the sheet is missing.
-        X.Sheet(xml, sheet);
+        CheckHelpers.Sheet(xml, sheet);
 
         if (def.Bool("noFormulas") == true)
         {

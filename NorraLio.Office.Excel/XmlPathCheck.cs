@@ -95,7 +95,7 @@ internal sealed class XmlPathCheck : XmlCheck
                 if (!AttrOk(e.Attributes().FirstOrDefault(x => x.Name.LocalName == p.Name)?.Value, p.Value)) return false;
         if (c.Str("text") is { } want && e.Value.Trim() != want.Trim()) return false;
         if (c.Bool("nonEmpty") == true && e.Value.Trim().Length == 0) return false;
-        if (c.Str("contains") is { } sub && !X.Norm(e.Value).Contains(X.Norm(sub), StringComparison.OrdinalIgnoreCase))
+        if (c.Str("contains") is { } sub && !CheckHelpers.Norm(e.Value).Contains(CheckHelpers.Norm(sub), StringComparison.OrdinalIgnoreCase))
             return false;
         return true;
     }
