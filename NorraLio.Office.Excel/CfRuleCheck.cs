@@ -63,10 +63,10 @@ internal sealed class CfRuleCheck : XmlCheck
         // explanation describes that rule. OrderBy is stable, so equal fits keep document order.
         touching = [.. touching.OrderBy(r => Fit(r.Rects, covers))];
         // 条件が一致するルール（なければ一番近いものの違いを返す）
-        var same = touching.Where(r => Identity(r, def, covers) is null).ToList();
+        var same = touching.Where(r => ConditionMismatch(r, def, covers) is null).ToList();
         // The mismatch reported is that of the best-fitting rule only, even if a rule that fits
         // worse differs in fewer ways.
-        if (same.Count == 0) return Identity(touching[0], def, covers);
+        if (same.Count == 0) return ConditionMismatch(touching[0], def, covers);
         // 書式も一致しているか
         var correct = same.Where(r => def.Obj("format") is not { } fmt || DxfCheck.Compare(r.Dxf, fmt) is null).ToList();
 
@@ -108,7 +108,7 @@ internal sealed class CfRuleCheck : XmlCheck
     }
 
     /// <summary>条件（演算子・数式・上位/下位・％・順位）がすべて指定どおりなら null、違えば説明。</summary>
-    private static string? Identity(Rule r, JsonElement def, CellRect target)
+    private static string? ConditionMismatch(Rule r, JsonElement def, CellRect target)
     {
         XElement ele = r.El;
         if (def.Str("operator") is { } op && op != (string?)ele.Attribute("operator"))

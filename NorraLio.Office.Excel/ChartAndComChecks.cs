@@ -18,7 +18,7 @@ internal sealed class ChartSourceCheck : XmlCheck
         {
             // Resolves a defined name to its formula. A null formula gives "", and a formula that
             // names no definedName comes back unchanged.
-            string? F(string? formula) =>
+            string? Resolve(string? formula) =>
                 formula == null ? "" :
                 xml.Workbook.Descendants(CheckHelpers.M + "definedName").FirstOrDefault(
                     n => (string?)n.Attribute("name") == formula)?.Value ?? formula;
@@ -48,16 +48,16 @@ internal sealed class ChartSourceCheck : XmlCheck
                     var id = (string?)s.Element(ns + "dataId")?.Attribute("val");
                     var data = chart.Descendants(ns + "data")
                         .FirstOrDefault(d => (string?)d.Attribute("id") == id);
-                    var values = F(data?.Elements(ns + "numDim")
+                    var values = Resolve(data?.Elements(ns + "numDim")
                         .FirstOrDefault(d => (string?)d.Attribute("type") == "val")?.Element(ns + "f")?.Value);
-                    var cats = F(data?.Elements(ns + "strDim")
+                    var cats = Resolve(data?.Elements(ns + "strDim")
                         .FirstOrDefault(d => (string?)d.Attribute("type") == "cat")?.Element(ns + "f")?.Value);
                     var tx = s.Element(ns + "tx")?.Element(ns + "txData");
                     var title = tx?.Element(ns + "v")?.Value;
                     var resolved = xml.Value(sheet, want.Str("title"));
                     // The title passes if its formula points at the expected reference, or if its
                     // cached text equals the value of the expected cell on the sheet.
-                    var titleOk = FormulaSyntax.SameReference(F(tx?.Element(ns + "f")?.Value), want.Str("title"), sheet)
+                    var titleOk = FormulaSyntax.SameReference(Resolve(tx?.Element(ns + "f")?.Value), want.Str("title"), sheet)
                         || (title != null && resolved != null && title == resolved);
                     return titleOk
                         && FormulaSyntax.SameReference(values, want.Str("values"), sheet)

@@ -56,11 +56,11 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
                 using var s = e.Open();
                 var sheet = System.Xml.Linq.XDocument.Load(s).Root!;
                 // Only the children a blank sheet carries are allowed.
-                var sheetHostile = sheet.Elements().Any(el => el.Name.LocalName
+                var hasExtraElements = sheet.Elements().Any(el => el.Name.LocalName
                     is not ("dimension" or "sheetViews" or "sheetFormatPr" or "sheetData"
                         or "phoneticPr" or "pageMargins"));
                 var data = sheet.Element(ns + "sheetData");
-                if (sheetHostile || (data?.Elements().Any() == true)) return false;
+                if (hasExtraElements || (data?.Elements().Any() == true)) return false;
                 // Only a selection child and the tabSelected and workbookViewId attributes are
                 // allowed in a sheet view.
                 if (sheet.Descendants(ns + "sheetView").Any(v => v.Elements().Any(el

@@ -25,12 +25,12 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
                 dynamic book = books[i];
                 // This stays false if reading the windows throws, so such a book can still match
                 // the hidden personal-book test.
-                bool livedUntilNow = false;
+                bool hasVisibleWindow = false;
                 try
                 {
                     // ウィンドウが見えているブックはユーザーの目に触れたもの
-                    foreach (dynamic windowRef in book.Windows)
-                        if ((bool)windowRef.Visible) livedUntilNow = true;
+                    foreach (dynamic window in book.Windows)
+                        if ((bool)window.Visible) hasVisibleWindow = true;
                 }
                 catch
                 {
@@ -42,7 +42,7 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
                 bool fromStartupFolder = path.Length > 0 && startupFolders.Contains(path.TrimEnd('\\')); // スタートアップフォルダから開かれたブック
                 string name = (string)book.Name;
                 // 見えない PERSONAL.XLSB（個人用マクロブック）
-                bool personalBook = !livedUntilNow && path.Length == 0 && name.Equals("PERSONAL.XLSB", StringComparison.OrdinalIgnoreCase);
+                bool personalBook = !hasVisibleWindow && path.Length == 0 && name.Equals("PERSONAL.XLSB", StringComparison.OrdinalIgnoreCase);
                 // A book is kept if it has a save location, or if it is unsaved and has content.
                 // Startup-folder books and the hidden PERSONAL.XLSB are closed even with changes.
                 if (!fromStartupFolder && !personalBook && (path.Length > 0 || !saved && !IsEmpty(app, book)))
@@ -55,7 +55,7 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
                 {
                     // 未保存の変更も含めて閉じる
                     book.Close(false);
-                    AppPaths.Log((fromStartupFolder ? "起動時に開いたブック" : livedUntilNow ? "新しいブック" : "隠れたブック") + "を保存せずに閉じる:" + name + (saved ? "" : "（変更あり）"));
+                    AppPaths.Log((fromStartupFolder ? "起動時に開いたブック" : hasVisibleWindow ? "新しいブック" : "隠れたブック") + "を保存せずに閉じる:" + name + (saved ? "" : "（変更あり）"));
                 }
                 catch (Exception ex)
                 {

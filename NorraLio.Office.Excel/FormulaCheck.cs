@@ -25,7 +25,7 @@ sealed class FormulaCheck : XmlCheck {
                 n = Regex.Replace(n, $@"(?<![A-Z0-9_.\p{{L}}]){Regex.Escape(CheckHelpers.NormFormula(sheet))}!", "");
             return n;
         }
-        string Ir(string s) {
+        string Unbracket(string s) {
             // This removes outer brackets only when they enclose the whole string. For example,
             // "(A)*(B)" drops to depth 0 before its last character, so it is left as it is.
             while (s.StartsWith('(') && s.EndsWith(')')) {
@@ -65,14 +65,14 @@ sealed class FormulaCheck : XmlCheck {
                     // left. For example, D>=TODAY() is also accepted as TODAY()<=D.
                     var reverse = comparison == ">=" ? "<=" : ">";
                     bool Condition(string s) =>
-                        Ir(s) == d + comparison + "TODAY()" || Ir(s) == "TODAY()" + reverse + d;
+                        Unbracket(s) == d + comparison + "TODAY()" || Unbracket(s) == "TODAY()" + reverse + d;
                     bool Match(string s, bool comma) {
                         var negated = s.StartsWith("--");
                         if (negated) s = s[2..];
-                        // Match needs the condition in its own outer brackets (Ir(s) != s). When
+                        // Match needs the condition in its own outer brackets (Unbracket(s) != s). When
                         // the SUMPRODUCT arguments are comma-separated, the condition must also
                         // carry a leading -- so it turns into numbers.
-                        return (!comma || negated) && s.StartsWith('(') && Ir(s) != s && Condition(s);
+                        return (!comma || negated) && s.StartsWith('(') && Unbracket(s) != s && Condition(s);
                     }
                     if (f.StartsWith("SUMPRODUCT(") && f.EndsWith(')')) {
                         var inner = f[11..^1];
@@ -81,9 +81,9 @@ sealed class FormulaCheck : XmlCheck {
                         // product, so it is split again on '*' after the outer brackets are
                         // removed.
                         var comma = parts.Count == 2;
-                        if (parts.Count == 1) parts = Split(Ir(inner), '*');
-                        if (parts.Count == 2 && ((Ir(parts[0]) == m && Match(parts[1], comma))
-                            || (Match(parts[0], comma) && Ir(parts[1]) == m))) return true;
+                        if (parts.Count == 1) parts = Split(Unbracket(inner), '*');
+                        if (parts.Count == 2 && ((Unbracket(parts[0]) == m && Match(parts[1], comma))
+                            || (Match(parts[0], comma) && Unbracket(parts[1]) == m))) return true;
                     }
                     if (f.StartsWith("SUM(FILTER(") && f.EndsWith("))")) {
                         var parts = Split(f[11..^2], ',');
@@ -106,7 +106,7 @@ sealed class FormulaCheck : XmlCheck {
         var match = Regex.Match(Bare(formula), @"^(SUMIF|SUMIFS)\((.*)\)$");
         if (!match.Success) return false;
         var args = new List<string>();
-        int depthIfFilter = 0, start = 0;
+        int depth = 0, start = 0;
         bool quote = false;
         string c = match.Groups[2].Value;
         for (int i = 0; i < c.Length; i++) {
@@ -116,9 +116,9 @@ sealed class FormulaCheck : XmlCheck {
             // and leaves it unchanged.
             if (ch == '"') quote = !quote;
             if (quote) continue; // 文字列の中のカンマは区切りではない
-            if (ch == '(' || ch == '[') depthIfFilter++;
-            if (ch == ')' || ch == ']') depthIfFilter--;
-            if (ch == ',' && depthIfFilter == 0) { args.Add(c[start..i]); start = i + 1; }
+            if (ch == '(' || ch == '[') depth++;
+            if (ch == ')' || ch == ']') depth--;
+            if (ch == ',' && depth == 0) { args.Add(c[start..i]); start = i + 1; }
         }
         args.Add(c[start..]);
         // Both SUMIF and SUMIFS must have exactly three arguments here, so a SUMIFS with a second

@@ -70,7 +70,7 @@ internal sealed class GeneralFormulaCheck : ICheck<ExcelGradeContext>
                     var inputs = probe.GetProperty("inputs");
                     bool invalid = false;
                     // A letter right after a digit or point is a number's exponent (1E-05), not a name.
-                    Regex Internal = new(@"(?<![0-9.])[A-Za-z_][A-Za-z0-9_.]*");
+                    Regex identifier = new(@"(?<![0-9.])[A-Za-z_][A-Za-z0-9_.]*");
                     var script = Regex.Replace(Tokens.Replace(formula, m =>
                     {
                         if (m.Value.StartsWith('"')) return m.Value;
@@ -98,7 +98,7 @@ internal sealed class GeneralFormulaCheck : ICheck<ExcelGradeContext>
                     }).Replace("_xlfn.", "", StringComparison.OrdinalIgnoreCase).Replace("_xlws.", "", StringComparison.OrdinalIgnoreCase), @"""(?:[^""]|"""")*""", "");
                     // Any identifier left that is not in SafeFunctions, such as a defined name, a
                     // stray sheet name or an unlisted function, marks the script invalid.
-                    foreach (Match m in Internal.Matches(script)) if (!SafeFunctions.Contains(m.Value)) invalid = true;
+                    foreach (Match m in identifier.Matches(script)) if (!SafeFunctions.Contains(m.Value)) invalid = true;
                     // Brackets, "!" and "@" surviving the substitution mean an external-book,
                     // structured or implicit-intersection reference the token pattern did not
                     // inline.

@@ -18,10 +18,10 @@ internal static class CheckHelpers
     public static string Norm(string s) => (s ?? "")
         .Normalize(System.Text.NormalizationForm.FormKC)
         .Replace('〜', '~') // U+301C の字形ゆれ
-        .ToStringFrom(c => !char.IsWhiteSpace(c))
+        .KeepChars(c => !char.IsWhiteSpace(c))
         .TrimEnd('。', '.', '｡');
 
-    private static string ToStringFrom(this string s, Func<char, bool> f) { var b = new System.Text.StringBuilder(); foreach (var c in s) if (f(c)) b.Append(c); return b.ToString(); }
+    private static string KeepChars(this string s, Func<char, bool> f) { var b = new System.Text.StringBuilder(); foreach (var c in s) if (f(c)) b.Append(c); return b.ToString(); }
 
     /// <summary>数式の比較用正規化：前後の空白・先頭の =・空白・引用符を除き、大文字にする。</summary>
     public static string NormFormula(string f) => (f ?? "").Trim().TrimStart('=').Replace(" ", "").Replace("'", "").ToUpperInvariant();

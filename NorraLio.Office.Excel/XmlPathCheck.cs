@@ -24,7 +24,7 @@ internal sealed class XmlPathCheck : XmlCheck
         }
         // すべての対象が不合格なら、いちばん多くの条件を満たした対象の理由を返す
         var maxRank = -1;
-        string? victim = null;
+        string? reason = null;
         foreach (var root in roots)
         {
             var rank = conds.FindIndex(c => Cond(root, c) != null);
@@ -36,10 +36,10 @@ internal sealed class XmlPathCheck : XmlCheck
                 var c = conds[rank];
                 // The reason is recorded only when a root beats the previous best, so ties keep
                 // the earliest root.
-                victim = c.Str("ng") ?? def.Str("ng") ?? Cond(root, c);
+                reason = c.Str("ng") ?? def.Str("ng") ?? Cond(root, c);
             }
         }
-        return victim;
+        return reason;
     }
 
     internal static string? Cond(XElement root, JsonElement c)
