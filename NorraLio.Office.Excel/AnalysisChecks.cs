@@ -181,7 +181,7 @@ internal sealed class HistogramCheck : XmlCheck
     }
 
     private static bool Bin(JsonElement def, string? actual, string key)
-        => (double.TryParse(actual, System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out double value)
+        => (double.TryParse(actual, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value)
             ? Math.Abs(value - def.GetProperty(key).GetDouble()) < 1e-9
             : false);
 }

@@ -308,7 +308,7 @@ internal sealed class ComCheck : ICheck<ExcelGradeContext>
             {
                 "App" => ctx.App,
                 "Workbook" => ctx.Workbook,
-                "Sheet" => ((dynamic)ctx.Workbook).Worksheets[(string)args[0]],
+                "Sheet" => ctx.Workbook.Worksheets[(string)args[0]],
                 _ => throw new ArgumentException("パスは App / Workbook / Sheet('…') から始めます: " + path),
             };
         }

@@ -34,8 +34,7 @@ public sealed class ExcelGradeContext : IDisposable
             var ext = ".xlsx";
             try
             {
-                dynamic wbDyn = Workbook;
-                ext = Path.GetExtension((string)wbDyn.FullName);
+                ext = Path.GetExtension((string)Workbook.FullName);
             }
             catch { }
             _copy = Path.Combine(AppPaths.Temp, $"grade_{Guid.NewGuid():N}{ext}");
@@ -45,9 +44,8 @@ public sealed class ExcelGradeContext : IDisposable
             try
             {
                 // 手動計算モードなら保存前に再計算する
-                dynamic appDyn = App, wbDyn2 = Workbook;
-                if ((int)appDyn.Calculation == -4135) appDyn.Calculate();
-                wbDyn2.SaveCopyAs(_copy);
+                if ((int)App.Calculation == -4135) App.Calculate();
+                Workbook.SaveCopyAs(_copy);
             }
             finally { App.DisplayAlerts = prev; }
             _xml = new XlsxXml(_copy);
@@ -72,7 +70,7 @@ public static class ExcelChecks
 {
     public static CheckRegistry<ExcelGradeContext> CreateRegistry()
     {
-        var r = new CheckRegistry<ExcelGradeContext>()
+        return new CheckRegistry<ExcelGradeContext>()
             .Add("excel.general", new GeneralCheck())
             .Add("excel.general.formula", new GeneralFormulaCheck())
             .Add("excel.app", new AppSettingCheck())
@@ -109,7 +107,6 @@ public static class ExcelChecks
             .Add("excel.subtotal", new SubtotalCheck())
             .Add("excel.cf.rule", new CfRuleCheck())
             .Add("excel.cf.iconSet", new IconSetCheck());
-        return r;
     }
 
     internal static CheckResult Ok(string label) => new(true, label, null);

@@ -38,8 +38,8 @@ public sealed partial class ExcelHost : IOfficeHost
         try
         {
             // xlNormal(-4143)=最大化を解除
-            ((dynamic)_app).WindowState = xlNormal;
-            OfficeWindows.Place((int)((dynamic)_app).Hwnd, x, y, width, height);
+            _app.WindowState = xlNormal;
+            OfficeWindows.Place((int)_app.Hwnd, x, y, width, height);
         }
         catch (Exception e) { AppPaths.Log("PlaceWindow: " + e.Message); }
     }

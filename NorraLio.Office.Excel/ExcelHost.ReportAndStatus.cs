@@ -20,7 +20,7 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
     public string SaveReportCopy()
     {
         if (_app == null || _wb == null || _project == null) throw new InvalidOperationException("問題が開かれていません");
-        string name = (string)_wb.Name;
+        _ = (string)_wb.Name;
         string path = Path.Combine(AppPaths.Temp, $"report_{Guid.NewGuid():N}{CurrentExtension()}");
         // Alerts are suppressed only for the copy and restored in finally, even if SaveCopyAs
         // fails.
@@ -37,7 +37,7 @@ public sealed partial class ExcelHost : IOfficeHost, IDisposable
         {
             if (_app == null || _wb == null) return false;
             // Reading Name only probes the COM connection; a busy Excel still counts as alive.
-            try { string n = (string)_wb.Name; return true; }
+            try { _ = (string)_wb.Name; return true; }
             catch (COMException ex) when (IsBusy(ex)) { return true; }
             catch { return false; }
         }

@@ -244,17 +244,15 @@ internal static class FormulaSyntax
     {
         string expectedSheet = def.Str("sheet");
         var workbookSheet = ctx.Sheet(expectedSheet);
-        dynamic dynSheet = workbookSheet;
         dynamic expectedRange;
         if (def.Str("table") is { } tableName)
         {
-            dynamic ws = workbookSheet;
-            expectedRange = ws.ListObjects[tableName].Range;
+            expectedRange = workbookSheet.ListObjects[tableName].Range;
             if (source.Equals(tableName, StringComparison.OrdinalIgnoreCase)) return true;
         }
-        else expectedRange = dynSheet.Range[def.Str("anchor") ?? "A1"].CurrentRegion;
+        else expectedRange = workbookSheet.Range[def.Str("anchor") ?? "A1"].CurrentRegion;
         string expectedAddress = (string)expectedRange.Address;
-        string workbookName = (string)((dynamic)ctx.Workbook).Name;
+        string workbookName = (string)ctx.Workbook.Name;
         source = source.Replace("[" + workbookName + "]", "", StringComparison.OrdinalIgnoreCase);
         // The range as the workbook reports it now, otherwise the range recorded in `originalRange`.
         if (SameReference(source, expectedSheet + "!" + expectedAddress, expectedSheet)) return true;

@@ -36,7 +36,7 @@ internal sealed class WorkbookProtectedCheck : ICheck<ExcelGradeContext>
 {
     public CheckResult Run(ExcelGradeContext ctx, JsonElement def, string label)
     {
-        if ((bool)(def.Bool("structure") ?? true) && !(bool)ctx.Workbook.ProtectStructure) return ExcelChecks.Ng(label, "");
+        if ((def.Bool("structure") ?? true) && !(bool)ctx.Workbook.ProtectStructure) return ExcelChecks.Ng(label, "");
         string? pw = def.Str("password");
         if (pw is not null)
         {
