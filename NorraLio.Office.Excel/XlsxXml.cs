@@ -6,7 +6,7 @@ using NorraLio.Core;
 namespace NorraLio.Office.Excel;
 
 /// <summary>
-/// xlsxをXMLのまま読む(Closed XMLが型で捨てる<c>xmlns:xr</c>や<c>mc:Ignorable</c>まで保つ)。
+/// xlsxをXMLのまま読む(ClosedXMLが型で捨てる<c>xmlns:xr</c>や<c>mc:Ignorable</c>まで保つ)。
 /// </summary>
 public sealed class XlsxXml
 {
@@ -20,9 +20,6 @@ public sealed class XlsxXml
         "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
     private static readonly XNamespace PR =
-        "http://schemas.openxmlformats.org/package/2006/relationships";
-
-    private static readonly XNamespace PRns =
         "http://schemas.openxmlformats.org/package/2006/relationships";
 
     private readonly Dictionary<string, XDocument> _sheets = new(StringComparer.Ordinal);
@@ -101,7 +98,7 @@ public sealed class XlsxXml
         if (ss is not null)
             foreach (XElement si in ss.Root!.Elements(M + "si"))
                 // リッチテキストのランはConcatで一つの文字列にまとめる。
-                // phoneticランは読み仮名で、値の文字列には含めない(Closed XMLもしかり)。
+                // phoneticランは読み仮名で、値の文字列には含めない(ClosedXMLもしかり)。
                 _shared.Add(string.Concat(si.Descendants(M + "t")
                     .Where(t => t.Parent?.Name != M + "rPh")
                     .Select(t => t.Value)));
@@ -188,7 +185,7 @@ public sealed class XlsxXml
         List<(string, string, string, bool)> result = [];
         XDocument? rels = Part(relsPath);
         if (rels is null) return result;
-        foreach (XElement r in rels.Root!.Elements(PRns + "Relationship"))
+        foreach (XElement r in rels.Root!.Elements(PR + "Relationship"))
         {
             // Only the last segment of the relationship Type URI is kept, e.g. "chart" or
             // "pivotTable", so namespace variants of a type compare equal.
@@ -428,7 +425,7 @@ public sealed class XlsxXml
                 int c = p.C1 + (m.Groups["ca"].Value == "$" ? 0 : columns);
                 int r = p.R1 + (m.Groups["ra"].Value == "$" ? 0 : rows);
                 // 上限はExcelの列・行の最大(XFD=16384, 1048576)。
-                return c is < 1 or > 16384 || r is < 1 or > 1048576 ? "#REF!"
+                return c is < 1 or > CellRect.MaxCol || r is < 1 or > CellRect.MaxRow ? "#REF!"
                     : m.Groups["ca"].Value + CellRect.ColName(c) + m.Groups["ra"].Value + r;
             });
 
