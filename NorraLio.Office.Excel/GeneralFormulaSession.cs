@@ -44,14 +44,14 @@ internal sealed class GeneralFormulaSession : IDisposable
     // An input from the contract wins over the workbook's value; a cell without
     // a value is left empty. A text value gets a text NumberFormat so Excel
     // keeps it as text.
-    internal object? Evaluate(XlsxXml xml, string name, string target, string formula, List<CellRect> allowed, System.Text.Json.JsonElement inputs, string? outputRange = null)
+    internal object? Evaluate(XlsxXml xml, string sheetName, string target, string formula, List<CellRect> allowed, System.Text.Json.JsonElement inputs, string? outputRange = null)
     {
         dynamic cells = sheet!.Cells;
         // Values and formats from the previous call are cleared, so a cell that now has no value
         // stays empty instead of keeping stale data.
         try { cells.Clear(); }
         finally { Release(cells); }
-        sheet.Name = name;
+        sheet.Name = sheetName;
         // Overlapping rectangles can list the same cell twice. Distinct writes each cell once.
         foreach (string cell in allowed.SelectMany(r => r.Cells()).Distinct())
         {
@@ -69,11 +69,11 @@ internal sealed class GeneralFormulaSession : IDisposable
             }
             else
             {
-                string raw = xml.Value(name, cell);
+                string raw = xml.Value(sheetName, cell);
                 if (!string.IsNullOrEmpty(raw))
                 {
                     bool numeric = double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d);
-                    string? type = (string?)xml.Cell(name, cell)?.Attribute("t");
+                    string? type = (string?)xml.Cell(sheetName, cell)?.Attribute("t");
                     // A cell typed "s" or "inlineStr" stays text even when it parses as a number,
                     // so a stored "007" is not turned into 7.
                     v = numeric && type is not ("s" or "inlineStr") ? d : raw;

@@ -56,10 +56,10 @@ internal sealed class ValidationCheck : XmlCheck
             {
                 // シート名接頭辞を除いたセル参照が相対参照だと選択範囲の左上起点として解釈されるため
                 // 適用先がずれていく。絶対参照 $A$1 でなければ不合格（見本のリスト参照が相対参照でだまされない）
-                var noStrings = Regex.Replace(src, @"(?:'(?:[^']|'')*'|[^!]+)!", "");
+                var unqualified = Regex.Replace(src, @"(?:'(?:[^']|'')*'|[^!]+)!", "");
                 // The sheet-qualified prefixes were stripped first, so only bare references
                 // remain; a match needs $ on the row and column parts to count as absolute.
-                var refs = Regex.Matches(noStrings, @"(?<![A-Za-z0-9_])(?<col>\$?)[A-Za-z]{1,3}(?<row>\$?)[1-9]\d*");
+                var refs = Regex.Matches(unqualified, @"(?<![A-Za-z0-9_])(?<col>\$?)[A-Za-z]{1,3}(?<row>\$?)[1-9]\d*");
                 // 単一セルの規則は相対参照でもずれない。適用先が 2 行（列）以上にわたる規則のみ対象
                 bool rowsMove = d.Rects.SelectMany(r => new[] { r.R1, r.R2 }).Distinct().Skip(1).Any();
                 bool colsMove = d.Rects.SelectMany(r => new[] { r.C1, r.C2 }).Distinct().Skip(1).Any();
