@@ -16,7 +16,7 @@ internal sealed class CfRuleCheck : XmlCheck
     internal static List<Rule> Rules(XlsxXml xml, XElement root)
     {
         List<Rule> rules = [];
-        XNamespace m = X.M, x14 = X.X14, xm = X.XM;
+        XNamespace m = CheckHelpers.M, x14 = CheckHelpers.X14, xm = CheckHelpers.XM;
         foreach (XElement cf in root.Elements(m + "conditionalFormatting"))
         {
             string sqref = (string?)cf.Attribute("sqref") ?? "";
@@ -44,7 +44,7 @@ internal sealed class CfRuleCheck : XmlCheck
     protected override string? Check(XlsxXml xml, JsonElement def)
     {
         string sheet = Req(def, "sheet");
-        XElement ws = X.Sheet(xml, sheet);
+        XElement ws = CheckHelpers.Sheet(xml, sheet);
         CellRect covers = CheckRanges.Target(xml, def, "covers");
         string type = Req(def, "cfType");
 
@@ -63,10 +63,10 @@ internal sealed class CfRuleCheck : XmlCheck
         // explanation describes that rule. OrderBy is stable, so equal fits keep document order.
         touching = [.. touching.OrderBy(r => Fit(r.Rects, covers))];
         // 条件が一致するルール（なければ一番近いものの違いを返す）
-        var same = touching.Where(r => Identity(r, def, covers) is null).ToList();
+        var same = touching.Where(r => ConditionMismatch(r, def, covers) is null).ToList();
         // The mismatch reported is that of the best-fitting rule only, even if a rule that fits
         // worse differs in fewer ways.
-        if (same.Count == 0) return Identity(touching[0], def, covers);
+        if (same.Count == 0) return ConditionMismatch(touching[0], def, covers);
         // 書式も一致しているか
         var correct = same.Where(r => def.Obj("format") is not { } fmt || DxfCheck.Compare(r.Dxf, fmt) is null).ToList();
 
@@ -108,7 +108,7 @@ internal sealed class CfRuleCheck : XmlCheck
     }
 
     /// <summary>条件（演算子・数式・上位/下位・％・順位）がすべて指定どおりなら null、違えば説明。</summary>
-    private static string? Identity(Rule r, JsonElement def, CellRect target)
+    private static string? ConditionMismatch(Rule r, JsonElement def, CellRect target)
     {
         XElement ele = r.El;
         if (def.Str("operator") is { } op && op != (string?)ele.Attribute("operator"))
@@ -123,14 +123,14 @@ internal sealed class CfRuleCheck : XmlCheck
             // The IF(...,TRUE,FALSE) wrapper is removed only for expression rules, where the
             // formula itself is the condition. For a cellIs value it would change the meaning.
             bool predicate = (string?)ele.Attribute("type") == "expression";
-            string norm(string x) => Plain(def.Bool("ignoreDollar") == true ? X.NormFormula(x).Replace("$", "") : X.NormFormula(x), predicate);
+            string norm(string x) => Plain(def.Bool("ignoreDollar") == true ? CheckHelpers.NormFormula(x).Replace("$", "") : CheckHelpers.NormFormula(x), predicate);
             List<string> wanted = def.Get("formulaAnyOf") is { } arr
                 ? [.. arr.EnumerateArray().Select(v => v.GetString()!)] : [def.Str("formula")!];
             if (!wanted.Any(f => norm(f) == norm(actual))) return $"条件の値・数式が違います（現在: {actual}）";
         }
-        if (def.Bool("bottom") is { } bo && bo != X.Bool(ele, "bottom", false))
+        if (def.Bool("bottom") is { } bo && bo != CheckHelpers.Bool(ele, "bottom", false))
             return bo ? "下位ではなく上位のルールです" : "上位ではなく下位のルールです";
-        if (def.Bool("percent") is { } pe && pe != X.Bool(ele, "percent", false)) return "％指定かどうかが違います";
+        if (def.Bool("percent") is { } pe && pe != CheckHelpers.Bool(ele, "percent", false)) return "％指定かどうかが違います";
         // A missing rank attribute is treated as 10.
         if (def.Get("rank") is { } rk && rk.GetInt32() != ((int?)ele.Attribute("rank") ?? 10))
             return $"順位（{(int?)ele.Attribute("rank")}）が違います";

@@ -94,12 +94,12 @@ internal static class FormulaSyntax
         if (candidates.Count != wanted.Count) return false;
         var tables = xml.Roots("tables:" + sheet)
             .Where(t => (string)t.Attribute("ref") is { } tableRef && CellRect.Parse(tableRef).Contains(CellRect.Parse(address)))
-            .Select(t => X.NormFormula((string)t.Attribute("name")))
+            .Select(t => CheckHelpers.NormFormula((string)t.Attribute("name")))
             .ToList();
 
         string Normalize(string v)
         {
-            v = X.NormFormula(Unwrap(v)).Replace("$", "").Replace("[[#THISROW],[", "[@").Replace("[@[", "[@").Replace("]]", "]");
+            v = CheckHelpers.NormFormula(Unwrap(v)).Replace("$", "").Replace("[[#THISROW],[", "[@").Replace("[@[", "[@").Replace("]]", "]");
             foreach (var table in tables)
                 if (v.StartsWith(table + "[@", StringComparison.Ordinal)) return v[table.Length..];
             return v;
@@ -244,17 +244,15 @@ internal static class FormulaSyntax
     {
         string expectedSheet = def.Str("sheet");
         var workbookSheet = ctx.Sheet(expectedSheet);
-        dynamic dynSheet = workbookSheet;
         dynamic expectedRange;
         if (def.Str("table") is { } tableName)
         {
-            dynamic ws = workbookSheet;
-            expectedRange = ws.ListObjects[tableName].Range;
+            expectedRange = workbookSheet.ListObjects[tableName].Range;
             if (source.Equals(tableName, StringComparison.OrdinalIgnoreCase)) return true;
         }
-        else expectedRange = dynSheet.Range[def.Str("anchor") ?? "A1"].CurrentRegion;
+        else expectedRange = workbookSheet.Range[def.Str("anchor") ?? "A1"].CurrentRegion;
         string expectedAddress = (string)expectedRange.Address;
-        string workbookName = (string)((dynamic)ctx.Workbook).Name;
+        string workbookName = (string)ctx.Workbook.Name;
         source = source.Replace("[" + workbookName + "]", "", StringComparison.OrdinalIgnoreCase);
         // The range as the workbook reports it now, otherwise the range recorded in `originalRange`.
         if (SameReference(source, expectedSheet + "!" + expectedAddress, expectedSheet)) return true;

@@ -6,7 +6,7 @@ using NorraLio.Core;
 
 namespace NorraLio.Office.Excel;
 
-internal static class X
+internal static class CheckHelpers
 {
     public static XNamespace M => XlsxXml.M;
     public static XNamespace X14 => XlsxXml.X14;
@@ -18,10 +18,10 @@ internal static class X
     public static string Norm(string s) => (s ?? "")
         .Normalize(System.Text.NormalizationForm.FormKC)
         .Replace('〜', '~') // U+301C の字形ゆれ
-        .ToStringFrom(c => !char.IsWhiteSpace(c))
+        .KeepChars(c => !char.IsWhiteSpace(c))
         .TrimEnd('。', '.', '｡');
 
-    private static string ToStringFrom(this string s, Func<char, bool> f) { var b = new System.Text.StringBuilder(); foreach (var c in s) if (f(c)) b.Append(c); return b.ToString(); }
+    private static string KeepChars(this string s, Func<char, bool> f) { var b = new System.Text.StringBuilder(); foreach (var c in s) if (f(c)) b.Append(c); return b.ToString(); }
 
     /// <summary>数式の比較用正規化：前後の空白・先頭の =・空白・引用符を除き、大文字にする。</summary>
     public static string NormFormula(string f) => (f ?? "").Trim().TrimStart('=').Replace(" ", "").Replace("'", "").ToUpperInvariant();
@@ -158,7 +158,7 @@ internal static class Anchor
         {
             // Takes the first used row whose normalized value in the anchor column equals the
             // normalized text.
-            if (X.Norm(xml.Value(sheet, col + r)) == X.Norm(text))
+            if (CheckHelpers.Norm(xml.Value(sheet, col + r)) == CheckHelpers.Norm(text))
             {
                 found = r;
                 break;
@@ -272,7 +272,7 @@ internal sealed class CellValuesCheck : XmlCheck
     {
         string sheet = Req(def, "sheet");
         // Called for its throw when the sheet is missing.
-        X.Sheet(xml, sheet);
+        CheckHelpers.Sheet(xml, sheet);
 
         if (def.Bool("noFormulas") == true)
         {
