@@ -104,7 +104,7 @@ internal static class PowerPointStructureChecks
                     // The section's current slide range is scanned, not its original one. Only
                     // listed ids are kept, so the section must still hold exactly its own slides
                     // in their original order. Moving a single slide into another section fails
-                    // here even when the overall order at line 105 still matches.
+                    // here even when the overall order checked at the end still matches.
                     int firstSlide = (int)properties.FirstSlide(originalIndex);
                     int slidesCount = (int)properties.SlidesCount(originalIndex);
                     for (int offset = 0; offset < slidesCount; offset++)

@@ -12,7 +12,7 @@ internal sealed class PowerPointZoomCheck : ICheck<PowerPointGradeContext>
         var sections=pres.Descendants(P14+"section").ToDictionary(e=>(string)e.Attribute("id")!,StringComparer.OrdinalIgnoreCase);
         CheckResult Bad(string text)=>new(false,label,text);
         // Resolves a zoom object to the id of the first slide in its linked section. An unknown or
-        // missing sectionId gives null, and line 30 maps that to -1 so it never matches.
+        // missing sectionId gives null, and the caller maps that to -1 so it never matches.
         int? sectionSlide(XElement obj)=>sections.TryGetValue((string?)obj.Attribute("sectionId")??"",out var s)?(int?)s.Descendants(P14+"sldId").FirstOrDefault()?.Attribute("id"):null;
         if(d.Str("kind")=="summary")
         {

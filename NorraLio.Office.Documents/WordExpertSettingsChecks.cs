@@ -213,9 +213,7 @@ internal sealed class WordQatControlCheck : ICheck<WordGradeContext>
 }
 
 
-// ---------------------------------------------------------------------------
 // マクロのセキュリティ設定。レジストリに値がないときは既定値（2）として扱う。
-// ---------------------------------------------------------------------------
 internal sealed class WordMacroSecurityCheck : ICheck<WordGradeContext>
 {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
@@ -238,9 +236,7 @@ internal sealed class WordMacroSecurityCheck : ICheck<WordGradeContext>
 }
 
 
-// ---------------------------------------------------------------------------
 // 保存された文書のパッケージの XML を読むための共通処理。
-// ---------------------------------------------------------------------------
 internal static class WordExpertXml
 {
     internal static readonly XNamespace W = OfficePackage.W;
@@ -344,9 +340,7 @@ internal static class WordExpertXml
 }
 
 
-// ---------------------------------------------------------------------------
 // 文書の既定のフォント（日本語用）の確認。
-// ---------------------------------------------------------------------------
 internal sealed class WordDocDefaultFontCheck : ICheck<WordGradeContext>
 {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)

@@ -1,5 +1,5 @@
 namespace NorraLio.Office.Documents;
-/// <summary>出題ごとに PC が異なる保存場所（規格 10.2-6、附属文書）。</summary>
+/// <summary>出題ごとに PC が異なる保存場所。</summary>
 internal static class WordExpertUserFiles
 {
     private static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -85,7 +85,7 @@ internal static class WordExpertUserFiles
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
-    /// <summary>操作の開始時点で、保存先にあるすべての出題ファイルを控える（規格 3.5.5）。開始後に増えた分は、作成された時刻で見分ける。</summary>
+    /// <summary>操作の開始時点で、保存先にあるすべての出題ファイルを控える。開始後に増えた分は、作成された時刻で見分ける。</summary>
     internal static void CaptureBaseline(NorraLio.Core.ProjectDef project, IDictionary<string, System.Text.Json.JsonElement> baseline, object? application)
     {
         // Leftovers are moved before fingerprints are taken, so the baseline records them as

@@ -15,7 +15,7 @@ internal sealed class WordLinkedObjectCheck : ICheck<WordGradeContext>
 {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
     {
-        // 1) 指定の素材文書を「リンク付きオブジェクト」として挿入（解除やロックはしない）
+        // 指定の素材文書を「リンク付きオブジェクト」として挿入（解除やロックはしない）
         var objs = new List<dynamic>();
         // InlineShapes is 1-based. Only types 1 and 2 are counted, so a second linked or embedded
         // object also fails the single-object rule.

@@ -3,7 +3,7 @@ using NorraLio.Core;
 
 namespace NorraLio.Office.Documents;
 
-/// <summary>⑦ 差し込み印刷: 指定のブックを宛先にして、指定された人（キー列で行を特定）だけのチェックを外す。</summary>
+/// <summary>差し込み印刷: 指定のブックを宛先にして、指定された人（キー列で行を特定）だけのチェックを外す。</summary>
 internal sealed class WordMergeRecipientsCheck : ICheck<WordGradeContext>
 {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)

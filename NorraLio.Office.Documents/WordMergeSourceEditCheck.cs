@@ -5,13 +5,13 @@ using NorraLio.Core;
 
 namespace NorraLio.Office.Documents;
 
-/// <summary>⑨ 差し込み印刷: 指定された人（キー列で行を特定）の名前の項目だけを、修正済みの内容に1か所直す（人物1・2の名前テキストボックスを直すのと同じ考え方）。</summary>
+/// <summary>差し込み印刷: 指定された人（キー列で行を特定）の名前の項目だけを、修正済みの内容に1か所直す（人物1・2の名前テキストボックスを直すのと同じ考え方）。</summary>
 internal sealed class WordMergeSourceEditCheck : ICheck<WordGradeContext>
 {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
     {
         string xlsx = d.Str("source");
-        // ⑦ と同じく、差し込みに今使っているブックを優先し、その名前が違うときだけ同名の元ファイルに当たる。
+        // WordMergeRecipientsCheck と同じく、差し込みに今使っているブックを優先し、その名前が違うときだけ同名の元ファイルに当たる。
         string path = Path.Combine(AppPaths.Data, "practice-materials", ctx.Project.Subject, ctx.Project.Id, xlsx);
         try
         {

@@ -10,13 +10,10 @@ using NorraLio.Core;
 
 namespace NorraLio.Office.Documents;
 
-// ============================================================
-// 共有：Word ドキュメント用ナビゲーション補助(フッター検査)
-// ============================================================
 internal static partial class WordNavigationChecks
 {
     /// <summary>フッターが全て空であること(文字・表・図形・フィールドが無い)</summary>
-    internal sealed partial class FooterAbsentCheck : ICheck<WordGradeContext>
+    internal sealed class FooterAbsentCheck : ICheck<WordGradeContext>
     {
         /// <summary>
         /// Fails on the first non-empty footer found; passes only if every existing footer in every

@@ -12,7 +12,7 @@ internal static partial class WordNavigationChecks
     /// <summary>
     /// ページ番号の挿入位置の確認
     /// </summary>
-    internal sealed partial class PageNumberCheck : ICheck<WordGradeContext>
+    internal sealed class PageNumberCheck : ICheck<WordGradeContext>
     {
         /// <summary>
         /// Word's field-type code for a PAGE field, compared against Field.Type, which COM returns

@@ -5,10 +5,6 @@ using NorraLio.Core;
 
 static partial class WordNavigationChecks
 {
-    internal sealed partial class FooterAbsentCheck : ICheck<WordGradeContext>
-    {
-    }
-
     /// <summary>
     /// Passes only when exactly one paragraph starts with the given text, both in the open document
     /// and in its saved file, and that paragraph has no spacing before it.

@@ -10,7 +10,7 @@ namespace NorraLio.Office.Documents;
 
 internal static partial class WordNavigationChecks
 {
-    internal sealed partial class WatermarkCheck : ICheck<WordGradeContext>
+    internal sealed class WatermarkCheck : ICheck<WordGradeContext>
     {
         /// <summary>
         /// Walks every section and each header set in use; fails on the first header that breaks
