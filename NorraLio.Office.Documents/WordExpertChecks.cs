@@ -42,9 +42,9 @@ internal sealed class WordMacroCodeCheck : ICheck<WordGradeContext>
             .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
 }
 
-internal static class WordExpertRemainingChecks
+internal static class WordExpertChecks
 {
-    internal static CheckRegistry<WordGradeContext> AddWordExpertRemaining(this CheckRegistry<WordGradeContext> registry) =>
+    internal static CheckRegistry<WordGradeContext> AddWordExpertChecks(this CheckRegistry<WordGradeContext> registry) =>
         registry
             .Add("word.docDefaultFont", new WordDocDefaultFontCheck())
             .Add("word.combine", new WordCombineCheck())
