@@ -9,14 +9,14 @@ internal sealed class PowerPointAnimationChecks:ICheck<PowerPointGradeContext>{
         // MainSequence is a COM collection indexed from 1, so every loop below runs from 1 to
         // Count inclusive.
         dynamic sq=((dynamic)s[0]).TimeLine.MainSequence;
-        if(JsonExt.Get(d,"shapeOrder") is{} shapeOrder){var e=shapeOrder.EnumerateArray().Select(v=>(int)v.GetInt32()).ToList();var actual=new List<int>();
+        if(JsonExt.Get(d,"shapeOrder") is{} shapeOrder){var expected=shapeOrder.EnumerateArray().Select(v=>(int)v.GetInt32()).ToList();var actual=new List<int>();
             // Effects on shapes outside the expected list are skipped, so only the relative order
             // of the listed shapes is compared; each listed effect must keep the given entrance
             // type.
-            for(int i=1;i<=sq.Count;i++){int id=(int)sq[i].Shape.Id;if(!e.Contains(id))continue;int fx=(int)sq[i].EffectType;if(fx!=JsonExt.Get(d,"effect")!.Value.GetInt32()||(int)sq[i].Exit!=0)return new(false,label,"元の開始効果は変更せず、再生順だけを変更してください。");actual.Add(id);}
+            for(int i=1;i<=sq.Count;i++){int id=(int)sq[i].Shape.Id;if(!expected.Contains(id))continue;int fx=(int)sq[i].EffectType;if(fx!=JsonExt.Get(d,"effect")!.Value.GetInt32()||(int)sq[i].Exit!=0)return new(false,label,"元の開始効果は変更せず、再生順だけを変更してください。");actual.Add(id);}
             // A listed shape that has no effect, or has two, changes the collected list, so the
             // sequence check fails.
-            return new(actual.SequenceEqual(e),label,"図形の見た目の位置ではなく、アニメーションの再生順を変更してください。効果は削除しません。");}
+            return new(actual.SequenceEqual(expected),label,"図形の見た目の位置ではなく、アニメーションの再生順を変更してください。効果は削除しません。");}
         int shapeId=(int)JsonExt.Get(d,"shapeId")!.Value.GetInt32();var eff=new List<dynamic>();
         for(int i=1;i<=sq.Count;i++)if((int)sq[i].Shape.Id==shapeId)eff.Add(sq[i]);
         string? graphBuild=JsonExt.Str(d,"chartBuild");
@@ -54,7 +54,7 @@ internal sealed class PowerPointAnimationChecks:ICheck<PowerPointGradeContext>{
         // A tolerance of 0.005 s absorbs float rounding, so 0.5 passes against 0.50001.
         if(JsonExt.Get(d,"duration") is{} dur&&Math.Abs((float)e0.Timing.Duration-dur.GetDouble())>0.005)return new(false,label,"アニメーションの継続時間を確認してください。");
         // A preset without a subtype attribute counts as subtype 0.
-        if(JsonExt.Obj(d,"preset") is{} pr){var sh=ctx.Xml.Part(ctx.SlidePart((int)((dynamic)s[0]).SlideID));var add=sh.Descendants(OfficePackage.P+"cTn").Where(e=>e.Attribute("presetID")!=null&&e.Descendants(OfficePackage.P+"spTgt").Any(t=>(int?)t.Attribute("spid")==shapeId)).ToList();if(add.Count!=1||((int?)add[0].Attribute("presetID"))!=JsonExt.Get(pr,"id")!.Value.GetInt32()||(string?)add[0].Attribute("presetClass")!=JsonExt.Str(pr,"class")||((int?)add[0].Attribute("presetSubtype")??0)!=JsonExt.Get(pr,"subtype")!.Value.GetInt32()||!add[0].Descendants(OfficePackage.P+"attrName").Any(e=>e.Value==JsonExt.Str(pr,"attribute")))return new(false,label,"3Dアニメーションの種類と回転方向を確認してください。");}
+        if(JsonExt.Obj(d,"preset") is{} pr){var slide=ctx.Xml.Part(ctx.SlidePart((int)((dynamic)s[0]).SlideID));var timings=slide.Descendants(OfficePackage.P+"cTn").Where(e=>e.Attribute("presetID")!=null&&e.Descendants(OfficePackage.P+"spTgt").Any(t=>(int?)t.Attribute("spid")==shapeId)).ToList();if(timings.Count!=1||((int?)timings[0].Attribute("presetID"))!=JsonExt.Get(pr,"id")!.Value.GetInt32()||(string?)timings[0].Attribute("presetClass")!=JsonExt.Str(pr,"class")||((int?)timings[0].Attribute("presetSubtype")??0)!=JsonExt.Get(pr,"subtype")!.Value.GetInt32()||!timings[0].Descendants(OfficePackage.P+"attrName").Any(e=>e.Value==JsonExt.Str(pr,"attribute")))return new(false,label,"3Dアニメーションの種類と回転方向を確認してください。");}
         if(JsonExt.Get(d,"trigger") is{} trv&&(int)e0.Timing.TriggerType!=trv.GetInt32())return new(false,label,"アニメーションの開始タイミングを確認してください。直前と同時・直前の後は異なります。");
         if(JsonExt.Get(d,"level") is{} lvv&&(int)e0.EffectInformation.BuildByLevelEffect!=lvv.GetInt32())return new(false,label,"グラフのアニメーションを再生する単位を確認してください。系列別・項目別・全体は異なります。");
         return new(true,label);

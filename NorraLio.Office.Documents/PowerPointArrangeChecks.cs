@@ -13,8 +13,8 @@ internal sealed class PowerPointArrangeChecks : ICheck<PowerPointGradeContext>
     public CheckResult Run(PowerPointGradeContext ctx, JsonElement d, string label)
     {
         var slideId = d.Get("slideId")!.Value.GetInt32();
-        var shapes = ctx.Slides(JsonSerializer.SerializeToElement(new { slideId }));
-        if (shapes.Count != 1) return Fail("指定のスライドを確認してください。");
+        var slides = ctx.Slides(JsonSerializer.SerializeToElement(new { slideId }));
+        if (slides.Count != 1) return Fail("指定のスライドを確認してください。");
         var ids = d.Get("shapeIds")!.Value.EnumerateArray().Select(e => e.GetInt32()).ToHashSet();
         var p = OfficePackage.P;
         var a = OfficePackage.A;
@@ -39,10 +39,10 @@ internal sealed class PowerPointArrangeChecks : ICheck<PowerPointGradeContext>
         XNamespace r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         var entry = document.Part("ppt/presentation.xml").Descendants(p + "sldId").Single(e => (int)e.Attribute("id")! == slideId);
         var path = document.RelatedPart("ppt/presentation.xml", (string)entry.Attribute(r + "id")!);
-        var actualTree = document.Part(path).Root!.Element(p + "cSld")!.Element(p + "spTree")!;
+        var originalTree = document.Part(path).Root!.Element(p + "cSld")!.Element(p + "spTree")!;
         // Group shapes are not compared; every other top-level shape must still exist in the
         // reference tree and serialize to the same canonical form.
-        foreach (var other in actualTree.Elements().Where(e => (e.Name.LocalName is "sp" or "pic" or "graphicFrame" or "cxnSp")
+        foreach (var other in originalTree.Elements().Where(e => (e.Name.LocalName is "sp" or "pic" or "graphicFrame" or "cxnSp")
             && ShapeId(e) is { } id && !ids.Contains(id)))
         {
             var reference = tree.Elements().SingleOrDefault(e => ShapeId(e) == ShapeId(other));
@@ -52,7 +52,7 @@ internal sealed class PowerPointArrangeChecks : ICheck<PowerPointGradeContext>
         }
         // Positions are converted from EMU to points (12700 per point) and sorted top to bottom,
         // so the first and last hearts fix the outer edges.
-        var before = actualTree.Elements(p + "sp").Where(e => ShapeId(e) is { } id && ids.Contains(id))
+        var before = originalTree.Elements(p + "sp").Where(e => ShapeId(e) is { } id && ids.Contains(id))
             .Select(e => { var x = e.Element(p + "spPr")!.Element(a + "xfrm")!; var off = x.Element(a + "off")!;
                 var ext = x.Element(a + "ext")!; return (Id: ShapeId(e)!.Value,
                     Left: (double)off.Attribute("x")! / 12700, Top: (double)off.Attribute("y")! / 12700,
@@ -69,7 +69,7 @@ internal sealed class PowerPointArrangeChecks : ICheck<PowerPointGradeContext>
                 if ((int)shape.Type == 6) Collect(shape.GroupItems, depth + 1);
             }
         }
-        Collect(shapes[0].Shapes, 0);
+        Collect(slides[0].Shapes, 0);
         if (actualShapes.Count != 3) return Fail("3つのハートを確認してください。");
         double right = before.Max(e => e.Left + e.Width);
         // The gap is the free space between the first and last tops divided by the gaps between

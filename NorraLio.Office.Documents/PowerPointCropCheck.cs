@@ -27,22 +27,22 @@ internal sealed class PowerPointCropCheck : ICheck<PowerPointGradeContext>
         XElement originalTarget = Picture(orig, origSlidePart, targetId), originalReference = Picture(orig, origSlidePart, referenceId);
         XElement target = Picture(ctx.Xml, slidePart, targetId), reference = Picture(ctx.Xml, slidePart, referenceId);
         if (target == null || reference == null) return Fail("元の上下2枚の画像を残してください。");
-        var originalTar = Geometry(originalTarget); var originalRef = Geometry(originalReference); var x = Geometry(target); var rx = Geometry(reference);
+        var originalTar = Geometry(originalTarget); var originalRef = Geometry(originalReference); var currentTar = Geometry(target); var currentRef = Geometry(reference);
         // Crop values are in thousandths of a percent, so a tolerance of 2 allows for rounding
         // only.
-        if (!Close(rx.Item1, originalRef.Item1) || !Close(rx.Item2, originalRef.Item2) || !Close(rx.Item3, originalRef.Item3) || !Close(rx.Item4, originalRef.Item4) || rx.Item5.Zip(originalRef.Item5).Any(v => Math.Abs(v.Item1 - v.Item2) > 2)) return Fail("基準にする上の画像は変更しないでください。");
+        if (!Close(currentRef.Item1, originalRef.Item1) || !Close(currentRef.Item2, originalRef.Item2) || !Close(currentRef.Item3, originalRef.Item3) || !Close(currentRef.Item4, originalRef.Item4) || currentRef.Item5.Zip(originalRef.Item5).Any(v => Math.Abs(v.Item1 - v.Item2) > 2)) return Fail("基準にする上の画像は変更しないでください。");
         // Left, top and height must stay; the width may change, but the right edge (x + cx) must
         // meet the original reference's right edge.
-        if (!Close(x.Item1, originalTar.Item1) || !Close(x.Item2, originalTar.Item2) || !Close(x.Item4, originalTar.Item4) || !Close(x.Item1 + x.Item3, originalRef.Item1 + originalRef.Item3)) return Fail("下の画像の右端だけを、上の画像の右端に合わせてトリミングしてください。");
+        if (!Close(currentTar.Item1, originalTar.Item1) || !Close(currentTar.Item2, originalTar.Item2) || !Close(currentTar.Item4, originalTar.Item4) || !Close(currentTar.Item1 + currentTar.Item3, originalRef.Item1 + originalRef.Item3)) return Fail("下の画像の右端だけを、上の画像の右端に合わせてトリミングしてください。");
         // Crop indexes are 0 left, 1 top, 2 right, 3 bottom; the right crop must grow by more than
         // the tolerance.
-        if (new[] { 0, 1, 3 }.Any(i => Math.Abs(x.Item5[i] - originalTar.Item5[i]) > 2) || x.Item5[2] <= originalTar.Item5[2] + 2) return Fail("左・上・下のトリミングは変えず、右側だけを切り取ってください。");
+        if (new[] { 0, 1, 3 }.Any(i => Math.Abs(currentTar.Item5[i] - originalTar.Item5[i]) > 2) || currentTar.Item5[2] <= originalTar.Item5[2] + 2) return Fail("左・上・下のトリミングは変えず、右側だけを切り取ってください。");
         // The width of the whole, uncropped image must stay the same, so the
         // picture was cropped rather than shrunk.
         double originalVisibleScale = originalTar.Item3 / (1 - (originalTar.Item5[0] + originalTar.Item5[2]) / 100000);
         // For example, a cx of 60000 with left 0 and right 25000 gives 60000 / 0.75 = 80000. A
         // crop summing to 100000 divides by zero, which the IsFinite test rejects.
-        double visibleScale = x.Item3 / (1 - (x.Item5[0] + x.Item5[2]) / 100000);
+        double visibleScale = currentTar.Item3 / (1 - (currentTar.Item5[0] + currentTar.Item5[2]) / 100000);
         if (!double.IsFinite(visibleScale) || !Close(originalVisibleScale, visibleScale)) return Fail("画像全体を縮小せず、右側をトリミングしてください。");
         foreach (var pair in new[] { (originalTarget, target), (originalReference, reference) })
         {

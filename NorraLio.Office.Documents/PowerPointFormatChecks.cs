@@ -14,23 +14,23 @@ internal static class PowerPointFormatChecks
             var shapes = ctx.Shapes(d.Obj("target").Value);
             if (shapes.Count != 1 || (int)shapes[0].HasSmartArt == 0)
                 return new CheckResult(false, label, "指定のSmartArtを確認してください。");
-            dynamic n = shapes[0].SmartArt;
+            dynamic smartArt = shapes[0].SmartArt;
             var layout = d.Str("layout");
             // When layout or layoutId is absent, that property is not checked.
-            if (layout is not null && (string)n.Layout.Name != layout)
+            if (layout is not null && (string)smartArt.Layout.Name != layout)
                 return new CheckResult(false, label, "SmartArtの種類を確認してください。縦方向と横方向は異なります。");
             var layoutId = d.Str("layoutId");
-            if (layoutId is not null && (string)n.Layout.Id != layoutId)
+            if (layoutId is not null && (string)smartArt.Layout.Id != layoutId)
                 return new CheckResult(false, label, "SmartArtの種類を確認してください。縦方向と横方向は異なります。");
             var nodes = d.Get("nodes").Value.EnumerateArray().ToArray();
-            if ((int)n.AllNodes.Count != nodes.Length)
+            if ((int)smartArt.AllNodes.Count != nodes.Length)
                 return new CheckResult(false, label, "元の箇条書きの項目数を保って変換してください。");
             for (var i = 0; i < nodes.Length; i++)
             {
                 // AllNodes is 1-based, so the i+1 offset lines it up with the 0-based expected
                 // array. Text, order and level must all match at each position.
-                if ((string)n.AllNodes[i + 1].TextFrame2.TextRange.Text != nodes[i].Str("text")
-                    || (int)n.AllNodes[i + 1].Level != nodes[i].Get("level").Value.GetInt32())
+                if ((string)smartArt.AllNodes[i + 1].TextFrame2.TextRange.Text != nodes[i].Str("text")
+                    || (int)smartArt.AllNodes[i + 1].Level != nodes[i].Get("level").Value.GetInt32())
                     return new CheckResult(false, label, "元の箇条書きの文字・順序・階層を保って変換してください。");
             }
             return new CheckResult(true, label, null);

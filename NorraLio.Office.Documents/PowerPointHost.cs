@@ -232,13 +232,13 @@ public sealed partial class PowerPointHost : IOfficeHost
         // Iterates from the end because closing an item shifts the indices of the items after it.
         for (int i = (int)presentations.Count; i >= 1; i--)
         {
-            var baseline = presentations[i];
-            bool windowless = (int)baseline.Windows.Count == 0;
+            var presentation = presentations[i];
+            bool windowless = (int)presentation.Windows.Count == 0;
             // Unsaved windowless presentations are left open so no changes are discarded.
-            if (windowless && Convert.ToBoolean(baseline.Saved))
+            if (windowless && Convert.ToBoolean(presentation.Saved))
             {
-                AppPaths.Log("PowerPoint 窓のない資料を閉じる: " + (string)baseline.Name);
-                baseline.Close();
+                AppPaths.Log("PowerPoint 窓のない資料を閉じる: " + (string)presentation.Name);
+                presentation.Close();
             }
         }
     }

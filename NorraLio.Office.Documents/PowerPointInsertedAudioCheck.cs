@@ -21,9 +21,9 @@ internal sealed class PowerPointInsertedAudioCheck : ICheck<PowerPointGradeConte
         XNamespace p14 = "http://schemas.microsoft.com/office/powerpoint/2010/main";
 
         OfficePackage pkg = OfficePackage.Open(ctx.Project.FilePath);
-        XElement cSld = pkg.Part("ppt/presentation.xml").Descendants(p + "sldId")
+        XElement slideEntry = pkg.Part("ppt/presentation.xml").Descendants(p + "sldId")
             .Single(e => (int)e.Attribute("id")! == slideId);
-        XDocument doc = pkg.Part(pkg.RelatedPart("ppt/presentation.xml", (string)cSld.Attribute(r + "id")!));
+        XDocument doc = pkg.Part(pkg.RelatedPart("ppt/presentation.xml", (string)slideEntry.Attribute(r + "id")!));
         // Shape ids on the slide as it stands in the package at ctx.Project.FilePath; any audio
         // shape whose id is absent here counts as newly inserted.
         HashSet<int> ids = doc.Descendants(p + "cNvPr").Select(e => (int)e.Attribute("id")!).ToHashSet();
@@ -70,14 +70,14 @@ internal sealed class PowerPointInsertedAudioCheck : ICheck<PowerPointGradeConte
 
         // Collects canonical timing nodes that target original shapes, so both documents are
         // compared only over shapes that existed before.
-        List<string> Title(XDocument document)
+        List<string> OriginalTimings(XDocument document)
         {
             return document.Descendants(p + "cTn")
                 .Where(e => e.Attribute("presetID") is not null
                     && e.Descendants(p + "spTgt").Any(t => ids.Contains((int?)t.Attribute("spid") ?? -1)))
                 .Select(e => PowerPointCopiedLayoutCheck.Canonical(e, false)).ToList();
         }
-        if (!Title(doc).SequenceEqual(Title(xml)))
+        if (!OriginalTimings(doc).SequenceEqual(OriginalTimings(xml)))
             return new CheckResult(false, label, "元からある音声やタイトルのアニメーションは変更・削除しないでください。");
 
         return new CheckResult(true, label);

@@ -74,11 +74,11 @@ sealed class PowerPointInsertedPictureCheck : ICheck<PowerPointGradeContext>
             var expectedh = height.GetDouble();
             if (Math.Abs((double)picture.Height - expectedh) > 0.07)
                 return fail("幅ではなく、画像の高さを10cmにしてください。");
-            var expectedw = (double)picture.Width;
+            var width = (double)picture.Width;
             var ratio = d.Get("aspectRatio")!;
             // The width must equal the height times the ratio within 0.07. For example, a height
             // of 283.5 with a ratio of 1.5 needs a width of 425.25.
-            if (Math.Abs(expectedw - expectedh * ratio.Value.GetDouble()) > 0.07)
+            if (Math.Abs(width - expectedh * ratio.Value.GetDouble()) > 0.07)
                 return fail("画像の元の縦横比を保って高さを変更してください。");
         }
         return new CheckResult(true, label);

@@ -56,21 +56,21 @@ internal sealed class PowerPointInspectionCheck : ICheck<PowerPointGradeContext>
         var allowed = d.Get("laterCommentDeletion")?.EnumerateArray().Select(e => e.GetInt32()).ToHashSet()
             ?? Enumerable.Empty<int>().ToHashSet();
 
-        var current = OfficePackage.Open(ctx.Project.FilePath);
-        // Original slides are keyed by their presentation-level sldId id. A duplicate id makes
+        var original = OfficePackage.Open(ctx.Project.FilePath);
+        // Current slides are keyed by their presentation-level sldId id. A duplicate id makes
         // ToDictionary throw.
         var slides = ctx.Xml.Part("ppt/presentation.xml").Descendants(OfficePackage.P + "sldId").ToDictionary(e => (int)e.Attribute("id")!);
-        foreach (var currentSlide in current.Part("ppt/presentation.xml").Descendants(OfficePackage.P + "sldId"))
+        foreach (var originalSlide in original.Part("ppt/presentation.xml").Descendants(OfficePackage.P + "sldId"))
         {
-            int id = (int)currentSlide.Attribute("id")!;
-            // Every slide in the submitted file must map to an original slide with the same id.
-            if (!slides.TryGetValue(id, out var originalSlide)) return new CheckResult(false, label, "スライドごと削除しないでください。");
-            string currentPart = SlidePart(current, currentSlide), originalPart = SlidePart(ctx.Xml, originalSlide);
-            var originalShapes = Shapes(ctx.Xml, originalPart);
-            foreach (var shape in Shapes(current, currentPart))
+            int id = (int)originalSlide.Attribute("id")!;
+            // Every original slide must still be in the current file with the same id.
+            if (!slides.TryGetValue(id, out var currentSlide)) return new CheckResult(false, label, "スライドごと削除しないでください。");
+            string originalPart = SlidePart(original, originalSlide), currentPart = SlidePart(ctx.Xml, currentSlide);
+            var currentShapes = Shapes(ctx.Xml, currentPart);
+            foreach (var shape in Shapes(original, originalPart))
             {
                 int shapeId = Id(shape);
-                bool exists = originalShapes.Any(e => Id(e) == shapeId);
+                bool exists = currentShapes.Any(e => Id(e) == shapeId);
                 if (removed.Contains((id, shapeId)))
                 {
                     // A listed shape that still has its original id was kept, for example moved or
@@ -79,30 +79,30 @@ internal sealed class PowerPointInspectionCheck : ICheck<PowerPointGradeContext>
                     continue;
                 }
                 int? placeholder = Placeholder(shape);
-                // A shape whose id is not in the original passes only as a listed placeholder
-                // replacement. Its index must be in "replacedPlaceholders", and the original slide
+                // An original shape whose id is no longer present passes only as a listed placeholder
+                // replacement. Its index must be in "replacedPlaceholders", and the current slide
                 // must have a placeholder with the same index.
-                if (!exists && (placeholder is null || !replaced.Contains((id, placeholder.Value)) || !originalShapes.Any(e => Placeholder(e) == placeholder))) return new CheckResult(false, label, "指定されていないスライド上の図形や本文は残してください。");
+                if (!exists && (placeholder is null || !replaced.Contains((id, placeholder.Value)) || !currentShapes.Any(e => Placeholder(e) == placeholder))) return new CheckResult(false, label, "指定されていないスライド上の図形や本文は残してください。");
             }
             // When the task is notes removal, notes are expected to change, so they are compared
             // only for the off-slide task.
             if (!notes)
             {
-                string? currentNotes = Related(current, currentPart, "notesSlide");
-                if (currentNotes is not null)
+                string? originalNotes = Related(original, originalPart, "notesSlide");
+                if (originalNotes is not null)
                 {
-                    string? originalNotes = Related(ctx.Xml, originalPart, "notesSlide");
-                    if (originalNotes is null || Text(current.Part(currentNotes).Root!) != Text(ctx.Xml.Part(originalNotes).Root!)) return new CheckResult(false, label, "プレゼンテーションノートは削除・変更しないでください。");
+                    string? currentNotes = Related(ctx.Xml, currentPart, "notesSlide");
+                    if (currentNotes is null || Text(original.Part(originalNotes).Root!) != Text(ctx.Xml.Part(currentNotes).Root!)) return new CheckResult(false, label, "プレゼンテーションノートは削除・変更しないでください。");
                 }
             }
             // Slides listed in "laterCommentDeletion" skip the comment comparison.
             if (!allowed.Contains(id))
             {
-                var originalComments = PowerPointCommentChecks.Comments(current, id);
+                var originalComments = PowerPointCommentChecks.Comments(original, id);
                 foreach (var comment in originalComments)
                 {
-                    // Each comment left in the submission must match an original comment by both
-                    // id and text.
+                    // Each original comment must still be in the current file with the same id
+                    // and text.
                     if (!PowerPointCommentChecks.Comments(ctx.Xml, id).Any(c => (string?)c.Attribute("id") == (string?)comment.Attribute("id") && PowerPointCommentChecks.Text(c) == PowerPointCommentChecks.Text(comment))) return new CheckResult(false, label, "指定されていないコメントは残してください。");
                 }
             }
@@ -111,7 +111,7 @@ internal sealed class PowerPointInspectionCheck : ICheck<PowerPointGradeContext>
         // 削除の後は部品名が振り直されるので、残った部品は名前ではなく内容で元の部品と照合する。
         foreach (string part in ctx.Xml.Names.Where(p => p.StartsWith("customXml/", System.StringComparison.Ordinal) && !p.Contains("/_rels/", System.StringComparison.Ordinal)))
         {
-            if (!current.Names.Where(p => p.StartsWith("customXml/", System.StringComparison.Ordinal)).Any(original => XNode.DeepEquals(current.Part(original), ctx.Xml.Part(part)))) return new CheckResult(false, label, "指定されていないカスタムXMLデータは残してください。");
+            if (!original.Names.Where(p => p.StartsWith("customXml/", System.StringComparison.Ordinal)).Any(originalPart => XNode.DeepEquals(original.Part(originalPart), ctx.Xml.Part(part)))) return new CheckResult(false, label, "指定されていないカスタムXMLデータは残してください。");
         }
 
         return new CheckResult(true, label);

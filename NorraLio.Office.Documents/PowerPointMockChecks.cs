@@ -213,10 +213,10 @@ internal static class PowerPointMockChecks
             var after = Enumerable.Range(1, (int)ctx.Presentation.Slides.Count).Select(i => (int)ctx.Presentation.Slides[i].SlideID).ToHashSet();
             // Added slides are allowed; only removing an original slide fails.
             if (!before.IsSubsetOf(after)) return new Core.CheckResult(false, label, "スライドは削除しないでください。");
-            var original = Convert.ToInt32(ctx.Presentation.RemovePersonalInformation);
+            var removeOnSave = Convert.ToInt32(ctx.Presentation.RemovePersonalInformation);
             // Passes when either the live presentation property or the saved attribute asks for
             // removal on save.
-            bool saveFlag = original != 0 ||
+            bool saveFlag = removeOnSave != 0 ||
                 (string?)ctx.Xml.Part("ppt/presentation.xml")!.Root!.Attribute("removePersonalInfoOnSave") is "1" or "true";
             XNamespace dc = "http://purl.org/dc/elements/1.1/";
             XNamespace cp = "http://schemas.openxmlformats.org/package/2006/metadata/core-properties";

@@ -28,10 +28,10 @@ internal sealed class PowerPointModelViewCheck : ICheck<PowerPointGradeContext>
         var original = Model(source, sourcePart);
         if (current == null || original == null)
             return new(false, label, "3Dモデルを画像に置き換えず、ビューを変更してください。");
-        var expected = current.Element(M + "trans")?.Element(M + "rot");
+        var actualRotation = current.Element(M + "trans")?.Element(M + "rot");
         var rotation = d.Obj("rotation")!.Value;
         // Only rotation axes named in the spec are compared; a missing attribute counts as 0.
-        bool ok = rotation.EnumerateObject().All(v => ((int?)expected?.Attribute(v.Name)).GetValueOrDefault() == v.Value.GetInt32()) &&
+        bool ok = rotation.EnumerateObject().All(v => ((int?)actualRotation?.Attribute(v.Name)).GetValueOrDefault() == v.Value.GetInt32()) &&
             XNode.DeepEquals(current.Element(M + "camera"), original.Element(M + "camera"));
         string? currentRel = (string?)current.Attribute(R + "embed");
         string? originalRel = (string?)original.Attribute(R + "embed");

@@ -30,7 +30,7 @@ internal sealed class PowerPointPrintChecks : ICheck<PowerPointGradeContext>
         var slides = d.Get("slides");
         if (slides != null)
         {
-            var want2 = new SortedSet<int>();
+            var printed = new SortedSet<int>();
             int start = 1;
             while (start <= (int)p.Ranges.Count)
             {
@@ -38,13 +38,13 @@ internal sealed class PowerPointPrintChecks : ICheck<PowerPointGradeContext>
                 // Any reversed range, or one outside slide 1 to the slide count, fails the whole
                 // check at once.
                 if (s < 1 || e > (int)ctx.Presentation.Slides.Count || e < s) return new CheckResult(false, label, "印刷するスライドの範囲を確認してください。");
-                for (int i = s; i <= e; i++) want2.Add(i);
+                for (int i = s; i <= e; i++) printed.Add(i);
                 start++;
             }
-            var got = slides.Value.EnumerateArray().Select(v => v.GetInt32()).Order();
+            var expected = slides.Value.EnumerateArray().Select(v => v.GetInt32()).Order();
             // Overlapping ranges collapse in the set, but duplicates in the expected list stay, so
             // a list with a repeated slide number never passes.
-            if (!want2.SequenceEqual(got)) return new CheckResult(false, label, "印刷対象のスライドに過不足があります。連続範囲と個別指定のどちらでも構いません。");
+            if (!printed.SequenceEqual(expected)) return new CheckResult(false, label, "印刷対象のスライドに過不足があります。連続範囲と個別指定のどちらでも構いません。");
         }
 
         return new CheckResult(true, label, null);

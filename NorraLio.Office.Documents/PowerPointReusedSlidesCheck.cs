@@ -20,13 +20,13 @@ internal sealed class PowerPointReusedSlidesCheck : ICheck<PowerPointGradeContex
     // 指定スライドの直後へ、元ファイルのスライドが順番どおり・移動先のデザインで・内容を保って挿入されているかを判定する。
     public CheckResult Run(PowerPointGradeContext ctx, JsonElement d, string label)
     {
-        CheckResult Text(string text) => new CheckResult(false, label, text);
+        CheckResult Fail(string text) => new CheckResult(false, label, text);
 
         // 挿入先の基準となるスライド。
         System.Collections.Generic.List<dynamic> slides = ctx.Slides(JsonSerializer.SerializeToElement(new { slide = JsonExt.Get(d, "after").Value.GetInt32() }));
         // The anchor slide must still exist exactly once. Its index is the base for every expected
         // position.
-        if (slides.Count != 1) return Text("挿入先の元スライドを残してください。");
+        if (slides.Count != 1) return Fail("挿入先の元スライドを残してください。");
         dynamic anchor = slides[0];
         // 最初の挿入スライドが来るべき位置。
         int insertAt = (int)anchor.SlideIndex + 1;
@@ -35,12 +35,12 @@ internal sealed class PowerPointReusedSlidesCheck : ICheck<PowerPointGradeContex
             .Part("ppt/presentation.xml").Root!.Element(P + "sldIdLst")!.Elements(P + "sldId")
             .Select(e => (int)e.Attribute("id")!).ToHashSet();
         // 現在のプレゼンテーションにあるスライド id の集合。
-        int originalCount = (int)ctx.Presentation.Slides.Count;
+        int slideCount = (int)ctx.Presentation.Slides.Count;
         // Slides are read 1-based, from 1 to Count inclusive.
-        System.Collections.Generic.HashSet<int> presentation = Enumerable.Range(1, originalCount).Select(i => (int)ctx.Presentation.Slides[i].SlideID).ToHashSet();
+        System.Collections.Generic.HashSet<int> presentation = Enumerable.Range(1, slideCount).Select(i => (int)ctx.Presentation.Slides[i].SlideID).ToHashSet();
         // Only deletion is checked: every earlier id must still be present. Extra slides are
         // allowed.
-        if (!before.IsSubsetOf(presentation)) return Text("元のスライドは削除しないでください。");
+        if (!before.IsSubsetOf(presentation)) return Fail("元のスライドは削除しないでください。");
         // 再利用元のファイル。
         OfficePackage source = OfficePackage.Open(Path.Combine(ctx.Project.Folder, JsonExt.Str(d, "source")));
         // 指定されたスライドを順に確認する。
@@ -49,25 +49,25 @@ internal sealed class PowerPointReusedSlidesCheck : ICheck<PowerPointGradeContex
             System.Collections.Generic.List<dynamic> match = ctx.Slides(JsonSerializer.SerializeToElement(new { title = JsonExt.Str(o, "title") }));
             // The title must match exactly one slide. Zero matches, or duplicate inserts that
             // share a title, both fail with the same message.
-            if (match.Count != 1) return Text("指定した2枚を、重複なく挿入してください。");
+            if (match.Count != 1) return Fail("指定した2枚を、重複なく挿入してください。");
             // 挿入されたスライド本体。
             dynamic s = match[0];
             // insertAt is incremented once per listed slide. With "after" at 2, the entries must
             // sit at indexes 3, 4 and so on, in the order given. A slide id that already existed
             // before grading is rejected, so renaming an original slide cannot pass.
-            if ((int)s.SlideIndex != insertAt++ || before.Contains((int)s.SlideID)) return Text("指定スライドの直後へ、元の順番で挿入してください。");
+            if ((int)s.SlideIndex != insertAt++ || before.Contains((int)s.SlideID)) return Fail("指定スライドの直後へ、元の順番で挿入してください。");
             // Comparing the design index with the anchor's means that slides keeping the source
             // formatting, and so carrying a separate design, fail here.
-            if ((int)s.Design.Index != (int)anchor.Design.Index) return Text("元の書式を保持せず、移動先のデザインを使用してください。");
+            if ((int)s.Design.Index != (int)anchor.Design.Index) return Fail("元の書式を保持せず、移動先のデザインを使用してください。");
             // 再利用元ファイル側のスライド part 名。
             string sourcePart = PowerPointDuplicateSlideCheck.SlidePart(source, JsonExt.Get(o, "sourceSlideId").Value.GetInt32());
             // 再利用元スライドのレイアウト種別。
             string layout = LayoutType(source, sourcePart);
             // 挿入先ファイル側のスライド part 名。
-            string duplicatePart = ctx.SlidePart((int)s.SlideID);
+            string insertedPart = ctx.SlidePart((int)s.SlideID);
             // レイアウト種別とスライド内容が再利用元と一致するかを確認する。
-            if (LayoutType(ctx.Xml, duplicatePart) != layout || Describe(ctx.Xml, duplicatePart) != Describe(source, sourcePart))
-                return Text("元のスライドの本文・画像・SmartArt・レイアウトを残して挿入してください。");
+            if (LayoutType(ctx.Xml, insertedPart) != layout || Describe(ctx.Xml, insertedPart) != Describe(source, sourcePart))
+                return Fail("元のスライドの本文・画像・SmartArt・レイアウトを残して挿入してください。");
         }
         return new CheckResult(true, label);
     }

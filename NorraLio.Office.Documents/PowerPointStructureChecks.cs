@@ -11,18 +11,18 @@ internal static class PowerPointStructureChecks
         {
             var original = d.Get("originalIds")!.Value.EnumerateArray().Select(e => e.GetInt32()).ToHashSet();
             var allIds = new HashSet<int>();
-            var nonTitleAdded = new List<dynamic>();
+            var titleOnlyAdded = new List<dynamic>();
             for (int i = 1; i <= ctx.Presentation.Slides.Count; i++)
             {
                 dynamic s = ctx.Presentation.Slides[i];
                 int id = s.SlideID;
                 allIds.Add(id);
-                if (!original.Contains(id) && (int)s.Layout == 11) nonTitleAdded.Add(s);
+                if (!original.Contains(id) && (int)s.Layout == 11) titleOnlyAdded.Add(s);
             }
             // The subset test fails when any original slide was deleted. Exactly one new slide may
             // use layout 11 (title-only), and it must be the last slide. New slides with other
             // layouts are not counted here.
-            if (original.IsSubsetOf(allIds) && nonTitleAdded.Count == 1 && (int)nonTitleAdded[0].SlideIndex == (int)ctx.Presentation.Slides.Count)
+            if (original.IsSubsetOf(allIds) && titleOnlyAdded.Count == 1 && (int)titleOnlyAdded[0].SlideIndex == (int)ctx.Presentation.Slides.Count)
                 return new(true, label, null);
             return new(false, label, "元のスライドを残し、末尾に「タイトルのみ」のスライドを1枚追加してください。");
         }

@@ -39,15 +39,15 @@ internal sealed class PowerPointVideoCompressionCheck : ICheck<PowerPointGradeCo
         // Opens the saved file on disk as a second package, so the cover image there can be
         // compared with the one in ctx.Xml.
         OfficePackage package = OfficePackage.Open(ctx.Project.FilePath);
-        string gradePart = PowerPointDuplicateSlideCheck.SlidePart(package, JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "slideId")!.Value.GetInt32());
-        XElement wp = package.Part(gradePart).Descendants(P + "pic").Single(e => e.Descendants(P + "cNvPr").FirstOrDefault()?.Attribute("id") is { } a && (int)a == (int)shape.Id);
+        string originalPart = PowerPointDuplicateSlideCheck.SlidePart(package, JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "slideId")!.Value.GetInt32());
+        XElement originalPic = package.Part(originalPart).Descendants(P + "pic").Single(e => e.Descendants(P + "cNvPr").FirstOrDefault()?.Attribute("id") is { } a && (int)a == (int)shape.Id);
         XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         // The cover is the image that a:blip r:embed points to, read from each package by its own
         // relationship id.
-        string? gradeCover = (string?)wp.Descendants(A + "blip").FirstOrDefault()?.Attribute(R + "embed"), originCover = (string?)pic.Descendants(A + "blip").FirstOrDefault()?.Attribute(R + "embed");
+        string? originalCover = (string?)originalPic.Descendants(A + "blip").FirstOrDefault()?.Attribute(R + "embed"), currentCover = (string?)pic.Descendants(A + "blip").FirstOrDefault()?.Attribute(R + "embed");
         // Byte-equal hashes are required, so a re-encoded or replaced cover fails even when it
         // looks the same.
-        if (gradeCover is null || originCover is null || !SHA256.HashData(package.BinaryPart(package.RelatedPart(gradePart, gradeCover))).SequenceEqual(SHA256.HashData(ctx.Xml.BinaryPart(ctx.Xml.RelatedPart(part, originCover))))) return new(false, label, "元のビデオの表紙画像を保って圧縮してください。");
+        if (originalCover is null || currentCover is null || !SHA256.HashData(package.BinaryPart(package.RelatedPart(originalPart, originalCover))).SequenceEqual(SHA256.HashData(ctx.Xml.BinaryPart(ctx.Xml.RelatedPart(part, currentCover))))) return new(false, label, "元のビデオの表紙画像を保って圧縮してください。");
         return new(true, label);
     }
 }
