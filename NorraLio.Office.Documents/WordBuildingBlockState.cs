@@ -16,13 +16,13 @@ internal sealed record WordBuildingBlockState
 
     public static WordBuildingBlockState? Capture(object application, string keepPath)
     {
-        dynamic application2 = application;
+        dynamic app = application;
         // Loading fails quietly, so later lookups may still find no template.
-        try { application2.Templates.LoadBuildingBlocks(); } catch (COMException) { }
+        try { app.Templates.LoadBuildingBlocks(); } catch (COMException) { }
         var copies = new List<TemplateCopy>();
         foreach (var name in Tracked)
         {
-            var template = (object?)Find(application2, name);
+            var template = (object?)Find(app, name);
             // Only templates with unsaved changes are copied; if none are, Capture returns null.
             if (template == null || (bool)((dynamic)template).Saved) continue;
             // The copy is placed beside keepPath, e.g. keepPath "s.json" and "Building
@@ -49,20 +49,20 @@ internal sealed record WordBuildingBlockState
 
     public void Restore(object application)
     {
-        dynamic application2 = application;
-        try { application2.Templates.LoadBuildingBlocks(); } catch (COMException) { }
+        dynamic app = application;
+        try { app.Templates.LoadBuildingBlocks(); } catch (COMException) { }
         foreach (var copy in Templates)
         {
             // A missing copy aborts the whole resume before this template is touched.
             if (!File.Exists(copy.CopyPath)) throw new FileNotFoundException("保存したクイックパーツの写しがありません。再開を中止しました。", copy.CopyPath);
-            dynamic saved = (object?)Find(application2, copy.Name) ?? throw new InvalidDataException("Word の " + copy.Name + " を読み込めません。");
-            dynamic openedDocument = application2.Documents.Open(FileName: copy.CopyPath, ConfirmConversions: false, ReadOnly: true, AddToRecentFiles: false, Visible: false);
+            dynamic saved = (object?)Find(app, copy.Name) ?? throw new InvalidDataException("Word の " + copy.Name + " を読み込めません。");
+            dynamic openedDocument = app.Documents.Open(FileName: copy.CopyPath, ConfirmConversions: false, ReadOnly: true, AddToRecentFiles: false, Visible: false);
             object? temporary = null;
             try
             {
                 // Prefer the template Word has loaded from the copy's path; otherwise fall back to
                 // the template attached to the opened copy.
-                var savedTemplate = (object?)FindPath(application2, copy.CopyPath) ?? (object?)openedDocument.AttachedTemplate;
+                var savedTemplate = (object?)FindPath(app, copy.CopyPath) ?? (object?)openedDocument.AttachedTemplate;
                 var expected = (List<(Entry, object)>)Entries(savedTemplate!);
                 var allowed = expected.GroupBy(e => e.Item1).ToDictionary(g => g.Key, g => g.Count());
                 var observed = new Dictionary<Entry, int>();
@@ -84,7 +84,7 @@ internal sealed record WordBuildingBlockState
                     // Skip an entry once its count reaches the saved count, so a saved duplicate
                     // is re-added only as many times as it is missing.
                     if (observed.GetValueOrDefault(entry) >= allowed[entry]) continue;
-                    if (temporary == null) temporary = application2.Documents.Add(Visible: false);
+                    if (temporary == null) temporary = app.Documents.Add(Visible: false);
                     ((dynamic)temporary).Content.Delete();
                     var range = ((dynamic)original).Insert(Where: ((dynamic)temporary).Content, RichText: true);
                     saved.BuildingBlockEntries.Add(

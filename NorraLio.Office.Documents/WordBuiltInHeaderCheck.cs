@@ -32,14 +32,14 @@ internal sealed class WordBuiltInHeaderCheck : ICheck<WordGradeContext>
                 .Where(r => !r.IsNamespaceDeclaration && !r.Name.LocalName.StartsWith("rsid", StringComparison.Ordinal)
                     && r.Name.LocalName is not ("paraId" or "textId" or "anchorId" or "editId" or "relativeHeight")
                     && !(e.Name.LocalName is "docPr" or "cNvPr" && r.Name.LocalName is "id" or "name"))
-                .OrderBy(@as => @as.Name.ToString(), StringComparer.Ordinal).ToDictionary(by => by.Name.ToString(), ch => ch.Value),
+                .OrderBy(attribute => attribute.Name.ToString(), StringComparer.Ordinal).ToDictionary(attribute => attribute.Name.ToString(), attribute => attribute.Value),
             nodes = e.Elements().Select(Node).ToArray(),
             text = e.HasElements ? null : e.Value,
         };
-        XNamespace a = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        XNamespace rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         // Relationship ids differ between packages, so each embedded image reference is replaced
         // by the SHA-256 of the image bytes it points to.
-        foreach (var attr in element.Descendants().Attributes(a + "embed"))
+        foreach (var attr in element.Descendants().Attributes(rel + "embed"))
             attr.Value = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
                 package.BinaryPart(package.RelatedPart(part, attr.Value))));
         foreach (var p in element.Descendants(W + "p"))

@@ -72,9 +72,9 @@ internal sealed class WordDrawnShapeCheck : ICheck<WordGradeContext>
             shape = matching[0];
 
             var body = shape.Descendants(WordXml.Wps + "wsp").First();
-            var toxBox = (string?)body.Element(WordXml.Wps + "cNvSpPr")?.Attribute("txBox");
+            var txBox = (string?)body.Element(WordXml.Wps + "cNvSpPr")?.Attribute("txBox");
             // A shape with added text is not a text box; only txBox set to "1" or "true" is.
-            if (toxBox is not ("1" or "true")) return "図形ではなく、〈テキストボックス〉から横書きテキストボックスを描いてください。";
+            if (txBox is not ("1" or "true")) return "図形ではなく、〈テキストボックス〉から横書きテキストボックスを描いてください。";
             var vert = (string?)body.Element(WordXml.Wps + "bodyPr")?.Attribute("vert");
             if (vert is not (null or "horz")) return "縦書きではなく、横書きテキストボックスを挿入してください。";
         }
@@ -197,9 +197,9 @@ internal sealed class WordDrawnShapeCheck : ICheck<WordGradeContext>
                 3 => Info(anchor, HorizontalOnPage) + left,
                 _ => null,
             };
-            if (horizontal is null || vertical is null || Info(anchor, PageNumber) is not { } page1)
+            if (horizontal is null || vertical is null || Info(anchor, PageNumber) is not { } pageNo)
                 return null;
-            return new Box((int)page1, horizontal.Value, vertical.Value, (double)shape.Width, (double)shape.Height);
+            return new Box((int)pageNo, horizontal.Value, vertical.Value, (double)shape.Width, (double)shape.Height);
         }
         catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
         {

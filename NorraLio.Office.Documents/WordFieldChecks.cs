@@ -30,14 +30,14 @@ internal static class WordFieldChecks
                 // Word COM collections are 1-based.
                 for (int section = 1; section <= (int)ctx.Document.Sections.Count; section++)
                 {
-                    dynamic doc = header
+                    dynamic story = header
                         ? ctx.Document.Sections[section].Headers[index].Range
                         : ctx.Document.Sections[section].Footers[index].Range;
                     // Every section must hold exactly one field in that header or footer. The
                     // first section that does not fails the whole check.
-                    if ((int)doc.Fields.Count != 1)
+                    if ((int)story.Fields.Count != 1)
                         return new CheckResult(false, label, "指定のヘッダー・フッターに、指定のフィールドを1つ設定してください。");
-                    found.Add(doc.Fields[1]);
+                    found.Add(story.Fields[1]);
                 }
             }
             else

@@ -27,8 +27,8 @@ internal sealed class WordFormatRevisionsRejectedCheck : ICheck<WordGradeContext
         var remaining = body.Descendants().Where(e => e.Name == WordXml.W + "ins" || e.Name == WordXml.W + "del").Select(Revision).ToList();
         // Each original revision must remove one matching entry, so duplicates are counted: two
         // identical insertions at the start need two afterwards.
-        foreach (var original2 in originalBody.Descendants().Where(e => e.Name == WordXml.W + "ins" || e.Name == WordXml.W + "del").Select(Revision))
-            if (!remaining.Remove(original2)) return "挿入・削除の変更履歴は残してください。〈挿入と削除〉の表示を外し、書式設定の変更履歴だけを表示してから拒否してください。";
+        foreach (var revision in originalBody.Descendants().Where(e => e.Name == WordXml.W + "ins" || e.Name == WordXml.W + "del").Select(Revision))
+            if (!remaining.Remove(revision)) return "挿入・削除の変更履歴は残してください。〈挿入と削除〉の表示を外し、書式設定の変更履歴だけを表示してから拒否してください。";
         if (body.Descendants().Any(IsFormatChange)) return "書式設定の変更履歴が残っています。表示したすべての変更を拒否（元に戻す）してください。";
         // 開始時の各変更箇所（rPrChange）で、拒否後の本文が持つ書式が変更前の書式と一致している必要がある。
         foreach (var run in originalBody.Descendants(WordXml.W + "r").Where(r => r.Element(WordXml.W + "rPr")?.Element(WordXml.W + "rPrChange") != null))
@@ -75,7 +75,7 @@ internal sealed class WordFormatRevisionsRejectedCheck : ICheck<WordGradeContext
             foreach (var run in paragraph.Descendants(WordXml.W + "r").Where(r => WordXml.Visible(r) && r.Ancestors(WordXml.W + "p").First() == paragraph))
             {
                 var format = Format(run.Element(WordXml.W + "rPr"));
-                foreach (var text2 in run.Elements(WordXml.W + "t")) chars.AddRange(text2.Value.Select(c => (c, format)));
+                foreach (var textElement in run.Elements(WordXml.W + "t")) chars.AddRange(textElement.Value.Select(c => (c, format)));
             }
             var all = new string(chars.Select(c => c.Ch).ToArray());
             // Restarting the search at i + 1 counts overlapping matches, so "aa" in "aaa" gives

@@ -53,8 +53,8 @@ public sealed class WordGradeContext
             for (int s=1; s<=Document.Sections.Count; s++)
             {
                 var section = selector.Get("section"); if (section is not null && s != section.Value.GetInt32()) continue;
-                dynamic ctx = header ? Document.Sections[s].Headers[type] : Document.Sections[s].Footers[type];
-                items.Add(ctx.Range);
+                dynamic headerFooter = header ? Document.Sections[s].Headers[type] : Document.Sections[s].Footers[type];
+                items.Add(headerFooter.Range);
             }
             return items;
         }

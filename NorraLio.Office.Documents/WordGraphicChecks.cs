@@ -48,9 +48,9 @@ namespace NorraLio.Office.Documents
                 {
                     // Every shape of every node must carry the bevel type; the first mismatch
                     // fails the whole diagram.
-                    for (int hierarchy = 1; hierarchy <= (int)smart.AllNodes.Count; hierarchy++)
+                    for (int node = 1; node <= (int)smart.AllNodes.Count; node++)
                     {
-                        var shapes = smart.AllNodes[hierarchy].Shapes;
+                        var shapes = smart.AllNodes[node].Shapes;
                         for (int n = 1; n <= (int)shapes.Count; n++)
                         {
                             if ((int)shapes[n].ThreeD.BevelTopType != bv.GetInt32())

@@ -111,7 +111,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
         NativeOffice.Release(ref _app);
 
         bool hadSettings = _originalSettings.Count > 0;
-        bool settingsTrackedOnly = _originalSettings.Keys.All(p => p.StartsWith("doc:", StringComparison.Ordinal));
+        bool onlyDocumentSettings = _originalSettings.Keys.All(p => p.StartsWith("doc:", StringComparison.Ordinal));
 
         _originalSettings.Clear();
 
@@ -141,7 +141,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
         {
             // The backup is deleted only when every original value was restored, and either the
             // instance is kept running or it quit, exited and all tracked keys begin with "doc:".
-            if (quitFailed || (quitRequested && exited && settingsTrackedOnly))
+            if (quitFailed || (quitRequested && exited && onlyDocumentSettings))
             {
                 try { File.Delete(AppPaths.SettingsBackup("word")); }
                 catch (Exception ex) { AppPaths.Log("Word 設定退避の削除: " + ex.Message); }

@@ -23,7 +23,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
             var type = Type.GetTypeFromProgID("Word.Application") ?? throw new InvalidOperationException("Microsoft Word が見つかりません。");
             if (_visible && project.NeedsNormalOfficeStart && WordLauncher.StartNormal(out var normalPid, out var startupDocument) is { } normalApp)
             { _app = normalApp; blankDocument = startupDocument; _pid = normalPid; }
-            else { _app = Activator.CreateInstance(type)!; dynamic a = _app!; _document = a.Documents.Add(Visible: true); dynamic added = _document!; _pid = OfficeWindows.ProcessId((int)added.Windows[1].Hwnd); }
+            else { _app = Activator.CreateInstance(type)!; dynamic created = _app!; _document = created.Documents.Add(Visible: true); dynamic added = _document!; _pid = OfficeWindows.ProcessId((int)added.Windows[1].Hwnd); }
             // The instance is owned only when its process ID was absent before launch; a shared
             // Word is never driven or closed by this host.
             _ownsApplication = !beforeIds.Contains(_pid);
@@ -31,13 +31,13 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
             // Word is left without an extra blank window.
             if (!_ownsApplication) { if (_document != null) { dynamic close = _document; close.Close(SaveChanges: 0); NativeOffice.Release(ref _document); } throw new InvalidOperationException("演習専用の Word を起動できませんでした。Word を閉じてから再試行してください。"); }
             if (_document != null) {dynamic close=_document;close.Close(SaveChanges:0);NativeOffice.Release(ref _document);}
-            dynamic a2 = _app!;
-            a2.DisplayAlerts=0;
-            a2.Visible=_visible;
+            dynamic app = _app!;
+            app.DisplayAlerts=0;
+            app.Visible=_visible;
             // Auto macros and forced-disable automation security are set before any exam file is
             // opened, so no macro in the document runs on open.
-            a2.WordBasic.DisableAutoMacros(1);
-            a2.AutomationSecurity=3; // msoAutomationSecurityForceDisable
+            app.WordBasic.DisableAutoMacros(1);
+            app.AutomationSecurity=3; // msoAutomationSecurityForceDisable
             var source = CopyWorkingFile(project, resume);
             object readPassword = project.Setup.Select(s => s.Str("openPassword")).FirstOrDefault(s => s is not null) ?? Type.Missing;
             if (resume is not null)
@@ -50,7 +50,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
                     readPassword = project.Tasks.SelectMany(t => t.Checks).Where(c => c.Str("type") == "word.savedFile").Select(c => c.Str("password")).Concat(project.Setup.Select(c => c.Str("openPassword"))).Where(v => v is not null).Distinct().FirstOrDefault(candidate => EncryptedOfficeFile.Decrypt(stored, candidate) is not null)
                         ?? throw new InvalidOperationException("保存した解答の読み取りパスワードが問題の指定値と異なります。保存済み解答は変更していません。");
             }
-            _document = a2.Documents.Open(FileName:source,ConfirmConversions:false,
+            _document = app.Documents.Open(FileName:source,ConfirmConversions:false,
                 ReadOnly:false,AddToRecentFiles:false,PasswordDocument:readPassword,Visible:true);
             dynamic opened = _document!;
             _documentWindow = (int)opened.Windows[1].Hwnd;
@@ -108,21 +108,21 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
                         }
                         continue;
                     }
-                    if (resume is null && s.Get("removeEmptyFieldType") is {} moveType)
+                    if (resume is null && s.Get("removeEmptyFieldType") is {} emptyType)
                     {
                         dynamic document = _document!;
                         dynamic content = document.Content;
                         for (int fi = (int)content.Fields.Count; fi >= 1; fi--)
                         {
                             dynamic field = content.Fields[fi];
-                            if ((int)field.Type == moveType.GetInt32() && ((string?)field.Result.Text ?? "").Length == 0) field.Delete();
+                            if ((int)field.Type == emptyType.GetInt32() && ((string?)field.Result.Text ?? "").Length == 0) field.Delete();
                         }
                     }
                 }
             if (_userSettings.DeveloperTab is { } developer) ShowDeveloperTab(developer);
             // Alerts stay suppressed for a hidden instance, since a dialog would block automation
             // with no one to answer it.
-            a2.DisplayAlerts = _visible ? -1 : 0;
+            app.DisplayAlerts = _visible ? -1 : 0;
         }
         catch
         {

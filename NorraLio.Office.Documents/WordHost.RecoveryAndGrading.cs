@@ -11,7 +11,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
         object? scratch = null;
         object? document = null;
         bool created = false, ok = false;
-        int replacementPid = 0;
+        int scratchPid = 0;
         try
         {
             // Snapshot of running Word process ids, taken before creating the instance, so the new
@@ -29,11 +29,11 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
                 System.Reflection.BindingFlags.GetProperty, null, document, null)!;
             object window = windows.GetType().InvokeMember("Item",
                 System.Reflection.BindingFlags.InvokeMethod, null, windows, [1])!;
-            replacementPid = OfficeWindows.ProcessId((int)window.GetType().InvokeMember("Hwnd",
+            scratchPid = OfficeWindows.ProcessId((int)window.GetType().InvokeMember("Hwnd",
                 System.Reflection.BindingFlags.GetProperty, null, window, null)!);
             // Word may hand back an existing process instead of starting one; in that case the
             // settings would land in the user's session, so the session is refused.
-            created = !before.Contains(replacementPid);
+            created = !before.Contains(scratchPid);
             if (!created) throw new InvalidOperationException(
                 "設定を戻す専用の Word を起動できませんでした。");
 
@@ -94,7 +94,7 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
         }
         // Success also requires the created process to actually exit within 5000 ms; a lingering
         // Word counts as failure.
-        return ok && created && NativeOffice.WaitForExit(replacementPid, 5000);
+        return ok && created && NativeOffice.WaitForExit(scratchPid, 5000);
     }
 
     public IReadOnlyList<TaskResult> GradeAll()

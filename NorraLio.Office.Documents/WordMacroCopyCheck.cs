@@ -21,8 +21,8 @@ internal sealed class WordMacroCopyCheck : ICheck<WordGradeContext>
         try
         {
             app.DisplayAlerts = 0;
-            dynamic copies = app.Documents;
-            copy = copies.Add(Visible: false);
+            dynamic documents = app.Documents;
+            copy = documents.Add(Visible: false);
             dynamic doc = copy!;
             // The new document is saved as a macro-enabled file first, because OrganizerCopy
             // writes to a file path and needs the target to exist on disk.

@@ -22,30 +22,30 @@ internal sealed class WordMergeNewListCheck : ICheck<WordGradeContext>
             return new CheckResult(false, label,
                 "差し込み印刷の宛先がありません。〈宛先の選択〉→〈新しいリストの入力〉で作成してください。");
 
-        dynamic doc = mailMerge.DataSource;
-        string source = doc.Name;
-        int records = WordMailMergeState.CountRecords(doc);
+        dynamic dataSource = mailMerge.DataSource;
+        string source = dataSource.Name;
+        int records = WordMailMergeState.CountRecords(dataSource);
 
         // 実フィールド一覧
         var fields = new System.Collections.Generic.List<string>();
-        for (int i = 1; i <= (int)doc.DataFields.Count; i++)
-            fields.Add((string)doc.DataFields[i].Name);
+        for (int i = 1; i <= (int)dataSource.DataFields.Count; i++)
+            fields.Add((string)dataSource.DataFields[i].Name);
 
         // 1 件目のデータを取得
-        int count = doc.ActiveRecord;
+        int active = dataSource.ActiveRecord;
         var first = new System.Collections.Generic.Dictionary<string, string>();
         try
         {
-            doc.ActiveRecord = 1; // 1 件目
-            for (int i = 1; i <= (int)doc.DataFields.Count; i++)
-                first[(string)doc.DataFields[i].Name] = (string)doc.DataFields[i].Value;
+            dataSource.ActiveRecord = 1; // 1 件目
+            for (int i = 1; i <= (int)dataSource.DataFields.Count; i++)
+                first[(string)dataSource.DataFields[i].Name] = (string)dataSource.DataFields[i].Value;
         }
         finally
         {
             // Restore the learner's record position even when reading fails, so grading never
             // leaves the list moved. The value is compared first to avoid a needless COM write.
-            if ((int)doc.ActiveRecord != count)
-                doc.ActiveRecord = count; // 元のレコード位置に戻す
+            if ((int)dataSource.ActiveRecord != active)
+                dataSource.ActiveRecord = active; // 元のレコード位置に戻す
         }
 
         return WordExpertXml.Result(Evaluate(source, AppPaths.Desktop, fields, first, d, records,

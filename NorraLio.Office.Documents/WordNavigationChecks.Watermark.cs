@@ -29,12 +29,12 @@ internal static partial class WordNavigationChecks
                 if ((int)section.PageSetup.OddAndEvenPagesHeaderFooter != 0) sets.Add(3);
                 foreach (int set in sets)
                 {
-                    var ranges = section.Headers[set].Shapes;
+                    var shapes = section.Headers[set].Shapes;
                     bool found = false;
                     int count = 0;
-                    for (int i = 1; i <= (int)ranges.Count; i++)
+                    for (int i = 1; i <= (int)shapes.Count; i++)
                     {
-                        dynamic sh = ranges[i];
+                        dynamic sh = shapes[i];
                         // Only shapes anchored in this header's range and of type 15 count, since
                         // the Shapes collection can list shapes anchored in other headers.
                         if ((bool)sh.Anchor.InRange(section.Headers[set].Range) && (int)sh.Type == 15)

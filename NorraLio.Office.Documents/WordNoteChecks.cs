@@ -19,13 +19,13 @@ internal sealed class WordNoteChecks : ICheck<WordGradeContext> {
     if (hits.Count != 1) return new CheckResult(false, label, "脚注を挿入する文字列が見つかりません。");
     // Anchor is the phrase end, so the mark must sit directly after it with no gap.
     int insertedStart = hits[0].End;
-    int fn = 0;
+    int matching = 0;
     int marked = 0;
     dynamic notes = endnote ? ctx.Document.Endnotes : ctx.Document.Footnotes;
     for (int i = 1; i <= (int)notes.Count; i++) {
       dynamic note = notes[i];
       if (Content(note) == text) {
-        fn++;
+        matching++;
         if ((int)note.Reference.Start == insertedStart) marked++;
       }
     }
@@ -35,7 +35,7 @@ internal sealed class WordNoteChecks : ICheck<WordGradeContext> {
       // Checked separately so that a correct note plus a duplicate of the wrong kind still fails.
       if (Content(others[i]) == text) elsewhere = true;
     }
-    bool ok = fn == 1 && marked == 1 && !elsewhere;
+    bool ok = matching == 1 && marked == 1 && !elsewhere;
     return new CheckResult(ok, label,
         ok ? null : "脚注／文末脚注の種類・挿入位置・内容を確認してください。同じ内容の脚注を追加で残さないでください。");
   }

@@ -66,7 +66,7 @@ internal sealed class WordStyleDefinitionCheck : ICheck<WordGradeContext>
                 bool x => x ? "true" : "false",
                 IEnumerable<object> e => e.FirstOrDefault() switch
                 {
-                    XAttribute a2 => a2.Value,
+                    XAttribute attribute => attribute.Value,
                     XElement el => el.Value,
                     _ => null,
                 },

@@ -16,10 +16,10 @@ internal sealed class WordTableChecks : ICheck<WordGradeContext>
         if (d.Get("headingAlternatives") is {} a) foreach (JsonElement h in a.EnumerateArray()) headings.Add(h.GetString());
         // Only the first paragraph whose text matches the heading or one of its alternatives
         // starts the range.
-        int a0=body.FindIndex(e=>e.Name==W+"p" && headings.Contains(WordRevisionChecks.ReadText(e, true))); if(a0<0) return [];
+        int headingIndex=body.FindIndex(e=>e.Name==W+"p" && headings.Contains(WordRevisionChecks.ReadText(e, true))); if(headingIndex<0) return [];
         // The range excludes both the heading and the "until" paragraph. Without "until" it runs
         // to the end of the body, and an "until" that is never found gives an empty range.
-        string? until=d.Str("until"); int b0=until is null?body.Count:body.FindIndex(a0+1,e=>e.Name==W+"p" && Text(e)==until); return b0<0?[]:body.GetRange(a0+1,b0-a0-1);
+        string? until=d.Str("until"); int untilIndex=until is null?body.Count:body.FindIndex(headingIndex+1,e=>e.Name==W+"p" && Text(e)==until); return untilIndex<0?[]:body.GetRange(headingIndex+1,untilIndex-headingIndex-1);
     }
     internal static List<object> Tables(WordGradeContext ctx, JsonElement d)
     {
@@ -57,7 +57,7 @@ internal sealed class WordTableChecks : ICheck<WordGradeContext>
         // with no val counts as "continue".
         if(d.Get("verticalMerge") is {} mg){ var merge=mg; var rs=tableRows.Select(r=>r.Elements(W+"tc").ToList()).ToList(); int k=rs.FindIndex(r=>r.Any(c=>Text(c)==merge.Str("text"))); if(k<0 || k+1>=rs.Count || rs[k].Count!=2 || rs[k+1].Count!=2) return Bad("結合するセルの位置と方向を確認してください。"); var next=rs[k+1][0].Element(W+"tcPr")?.Element(W+"vMerge"); var after=k+2<rs.Count?rs[k+2][0].Element(W+"tcPr")?.Element(W+"vMerge"):null; if(!(Text(rs[k][0])==merge.Str("text") && Value(rs[k][0],"vMerge")=="restart" && next!=null && ((string?)next.Attribute(W+"val")??"continue")=="continue" && (after==null || ((string?)after.Attribute(W+"val")??"continue")!="continue"))) return Bad("指定のセルとその下のセルだけを縦方向に結合してください。");}
         if(d.Get("splitCell") is {} sp){ var split=sp; var rs=tableRows.Select(r=>r.Elements(W+"tc").ToList()).ToList(); int k=rs.FindIndex(r=>r.Any(c=>Text(c)==split.Str("top"))); if(!(k>=0 && k+1<rs.Count && rs[k].Count==2 && rs[k+1].Count==2 && Text(rs[k][0])==split.Str("top") && Text(rs[k+1][0])==split.Str("bottom") && rs[k][0].Element(W+"tcPr")?.Element(W+"vMerge")==null && rs[k+1][0].Element(W+"tcPr")?.Element(W+"vMerge")==null)) return Bad("1列・2行に分割し、下のセルに指定の文字を入力してください。");}
-        if(d.Str("splitAt") is {} split1 && !(originals.Count==2 && originals[0].Elements(W+"tr").Count()==d.Get("firstRows")!.Value.GetInt32() && originals[1].Elements(W+"tr").Count()==d.Get("secondRows")!.Value.GetInt32() && Text(originals[1].Element(W+"tr")!.Element(W+"tc")!)==split1))return Bad("分割後の表の先頭行と、上下それぞれの行数を確認してください。");
+        if(d.Str("splitAt") is {} splitAt && !(originals.Count==2 && originals[0].Elements(W+"tr").Count()==d.Get("firstRows")!.Value.GetInt32() && originals[1].Elements(W+"tr").Count()==d.Get("secondRows")!.Value.GetInt32() && Text(originals[1].Element(W+"tr")!.Element(W+"tc")!)==splitAt))return Bad("分割後の表の先頭行と、上下それぞれの行数を確認してください。");
         // A tblHeader element without val, or with any value other than 0/false/off, means the
         // header repeats. Only row 0 may carry it.
         if(d.Bool("repeatHeaderOnly")==true){ for(int j=0;j<tableRows.Count;j++){var head=tableRows[j].Element(W+"trPr")?.Element(W+"tblHeader"); if((head!=null && !new[]{"0","false","off"}.Contains((string?)head.Attribute(W+"val")))!=(j==0))return Bad("タイトル行だけを各ページに繰り返す設定にしてください。");}}

@@ -84,21 +84,21 @@ sealed class WordTextEffectCheck : ICheck<WordGradeContext>
         if (shadow is null) return "影が設定されていません。段落全体に、指定の効果を選んでください。";
         // Attributes left out of the shadow element take their defaults: sx and sy are 100000
         // (unscaled), everything else is 0.
-        static long v(string name, XElement shadow) => shadow.Long(WordXml.W14 + name) ?? (name is "sx" or "sy" ? 100000 : 0);
+        static long Value(string name, XElement shadow) => shadow.Long(WordXml.W14 + name) ?? (name is "sx" or "sy" ? 100000 : 0);
         // Direction is compared on a circle of 21600000 units, so values that differ by a full
         // turn count as equal; with 60000 tolerance, expected 0 and actual 21580000 give dirRaw
         // 20000, which passes.
-        if (expected.Get("dir") is {} dir && Math.Abs(((v("dir", shadow) - dir.GetInt64()) % 21600000 + 21600000) % 21600000) is var dirRaw
+        if (expected.Get("dir") is {} dir && Math.Abs(((Value("dir", shadow) - dir.GetInt64()) % 21600000 + 21600000) % 21600000) is var dirRaw
             && Math.Min(dirRaw, 21600000 - dirRaw) > 60000)
             return "影の種類・向きが指定と異なります。段落全体に、指定の効果を選んでください。";
         foreach (var name in new[] { "blurRad", "dist" })
-            if (expected.Get(name) is {} number && v(name, shadow) != number.GetInt64())
+            if (expected.Get(name) is {} number && Value(name, shadow) != number.GetInt64())
                 return "影の種類・向きが指定と異なります。段落全体に、指定の効果を選んでください。";
         if (expected.Str("algn") is {} align && (string?)shadow.Attribute(WordXml.W14 + "algn") != align)
             return "影の種類・向きが指定と異なります。段落全体に、指定の効果を選んでください。";
         // An offset shadow needs a positive distance and no scaling or skew; a perspective or
         // reflection style that keeps the direction still fails here.
-        if ((expected.Bool("offset") ?? false) && (v("dist", shadow) <= 0 || v("sx", shadow) != 100000 || v("sy", shadow) != 100000 || v("kx", shadow) != 0 || v("ky", shadow) != 0))
+        if ((expected.Bool("offset") ?? false) && (Value("dist", shadow) <= 0 || Value("sx", shadow) != 100000 || Value("sy", shadow) != 100000 || Value("kx", shadow) != 0 || Value("ky", shadow) != 0))
             return "影の種類・向きが指定と異なります。段落全体に、指定の効果を選んでください。";
         if (expected.Str("scheme") is {} scheme && (string?)shadow.Element(WordXml.W14 + "schemeClr")?.Attribute(WordXml.W14 + "val") != scheme)
             return "影の種類・向きが指定と異なります。段落全体に、指定の効果を選んでください。";
