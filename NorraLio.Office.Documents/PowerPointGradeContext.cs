@@ -113,7 +113,7 @@ public sealed class PowerPointGradeContext : IDisposable
                 if (JsonExt.Get(selector, "kind") is { } kind && (int)shape.Type != kind.GetInt32()) continue;
                 // Type 14 is the placeholder shape type; PlaceholderFormat is read only after that
                 // check succeeds.
-                if (JsonExt.Get(selector, "placeholder") is { } placeholder && ((int)shape.Type != 14
+                if (JsonExt.Get(selector, "placeholder") is { } placeholder && ((int)shape.Type != (int)MsoShapeType.msoPlaceholder
                     || (int)shape.PlaceholderFormat.Type != placeholder.GetInt32())) continue;
                 if (JsonExt.Str(selector, "shapeName") is { } name && (string)shape.Name != name) continue;
                 if (JsonExt.Str(selector, "text") is { } text && ((int)shape.HasTextFrame == 0

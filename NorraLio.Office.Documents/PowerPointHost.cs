@@ -138,7 +138,7 @@ public sealed partial class PowerPointHost : IOfficeHost
             throw new InvalidOperationException("演習が開かれていません。");
 
         string path = Path.Combine(AppPaths.Temp, $"report_{Guid.NewGuid():N}.pptx");
-        _presentation.SaveCopyAs(path, 24);
+        _presentation.SaveCopyAs(path, (int)PpSaveAsFileType.ppSaveAsOpenXMLPresentation);
         byte[] bytes = File.ReadAllBytes(path);
         // An encrypted copy is decrypted with the first openPassword in the setup. Without a
         // password, or when decryption returns null, the report is rebuilt from the flat XML
@@ -170,7 +170,7 @@ public sealed partial class PowerPointHost : IOfficeHost
             {
                 // Marking the presentation as saved (-1 is true in COM) keeps Close from raising a
                 // save prompt that would block automation.
-                try { _presentation.Saved = -1; } catch (Exception e) { AppPaths.Log("PowerPoint 演習終了（Saved）: " + e.Message); }
+                try { _presentation.Saved = (int)MsoTriState.msoTrue; } catch (Exception e) { AppPaths.Log("PowerPoint 演習終了（Saved）: " + e.Message); }
                 _presentation.Close();
             }
         }

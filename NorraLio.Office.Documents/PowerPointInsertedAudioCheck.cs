@@ -32,7 +32,7 @@ internal sealed class PowerPointInsertedAudioCheck : ICheck<PowerPointGradeConte
         dynamic slide = slides[0];
         // COM Shapes collections are 1-based, so the loop runs from 1 through Count inclusive.
         for (int i = 1; i <= (int)slide.Shapes.Count; ++i)
-            if ((int)slide.Shapes[i].Type == 16 && !ids.Contains((int)slide.Shapes[i].Id))
+            if ((int)slide.Shapes[i].Type == (int)MsoShapeType.msoMedia && !ids.Contains((int)slide.Shapes[i].Id))
                 added.Add(slide.Shapes[i]);
 
         // Exactly one new media shape must exist, so re-pointing the original sound or inserting

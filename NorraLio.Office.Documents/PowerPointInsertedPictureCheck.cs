@@ -22,10 +22,10 @@ sealed class PowerPointInsertedPictureCheck : ICheck<PowerPointGradeContext>
             var t = (int)s.Shapes[i].Type;
             // Both shape types are collected, so a second, linked copy of the image makes the
             // count exceed one and the check fails.
-            if (t == 11 || t == 13)
+            if (t == (int)MsoShapeType.msoLinkedPicture || t == (int)MsoShapeType.msoPicture)
                 pictures.Add(s.Shapes[i]);
         }
-        if (pictures.Count != 1 || (int)pictures[0].Type != 13)
+        if (pictures.Count != 1 || (int)pictures[0].Type != (int)MsoShapeType.msoPicture)
             return fail("指定された画像ファイルを、リンクではなく1つ挿入してください。");
         dynamic picture = pictures[0];
         var part = ctx.SlidePart((int)s.SlideID);

@@ -56,7 +56,7 @@ internal static class PowerPointInsertedSlidesChecks
                     dynamic shape = slide.Shapes[i + 1];
                     // 14 is the placeholder shape type and -1 is COM true, so only placeholders
                     // with text frames from the outline pass.
-                    if ((int)shape.Type != 14 || (int)shape.HasTextFrame != -1 || (string)shape.TextFrame.TextRange.Text != items[i].Str("text"))
+                    if ((int)shape.Type != (int)MsoShapeType.msoPlaceholder || (int)shape.HasTextFrame != (int)MsoTriState.msoTrue || (string)shape.TextFrame.TextRange.Text != items[i].Str("text"))
                         return Fail("アウトラインのタイトル・本文を変更しないでください。");
 
                     int[] levels = items[i].Get("levels")!.Value.EnumerateArray().Select(v => v.GetInt32()).ToArray();

@@ -15,7 +15,7 @@ internal sealed class PowerPointModelViewCheck : ICheck<PowerPointGradeContext>
         var target = d.Obj("target")!.Value;
         var shapes = ctx.Shapes(target);
         // Shape type 30 is required; any other single shape fails here.
-        if (shapes.Count != 1 || (int)shapes[0].Type != 30)
+        if (shapes.Count != 1 || (int)shapes[0].Type != (int)MsoShapeType.mso3DModel)
             return new(false, label, "指定された元の3Dモデルを確認してください。");
         XNamespace p = OfficePackage.P;
         int id = (int)shapes[0].Id;

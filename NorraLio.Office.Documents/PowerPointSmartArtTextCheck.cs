@@ -9,7 +9,7 @@ internal sealed class PowerPointSmartArtTextCheck : ICheck<PowerPointGradeContex
         var shapes = ctx.Shapes(d.Obj("target").Value);
         // Exactly one shape must match; type 14 is a placeholder, and it must no longer hold
         // SmartArt but must carry a text frame.
-        if (shapes.Count != 1 || (int)shapes[0].Type != 14 || (int)shapes[0].HasSmartArt != 0 || (int)shapes[0].HasTextFrame == 0)
+        if (shapes.Count != 1 || (int)shapes[0].Type != (int)MsoShapeType.msoPlaceholder || (int)shapes[0].HasSmartArt != 0 || (int)shapes[0].HasTextFrame == 0)
             return new(false, label, "元のSmartArtをテキストに変換してください。図形やテキストボックスへの置換とは区別します。");
         dynamic textRange = shapes[0].TextFrame.TextRange;
         string[] expected = [.. d.Get("paragraphs").Value.EnumerateArray().Select(x => x.GetString()!)];
@@ -22,7 +22,7 @@ internal sealed class PowerPointSmartArtTextCheck : ICheck<PowerPointGradeContex
             // Paragraph text keeps its trailing carriage return. Visible -1 is msoTrue, and bullet
             // type 1 is an unnumbered bullet.
             if (((string)p.Text).TrimEnd('\r') != expected[i] || (int)p.IndentLevel != 1 ||
-                (int)p.ParagraphFormat.Bullet.Visible != -1 || (int)p.ParagraphFormat.Bullet.Type != 1)
+                (int)p.ParagraphFormat.Bullet.Visible != (int)MsoTriState.msoTrue || (int)p.ParagraphFormat.Bullet.Type != 1)
                 return new(false, label, "元の文字・順番を保ち、すべての段落を箇条書きにしてください。");
         }
         return new(true, label, null);

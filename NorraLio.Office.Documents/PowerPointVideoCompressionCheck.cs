@@ -17,7 +17,7 @@ internal sealed class PowerPointVideoCompressionCheck : ICheck<PowerPointGradeCo
         List<dynamic> list = ctx.Shapes(JsonExt.Obj(d, "target")!.Value);
         // Exactly one matching shape must remain, with Type 16 and MediaType 3; a duplicate or
         // replaced shape fails here.
-        if (list.Count != 1 || (int)list[0].Type != 16 || (int)list[0].MediaType != 3) return new(false, label, "元のビデオを残して圧縮してください。");
+        if (list.Count != 1 || (int)list[0].Type != (int)MsoShapeType.msoMedia || (int)list[0].MediaType != 3) return new(false, label, "元のビデオを残して圧縮してください。");
         dynamic shape = list[0];
         dynamic format = shape.MediaFormat;
         int status = (int)format.ResamplingStatus;
