@@ -32,9 +32,9 @@ sealed class PowerPointCommentChecks : ICheck<PowerPointGradeContext> {
     if(slides.Count!=1)return new(false,label,"指定のスライドを削除しないでください。");
     var comments=Comments(ctx.Xml,id);
     // The object model and the saved XML must each hold exactly one comment with the given text.
-    if(d.Str("operation")=="add"){dynamic slideComments=((dynamic)slides[0]).Comments;return new((int)slideComments.Count==1&&(string)slideComments[1].Text==d.Str("text")&&comments.Count==1&&Text(comments[0])==d.Str("text"),label,"指定のスライドへ、指定された文字の新しいコメントを1件追加してください。返信や本文への入力ではありません。");}
+    if(d.Str("operation")=="add"){dynamic slideComments=slides[0].Comments;return new((int)slideComments.Count==1&&(string)slideComments[1].Text==d.Str("text")&&comments.Count==1&&Text(comments[0])==d.Str("text"),label,"指定のスライドへ、指定された文字の新しいコメントを1件追加してください。返信や本文への入力ではありません。");}
     // Any operation other than "add" is graded as deletion, which needs both views empty.
-    if(comments.Count!=0||(int)((dynamic)slides[0]).Comments.Count!=0)return new(false,label,"コメントを解決するだけでなく、スレッドを削除してください。");
+    if(comments.Count!=0||(int)slides[0].Comments.Count!=0)return new(false,label,"コメントを解決するだけでなく、スレッドを削除してください。");
     var package=OfficePackage.Open(ctx.Project.FilePath);
     // Each other slide's comments in the project file must remain with the same id and text.
     foreach(XElement otherSlide in package.Part("ppt/presentation.xml")!.Descendants(OfficePackage.P+"sldId")){int otherId=(int)otherSlide.Attribute("id")!;if(otherId==id)continue;var other=Comments(package,otherId);if(other.Count==0)continue;var remaining=Comments(ctx.Xml,otherId);foreach(var comment in other)if(!remaining.Any(a=>(string?)a.Attribute("id")==(string?)comment.Attribute("id")&&Text(a)==Text(comment)))return new(false,label,"指定されていないスライドのコメントは残してください。");}

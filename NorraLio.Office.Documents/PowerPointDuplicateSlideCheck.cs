@@ -18,7 +18,7 @@ internal sealed class PowerPointDuplicateSlideCheck : ICheck<PowerPointGradeCont
         var news = ctx.Slides(JsonSerializer.SerializeToElement(new { title = d.Str("title") }));
         // The copy must be the only slide with the new title, differ from the original, and sit at
         // the next index.
-        if (news.Count != 1 || (int)((dynamic)news[0]).SlideID == id || (int)((dynamic)news[0]).SlideIndex != (int)org.SlideIndex + 1)
+        if (news.Count != 1 || (int)news[0].SlideID == id || (int)news[0].SlideIndex != (int)org.SlideIndex + 1)
             return Fail("元のスライドのすぐ下に複製を置き、複製した方のタイトルを変更してください。");
         dynamic cur = news[0];
         if ((int)cur.CustomLayout.Index != (int)org.CustomLayout.Index || (int)cur.Design.Index != (int)org.Design.Index)

@@ -236,7 +236,7 @@ internal static class PowerPointMockChecks
             var jTarget = JsonExt.Obj(d, "target")!.Value;
             var shapes = ctx.Shapes(jTarget);
             if (shapes.Count != 1) return new Core.CheckResult(false, label, "指定の画像を確認してください。");
-            int id = (int)((dynamic)shapes[0]).Id;
+            int id = (int)shapes[0].Id;
             var xml = ctx.Xml.Part(ctx.SlidePart(JsonExt.Get(jTarget, "slideId")!.Value.GetInt32()))
                 .Descendants(P + "pic").SingleOrDefault(e => (int?)e.Element(P + "nvPicPr")?.Element(P + "cNvPr")?.Attribute("id") == id)?.Element(P + "spPr");
             var ln = xml?.Element(A + "ln");

@@ -9,13 +9,13 @@ sealed class PowerPointPlaceholderChartCheck : ICheck<PowerPointGradeContext> {
  static readonly XNamespace P=OfficePackage.P,A=OfficePackage.A,C="http://schemas.openxmlformats.org/drawingml/2006/chart",R="http://schemas.openxmlformats.org/officeDocument/2006/relationships",S="http://schemas.openxmlformats.org/spreadsheetml/2006/main";
  public CheckResult Run(PowerPointGradeContext ctx,JsonElement d,string label){
   var target=d.Obj("target").Value;var shapes=ctx.Shapes(target);
-  if(shapes.Count!=1||(int)((dynamic)shapes[0]).HasChart==0)return Fail(label,"指定のコンテンツのプレースホルダーからグラフを挿入してください。");
-  dynamic chart=((dynamic)shapes[0]).Chart;var hide=d.Get("hideTitleLegend")?.GetBoolean()??true;
+  if(shapes.Count!=1||(int)shapes[0].HasChart==0)return Fail(label,"指定のコンテンツのプレースホルダーからグラフを挿入してください。");
+  dynamic chart=shapes[0].Chart;var hide=d.Get("hideTitleLegend")?.GetBoolean()??true;
   // 51 is the ChartType value this check accepts as a clustered column chart.
   if((int)chart.ChartType!=51||(hide&&Convert.ToBoolean(chart.HasTitle))||(hide&&Convert.ToBoolean(chart.HasLegend)))
    return Fail(label,hide?"集合縦棒グラフにして、タイトルと凡例を非表示にしてください。":"集合縦棒グラフにしてください。");
   var part=ctx.SlidePart(target.Get("slideId").Value.GetInt32());
-  int id=(int)((dynamic)shapes[0]).Id;var frame=ctx.Xml.Part(part).Descendants(P+"graphicFrame").Single(e=>(int?)e.Element(P+"nvGraphicFramePr")?.Element(P+"cNvPr")?.Attribute("id")==id);
+  int id=(int)shapes[0].Id;var frame=ctx.Xml.Part(part).Descendants(P+"graphicFrame").Single(e=>(int?)e.Element(P+"nvGraphicFramePr")?.Element(P+"cNvPr")?.Attribute("id")==id);
   var cId=ctx.Xml.RelatedPart(part,(string)frame.Descendants(C+"chart").Single().Attribute(R+"id"));var chartPart=ctx.Xml.Part(cId);var series=chartPart.Descendants(C+"ser").ToList();
   var rows=d.Get("rows").Value.EnumerateArray().Select(v=>v.EnumerateArray().Select(c=>c.GetString()).ToArray()).ToArray();
   if(series.Count!=1)return Fail(label,"表の1系列だけを使用し、不要な系列は削除してください。");

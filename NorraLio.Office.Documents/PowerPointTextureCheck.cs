@@ -12,8 +12,8 @@ internal sealed class PowerPointTextureCheck : ICheck<PowerPointGradeContext>
 
     public CheckResult Run(PowerPointGradeContext ctx, JsonElement d, string label)
     {
-        var slide = (int)d.Get("slideId")!.Value.GetInt32();
-        var preset = (int)d.Get("preset")!.Value.GetInt32();
+        var slide = d.Get("slideId")!.Value.GetInt32();
+        var preset = d.Get("preset")!.Value.GetInt32();
         // Exactly one slide must match the requested id; none or several both fail the check.
         if (ctx.Slides(JsonSerializer.SerializeToElement(new { slideId = slide })).Count != 1) return new(false, label, "背景を設定するスライドがありません。");
         Texture? actual = ReadTexture(ctx.Xml, ctx.SlidePart(slide));

@@ -63,7 +63,7 @@ internal sealed record WordBuildingBlockState
                 // Prefer the template Word has loaded from the copy's path; otherwise fall back to
                 // the template attached to the opened copy.
                 var savedTemplate = (object?)FindPath(app, copy.CopyPath) ?? (object?)openedDocument.AttachedTemplate;
-                var expected = (List<(Entry, object)>)Entries(savedTemplate!);
+                var expected = Entries(savedTemplate!);
                 var allowed = expected.GroupBy(e => e.Item1).ToDictionary(g => g.Key, g => g.Count());
                 var observed = new Dictionary<Entry, int>();
                 var blockEntries = saved.BuildingBlockEntries;

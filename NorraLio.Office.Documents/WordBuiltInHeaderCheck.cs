@@ -73,10 +73,10 @@ internal sealed class WordBuiltInHeaderCheck : ICheck<WordGradeContext>
         var expected = JsonNode.Parse(d.GetProperty("drawing").GetRawText())!;
         // Word collections are 1-based; every section must pass, and the first failure returns its
         // hint.
-        for (int index = 1; index <= (int)((dynamic)ctx.Document).Sections.Count; index++)
+        for (int index = 1; index <= (int)ctx.Document.Sections.Count; index++)
         {
             // Index 1 selects the section's primary header.
-            var header = ((dynamic)((dynamic)ctx.Document).Sections[index]).Headers[1];
+            var header = ctx.Document.Sections[index].Headers[1];
             if (!(bool)header.Exists)
                 return new CheckResult(false, label, "ファセット（偶数ページ）のヘッダーを挿入してください。");
             var package = OfficePackage.FromWord((string)header.Range.WordOpenXML);

@@ -334,7 +334,7 @@ internal static class WordExpertXml
     {
         // A COM error other than a busy one is read as unchanged. Busy errors propagate, so the
         // caller can retry.
-        try { return !(bool)((dynamic)ctx.Application).NormalTemplate.Saved; }
+        try { return !(bool)ctx.Application.NormalTemplate.Saved; }
         catch (System.Runtime.InteropServices.COMException ex) when (!CheckRegistry<object>.IsBusy(ex)) { return false; }
     }
 }

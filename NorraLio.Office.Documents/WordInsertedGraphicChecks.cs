@@ -10,8 +10,7 @@ namespace NorraLio.Office.Documents;
 
 internal sealed class WordInsertedGraphicChecks : ICheck<WordGradeContext> {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label) {
-        JsonElement? t = JsonExt.Obj(d, "target");
-        var ranges = ctx.Ranges(t.Value);
+        var ranges = ctx.Ranges(JsonExt.Obj(d, "target").Value);
         if (ranges.Count != 1) return F("挿入先の見出しと段落を確認してください。");
         dynamic target = ranges[0];
         var empty = new System.Collections.Generic.List<(int, object)>();

@@ -28,7 +28,7 @@ internal sealed class WordMacroCopyCheck : ICheck<WordGradeContext>
             // writes to a file path and needs the target to exist on disk.
             doc.SaveAs2(FileName: temp, FileFormat: 13, AddToRecentFiles: false);
             foreach (var name in names)
-                app.OrganizerCopy(Source: (string)((dynamic)ctx.Document!).FullName, Destination: temp, Name: name, Object: 3);
+                app.OrganizerCopy(Source: (string)ctx.Document.FullName, Destination: temp, Name: name, Object: 3);
             // Copied modules live only in the open document until it is saved, so the saved file
             // is the one that is read back.
             doc.Save();
@@ -46,14 +46,14 @@ internal sealed class WordMacroCopyCheck : ICheck<WordGradeContext>
                 finally { NativeOffice.Release(ref copy); }
             }
             app.DisplayAlerts = alerts;
-            ((dynamic)ctx.Document!).Activate();
+            ctx.Document.Activate();
             if (File.Exists(temp)) File.Delete(temp);
         }
     }
 
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
     {
-        var doc = (dynamic)ctx.Document!;
+        var doc = ctx.Document;
         if (!(bool)doc.HasVBProject)
             return new CheckResult(false, label, "指定文書のマクロをコピーしてください。");
         var snapshot = VbaProject.ReadModules(OfficePackage.Open(

@@ -74,8 +74,7 @@ internal sealed record WordMailMergeState
             // Word could not enumerate recipient checkboxes. If the intrinsic
             // recipient data part exists, keep the strict failure rather than
             // dropping a checked/excluded recipient state.
-            string mergeXml = (string)document.WordOpenXML;
-            if (XDocument.Parse(mergeXml).Descendants()
+            if (XDocument.Parse((string)document.WordOpenXML).Descendants()
                     .Any(e => e.Name.LocalName == "recipientData"))
             {
                 throw new InvalidOperationException(
@@ -94,7 +93,7 @@ internal sealed record WordMailMergeState
         }
         EnsureSuspendable(included);
 
-        var captured = new WordMailMergeState
+        return new WordMailMergeState
         {
             Source = (string)source.Name,
             Connection = (string)source.ConnectString,
@@ -107,7 +106,6 @@ internal sealed record WordMailMergeState
             ViewCodes = (int)mergeRoot.ViewMailMergeFieldCodes,
             Included = included,
         };
-        return captured;
     }
 
     internal static void EnsureSuspendable(bool[]? included)

@@ -144,7 +144,7 @@ internal static class WordOutsideRange
                 app.DisplayAlerts = enabled;
                 // Opening the copy can take focus, so the learner's document is activated again
                 // when Word is on screen.
-                if ((bool)app.Visible) ((dynamic)ctx.Document).Activate();
+                if ((bool)app.Visible) ctx.Document.Activate();
                 // Delete failures are ignored so that cleanup never hides the result or the
                 // exception from use.
                 try { File.Delete(copy); } catch (IOException) { } catch (UnauthorizedAccessException) { }
