@@ -61,10 +61,10 @@ internal sealed class PowerPointCopiedLayoutCheck : ICheck<PowerPointGradeContex
         // Runs in reverse so children are removed before their parents are tested, letting emptied
         // parents go too. Only ext entries of an extLst go; a:ext in a:xfrm holds the size.
         foreach (var e in c.Descendants().Reverse().ToList()) if (!e.HasElements && String.IsNullOrEmpty(e.Value) && (e.Name.LocalName == "extLst" || e.Name.LocalName == "ext" && e.Parent?.Name.LocalName == "extLst" || !e.HasAttributes && (e.Name.LocalName is "rPr" or "defRPr" or "endParaRPr" or "pPr" || e.Name.Namespace == a && Regex.IsMatch(e.Name.LocalName, "^lvl[1-9]pPr$")))) e.Remove();
-        return Tx(c).ToString(SaveOptions.DisableFormatting);
+        return SortAttributes(c).ToString(SaveOptions.DisableFormatting);
     }
     // Sort element attributes so their order does not affect the comparison.
-    internal static XElement Tx(XElement node) => new(node.Name,
+    internal static XElement SortAttributes(XElement node) => new(node.Name,
         node.Attributes().OrderBy(v => v.Name.ToString()).Select(v => new XAttribute(v)),
-        node.Nodes().Select(n => n is XElement e ? Tx(e) : n is XText t ? new XText(t.Value) : n));
+        node.Nodes().Select(n => n is XElement e ? SortAttributes(e) : n is XText t ? new XText(t.Value) : n));
 }

@@ -30,10 +30,10 @@ internal sealed class PowerPointZoomCheck : ICheck<PowerPointGradeContext>
             // summary must sit on a newly added slide.
             var expectedSlideIds=OfficePackage.Open(ctx.Project.FilePath).Part("ppt/presentation.xml").Root!.Element(P+"sldIdLst")!.Elements(P+"sldId").Select(e=>(int)e.Attribute("id")!).ToHashSet();
             var actualSlideIds=pres.Root!.Element(P+"sldIdLst")!.Elements(P+"sldId").Select(e=>(int)e.Attribute("id")!).ToHashSet();
-            var setup=ctx.Slides(JsonSerializer.SerializeToElement(new{slideId=d.Get("before")!.Value.GetInt32()}));
+            var beforeSlides=ctx.Slides(JsonSerializer.SerializeToElement(new{slideId=d.Get("before")!.Value.GetInt32()}));
             // SlideIndex is 1-based like the loop index i. The summary's index plus one must equal
             // the "before" slide's index.
-            return new(setup.Count==1&&summary.Index+1==(int)setup[0].SlideIndex&&expectedSlideIds.IsSubsetOf(actualSlideIds)&&!expectedSlideIds.Contains(summary.Hosting),label,"元のスライドを残し、指定スライドの直前に新しいサマリーズームを挿入してください。");
+            return new(beforeSlides.Count==1&&summary.Index+1==(int)beforeSlides[0].SlideIndex&&expectedSlideIds.IsSubsetOf(actualSlideIds)&&!expectedSlideIds.Contains(summary.Hosting),label,"元のスライドを残し、指定スライドの直前に新しいサマリーズームを挿入してください。");
         }
         var host=ctx.Slides(d.Obj("target")!.Value);if(host.Count!=1)return Bad("指定スライドを確認してください。");
         var p=ctx.Xml.Part(ctx.SlidePart((int)host[0].SlideID));

@@ -34,11 +34,11 @@ internal sealed class WordHiddenTextCheck:ICheck<WordGradeContext> {
     // Index 3 of the built-in properties is compared with dc:creator; an empty original creator
     // skips this check.
     if(!string.IsNullOrEmpty(creator)&&(string)ctx.Document.BuiltInDocumentProperties[3].Value!=creator) return Fail("ドキュメントのプロパティや個人情報まで削除しないでください。");
-    var fix=original.Names.Where(n=>n.StartsWith("customXml/item",StringComparison.Ordinal)&&!n.Contains("Props",StringComparison.Ordinal)&&n.EndsWith(".xml",StringComparison.Ordinal)).Select(n=>original.Part(n).Root!).ToList();
+    var originalParts=original.Names.Where(n=>n.StartsWith("customXml/item",StringComparison.Ordinal)&&!n.Contains("Props",StringComparison.Ordinal)&&n.EndsWith(".xml",StringComparison.Ordinal)).Select(n=>original.Part(n).Root!).ToList();
     var current=ctx.Xml.Names.Where(n=>n.StartsWith("customXml/item",StringComparison.Ordinal)&&!n.Contains("Props",StringComparison.Ordinal)&&n.EndsWith(".xml",StringComparison.Ordinal)).Select(n=>ctx.Xml.Part(n).Root!).ToList();
     // Parts are matched by canonical form, so attribute order and namespace declarations do not
     // matter, and part numbering may change.
-    if(fix.Any(e=>!current.Any(c=>Canonical(c)==Canonical(e)))) return Fail("カスタムXMLデータを削除しないでください。");
+    if(originalParts.Any(e=>!current.Any(c=>Canonical(c)==Canonical(e)))) return Fail("カスタムXMLデータを削除しないでください。");
     return new(true,label);
   }
   private static string VisibleText(XElement paragraph,string text,XNamespace w){

@@ -18,11 +18,11 @@ public sealed partial class WordHost : IOfficeHost, IDisposable
   {
     try
     {
-      dynamic o = ((dynamic)_app!).Options;
+      dynamic options = ((dynamic)_app!).Options;
       // Setting the opposite value first makes the final assignment a real change, so the ribbon
       // refreshes even when the option already holds the requested value.
-      o.ShowDevTools = !shown;
-      o.ShowDevTools = shown;
+      options.ShowDevTools = !shown;
+      options.ShowDevTools = shown;
     }
     catch (Exception ex) { AppPaths.Log($"開発タブの表示: {ex.Message}"); }
   }

@@ -37,7 +37,7 @@ internal sealed class WordIndexChecks : ICheck<WordGradeContext> {
         List<Entry> entries,
         string indexText,
         IEnumerable<string> names) {
-        var mine = new Dictionary<string, SortedSet<int>>(StringComparer.Ordinal);
+        var pagesByName = new Dictionary<string, SortedSet<int>>(StringComparer.Ordinal);
         dynamic view = ctx.Document.Windows[1].View;
         bool showAll = view.ShowAll;
         bool hiddenText = view.ShowHiddenText;
@@ -57,7 +57,7 @@ internal sealed class WordIndexChecks : ICheck<WordGradeContext> {
                 foreach (Entry entry in entries.Where(e => e.Name == name && e.Plain)) {
                     pages.Add((int)((dynamic)entry.Field).Code.Information(1));
                 }
-                mine[name] = pages;
+                pagesByName[name] = pages;
             }
         } finally {
             // Each setting is written back only if it now differs from what it was on entry, and
@@ -71,7 +71,7 @@ internal sealed class WordIndexChecks : ICheck<WordGradeContext> {
         }
 
         var lines = indexText.Split('\r').Select(s => s.Trim('\u0013', '\u0014', '\u0015', '\f', ' ')).ToList();
-        foreach (KeyValuePair<string, SortedSet<int>> pair in mine) {
+        foreach (KeyValuePair<string, SortedSet<int>> pair in pagesByName) {
             var (name, pages) = (pair.Key, pair.Value);
             // Only the first line that starts with the name and is followed by a comma or tab and
             // a page list is used. A missing line counts as wrong pages.

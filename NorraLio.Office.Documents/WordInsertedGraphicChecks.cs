@@ -46,22 +46,22 @@ internal sealed class WordInsertedGraphicChecks : ICheck<WordGradeContext> {
             // embedded one.
             string? rid = visible[empty[0].Item1 - 1].Descendants(OfficePackage.A + "blip").SingleOrDefault()?.Attribute(r + "embed")?.Value;
             if (rid is null) return F("外部ファイルへのリンクではなく、画像を文書に挿入してください。");
-            byte[] saved = ctx.Xml.BinaryPart(ctx.Xml.RelatedPart("word/document.xml", rid));
-            byte[] actual = File.ReadAllBytes(Path.Combine(ctx.Project.Folder, picture));
+            byte[] embedded = ctx.Xml.BinaryPart(ctx.Xml.RelatedPart("word/document.xml", rid));
+            byte[] expected = File.ReadAllBytes(Path.Combine(ctx.Project.Folder, picture));
             // Comparing hashes means the embedded bytes must match the supplied file exactly. A
             // re-encoded copy of the picture fails.
-            if (!SHA256.HashData(saved).SequenceEqual(SHA256.HashData(actual))) return F("指定された画像ファイルを使用してください。");
+            if (!SHA256.HashData(embedded).SequenceEqual(SHA256.HashData(expected))) return F("指定された画像ファイルを使用してください。");
             return new CheckResult(true, label, null);
         }
         if ((int)((dynamic)o).HasSmartArt == 0) return F("指定されたSmartArtを挿入してください。");
         dynamic sa = ((dynamic)o).SmartArt;
         if ((string)sa.Layout.Name != JsonExt.Str(d, "layout")) return F("SmartArtのレイアウトを確認してください。");
-        var nodes = JsonExt.Get(d, "nodes"); var xmlNodes = nodes.Value.EnumerateArray().ToList();
-        if ((int)sa.AllNodes.Count != xmlNodes.Count) return F("SmartArtの項目の数を確認してください。");
-        for (int i = 0; i < xmlNodes.Count; i++) {
+        var expectedNodes = JsonExt.Get(d, "nodes").Value.EnumerateArray().ToList();
+        if ((int)sa.AllNodes.Count != expectedNodes.Count) return F("SmartArtの項目の数を確認してください。");
+        for (int i = 0; i < expectedNodes.Count; i++) {
             string text = (string)sa.AllNodes[i + 1].TextFrame2.TextRange.Text;
             // Every node must be at level 1 and appear in the same order as the expected list.
-            if (text != xmlNodes[i].GetString() || (int)sa.AllNodes[i + 1].Level != 1) return F("SmartArtの項目・順番・階層を確認してください。");
+            if (text != expectedNodes[i].GetString() || (int)sa.AllNodes[i + 1].Level != 1) return F("SmartArtの項目・順番・階層を確認してください。");
         }
         return new CheckResult(true, label, null);
 

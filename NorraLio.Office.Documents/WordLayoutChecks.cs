@@ -25,10 +25,10 @@ internal static class WordLayoutChecks
         public CheckResult Run(WordGradeContext ctx,JsonElement def,string label)
         {
             var ranges=ctx.Ranges(def.Obj("target")!.Value);if(ranges.Count!=1)return new(false,label,"書式をクリアする文字列を確認してください。");
-            dynamic r=ranges[0];var d=ctx.Document.Styles[-1].Font;
+            dynamic r=ranges[0];var defaultFont=ctx.Document.Styles[-1].Font;
             // The cleared text must match the font of Styles[-1] for every flat property. Dotted
             // properties are left out here because the next line checks effects directly.
-            foreach(var p in FontProperties.Where(p=>!p.Contains('.')))if(!NativeOffice.Equal(NativeOffice.Get(r.Font,p),JsonSerializer.SerializeToElement((object)NativeOffice.Get(d,p)),.01))return new(false,label,"斜体・下線・色など、対象の文字書式をすべてクリアしてください。");
+            foreach(var p in FontProperties.Where(p=>!p.Contains('.')))if(!NativeOffice.Equal(NativeOffice.Get(r.Font,p),JsonSerializer.SerializeToElement((object)NativeOffice.Get(defaultFont,p)),.01))return new(false,label,"斜体・下線・色など、対象の文字書式をすべてクリアしてください。");
             // Beyond the flat font properties, leftover effects fail the check: shadow, 3D depth,
             // outline line, a non-solid or transparent fill, glow, reflection, or a bevel other
             // than -2 or 1 on top or bottom.

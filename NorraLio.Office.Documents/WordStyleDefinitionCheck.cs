@@ -120,9 +120,9 @@ internal sealed class WordStyleDefinitionCheck : ICheck<WordGradeContext>
             }
         }
         // 表なら、指定の見出しの後のすべての表にスタイルを適用していること。
-        if (d.Obj("tablesAfter") is { } u)
+        if (d.Obj("tablesAfter") is { } tablesAfter)
         {
-            string heading = u.Str("heading")!;
+            string heading = tablesAfter.Str("heading")!;
             // Only direct children of the body are scanned, so tables nested in other tables or
             // cells are not counted.
             var elems = body.Elements().ToList();
@@ -134,7 +134,7 @@ internal sealed class WordStyleDefinitionCheck : ICheck<WordGradeContext>
             var tables = elems.Skip(at + 1).Where(x => x.Name == w + "tbl").ToList();
             // The table count checks the spec against the document, so a mismatch throws instead
             // of grading.
-            if (tables.Count != u.Get("count")!.Value.GetInt32())
+            if (tables.Count != tablesAfter.Get("count")!.Value.GetInt32())
             {
                 throw new InvalidDataException("見出しの後の表の数が想定と違います。");
             }

@@ -40,28 +40,28 @@ internal sealed class WordTableChecks : ICheck<WordGradeContext>
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
     {
         CheckResult Bad(string reason)=>new(false,label,reason);
-        var rows=Blocks(ctx,d); var originals=rows.Where(e=>e.Name==W+"tbl").ToList();
+        var blocks=Blocks(ctx,d); var tables=blocks.Where(e=>e.Name==W+"tbl").ToList();
         // A heading that is found but has nothing under it still fails.
-        if(rows.Count==0) return Bad("対象の見出しと表の位置を確認してください。");
+        if(blocks.Count==0) return Bad("対象の見出しと表の位置を確認してください。");
         // In paragraph mode the result is decided here. No table may remain, and the non-empty
         // paragraph texts must equal the expected list in order.
-        if(d.Get("paragraphs") is {} ps){var per=rows.Where(e=>e.Name==W+"p").Select(Text).Where(s=>s.Length>0).ToArray();var exp=ps.EnumerateArray().Select(e=>e.GetString()).ToArray();return new(originals.Count==0&&per.SequenceEqual(exp),label,"表を解除する範囲・区切り文字・文字列の内容を確認してください。");}
+        if(d.Get("paragraphs") is {} ps){var per=blocks.Where(e=>e.Name==W+"p").Select(Text).Where(s=>s.Length>0).ToArray();var exp=ps.EnumerateArray().Select(e=>e.GetString()).ToArray();return new(tables.Count==0&&per.SequenceEqual(exp),label,"表を解除する範囲・区切り文字・文字列の内容を確認してください。");}
         // With allowSplit, exactly two tables are accepted whatever tableCount says.
-        int n=d.Get("tableCount")?.GetInt32()??1; if(originals.Count!=n && !(d.Bool("allowSplit")==true && originals.Count==2)) return Bad("指定された範囲の表の数を確認してください。");
-        var tableRows=originals.SelectMany(t=>t.Elements(W+"tr")).ToList();
+        int n=d.Get("tableCount")?.GetInt32()??1; if(tables.Count!=n && !(d.Bool("allowSplit")==true && tables.Count==2)) return Bad("指定された範囲の表の数を確認してください。");
+        var tableRows=tables.SelectMany(t=>t.Elements(W+"tr")).ToList();
         if(d.Get("rowCount") is {} rc && tableRows.Count!=rc.GetInt32()) return Bad("分割・結合の対象と、表全体の行数を確認してください。");
-        if(d.Bool("noTextOutsideTable")==true){ if(rows.Any(e=>e.Name==W+"p"&&Text(e).Length>0))return Bad("変換前の文字列が表の外にも残っています。指定の5段落を表に変換してください。");}
+        if(d.Bool("noTextOutsideTable")==true){ if(blocks.Any(e=>e.Name==W+"p"&&Text(e).Length>0))return Bad("変換前の文字列が表の外にも残っています。指定の5段落を表に変換してください。");}
         if(d.Get("matrix") is {} m){ var expected=m.EnumerateArray().Select(r=>r.EnumerateArray().Select(c=>c.GetString()).ToArray()).ToArray(); if(tableRows.Count!=expected.Length || tableRows.Where((row,i)=>!row.Elements(W+"tc").Select(Text).SequenceEqual(expected[i])).Any())return Bad("行数・列数、見出しを含めた範囲、各行の内容と順序を確認してください。");}
         // This passes only when the named cell restarts a merge, the cell below continues it, and
         // the row after does not continue it, so exactly two cells are merged. A vMerge element
         // with no val counts as "continue".
         if(d.Get("verticalMerge") is {} mg){ var merge=mg; var rs=tableRows.Select(r=>r.Elements(W+"tc").ToList()).ToList(); int k=rs.FindIndex(r=>r.Any(c=>Text(c)==merge.Str("text"))); if(k<0 || k+1>=rs.Count || rs[k].Count!=2 || rs[k+1].Count!=2) return Bad("結合するセルの位置と方向を確認してください。"); var next=rs[k+1][0].Element(W+"tcPr")?.Element(W+"vMerge"); var after=k+2<rs.Count?rs[k+2][0].Element(W+"tcPr")?.Element(W+"vMerge"):null; if(!(Text(rs[k][0])==merge.Str("text") && Value(rs[k][0],"vMerge")=="restart" && next!=null && ((string?)next.Attribute(W+"val")??"continue")=="continue" && (after==null || ((string?)after.Attribute(W+"val")??"continue")!="continue"))) return Bad("指定のセルとその下のセルだけを縦方向に結合してください。");}
         if(d.Get("splitCell") is {} sp){ var split=sp; var rs=tableRows.Select(r=>r.Elements(W+"tc").ToList()).ToList(); int k=rs.FindIndex(r=>r.Any(c=>Text(c)==split.Str("top"))); if(!(k>=0 && k+1<rs.Count && rs[k].Count==2 && rs[k+1].Count==2 && Text(rs[k][0])==split.Str("top") && Text(rs[k+1][0])==split.Str("bottom") && rs[k][0].Element(W+"tcPr")?.Element(W+"vMerge")==null && rs[k+1][0].Element(W+"tcPr")?.Element(W+"vMerge")==null)) return Bad("1列・2行に分割し、下のセルに指定の文字を入力してください。");}
-        if(d.Str("splitAt") is {} splitAt && !(originals.Count==2 && originals[0].Elements(W+"tr").Count()==d.Get("firstRows")!.Value.GetInt32() && originals[1].Elements(W+"tr").Count()==d.Get("secondRows")!.Value.GetInt32() && Text(originals[1].Element(W+"tr")!.Element(W+"tc")!)==splitAt))return Bad("分割後の表の先頭行と、上下それぞれの行数を確認してください。");
+        if(d.Str("splitAt") is {} splitAt && !(tables.Count==2 && tables[0].Elements(W+"tr").Count()==d.Get("firstRows")!.Value.GetInt32() && tables[1].Elements(W+"tr").Count()==d.Get("secondRows")!.Value.GetInt32() && Text(tables[1].Element(W+"tr")!.Element(W+"tc")!)==splitAt))return Bad("分割後の表の先頭行と、上下それぞれの行数を確認してください。");
         // A tblHeader element without val, or with any value other than 0/false/off, means the
         // header repeats. Only row 0 may carry it.
         if(d.Bool("repeatHeaderOnly")==true){ for(int j=0;j<tableRows.Count;j++){var head=tableRows[j].Element(W+"trPr")?.Element(W+"tblHeader"); if((head!=null && !new[]{"0","false","off"}.Contains((string?)head.Attribute(W+"val")))!=(j==0))return Bad("タイトル行だけを各ページに繰り返す設定にしてください。");}}
-        var ranges=Tables(ctx,d); if(ranges.Count!=originals.Count)return Bad("見出しの下にある対象の表を特定できません。");
+        var ranges=Tables(ctx,d); if(ranges.Count!=tables.Count)return Bad("見出しの下にある対象の表を特定できません。");
         foreach(dynamic table in ranges){
             if(d.Obj("properties") is {} p){CheckResult q=WordChecks.Properties((object)table,d,label); if(!q.Ok)return q;}
             if(d.Obj("rowProperties") is {} wp) for(int i=1;i<=(int)table.Rows.Count;i++) if(!Match(table.Rows[i],wp))return Bad("表全体の行の高さと、高さの種類を確認してください。");
