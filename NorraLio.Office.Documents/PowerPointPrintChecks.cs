@@ -5,7 +5,7 @@ using NorraLio.Core;
 
 namespace NorraLio.Office.Documents;
 
-/// <summary>印刷設定値比較（dump の printing 要素）。</summary>
+/// <summary>印刷設定値比較。</summary>
 internal sealed class PowerPointPrintChecks : ICheck<PowerPointGradeContext>
 {
     public CheckResult Run(PowerPointGradeContext ctx, JsonElement d, string label)

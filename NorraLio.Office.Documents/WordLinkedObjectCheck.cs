@@ -8,7 +8,7 @@ using System.Text.Json;
 using NorraLio.Core;
 
 /// <summary>
-/// リンク付きオブジェクト挿入（中級 word_linked_object）の採点。
+/// リンク付きオブジェクト挿入の採点。
 /// 課題定義の source（素材文書のファイル名）がリンク先になっているかを確認する。
 /// </summary>
 internal sealed class WordLinkedObjectCheck : ICheck<WordGradeContext>

@@ -58,11 +58,9 @@ internal sealed record WordMailMergeState
                 for (int record = 1; record <= count; record++)
                 {
                     source.ActiveRecord = record;
-                    /// <summary>
-                    /// Each record counts as included only when Word really moved to it; a record
-                    /// that cannot be activated is stored as unchecked, so it never counts as
-                    /// included.
-                    /// </summary>
+                    // Each record counts as included only when Word really moved to it; a record
+                    // that cannot be activated is stored as unchecked, so it never counts as
+                    // included.
                     included[record - 1] =
                         (int)source.ActiveRecord == record &&
                         (bool)source.Included;
