@@ -136,8 +136,8 @@ internal static class PowerPointMockChecks
             double slideH = (float)ctx.Presentation.PageSetup.SlideHeight;
             double slideW = (float)ctx.Presentation.PageSetup.SlideWidth;
             int slideId = JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "slideId")!.Value.GetInt32();
-            var ext = PowerPointMockChecks.OriginalFrames(ctx, slideId)[JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "shapeId")!.Value.GetInt32()];
-            double k = s.Width / ext.W;
+            var original = PowerPointMockChecks.OriginalFrames(ctx, slideId)[JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "shapeId")!.Value.GetInt32()];
+            double k = s.Width / original.W;
             float y = (float)s.Top;
             double bottom = y + (float)s.Height;
             // A zero crop means the picture was only moved or resized, not cropped.
@@ -151,11 +151,11 @@ internal static class PowerPointMockChecks
             // The scale must equal either the fit-to-slide factor or 1. Example: a 1280 x 720
             // slide gives min(1.3333, 1.3333) = 1.3333.
             if ((Math.Abs(k - Math.Min(slideW / 960, slideH / 540)) > 0.01 && Math.Abs(k - 1) > 0.01) ||
-                Math.Abs((float)s.Left - ((slideW - 960 * k) / 2 + ext.X * k)) > 1)
+                Math.Abs((float)s.Left - ((slideW - 960 * k) / 2 + original.X * k)) > 1)
                 return new Core.CheckResult(false, label, "画像の幅や左右の位置は変えないでください。");
             // Top must stay at its scaled original position, so the only way to reach the bottom
             // edge is the bottom crop.
-            if (Math.Abs((float)s.Top - ((slideH - 540 * k) / 2 + ext.Y * k)) > 1)
+            if (Math.Abs((float)s.Top - ((slideH - 540 * k) / 2 + original.Y * k)) > 1)
                 return new Core.CheckResult(false, label, "画像を移動せずに、下側をトリミングしてスライドの下端に合わせてください。");
             return new Core.CheckResult(true, label);
         }

@@ -20,20 +20,20 @@ internal sealed class WordRestrictionCheck : ICheck<WordGradeContext>
         XNamespace w = WordExpertXml.W;
         // A missing settings part and a missing documentProtection element are treated alike, as
         // no restriction set.
-        XElement? p = actual.Part("word/settings.xml")?.Root?.Element(w + "documentProtection");
-        if (p is null)
+        XElement? protection = actual.Part("word/settings.xml")?.Root?.Element(w + "documentProtection");
+        if (protection is null)
         {
             return "〈編集の制限〉の設定がありません。";
         }
         // 保護は開始しない（enforcement がオンなら不合格）。
-        if (WordExpertXml.OnAttribute(p.Attribute(w + "enforcement")))
+        if (WordExpertXml.OnAttribute(protection.Attribute(w + "enforcement")))
         {
             return "文書の保護を開始しています。問題の指示どおり、文書は保護しないでください。";
         }
         // ユーザーに許可する編集の種類（w:edit）は、指定があればそれと一致すること。
         string? edit = d.Str("edit");
         // When the spec gives no edit value, any w:edit value, or none, passes.
-        if (edit is not null && (string?)p.Attribute(w + "edit") != edit)
+        if (edit is not null && (string?)protection.Attribute(w + "edit") != edit)
         {
             return "〈ユーザーに許可する編集の種類を指定する〉で、指定の種類（コメント）を選んでください。";
         }
@@ -43,7 +43,7 @@ internal sealed class WordRestrictionCheck : ICheck<WordGradeContext>
         {
             return null;
         }
-        if (!WordExpertXml.OnAttribute(p.Attribute(w + "formatting")))
+        if (!WordExpertXml.OnAttribute(protection.Attribute(w + "formatting")))
         {
             return "〈利用可能な書式を制限する〉にチェックがありません。";
         }
@@ -94,9 +94,9 @@ internal sealed class WordRestrictionCheck : ICheck<WordGradeContext>
             return WordExpertXml.On(own);
         }
         XElement? ls = WordExpertXml.Styles(pkg)?.Element(w + "latentStyles");
-        XElement? ex = ls?.Elements(w + "lsdException").FirstOrDefault(e =>
+        XElement? lsdException = ls?.Elements(w + "lsdException").FirstOrDefault(e =>
             string.Equals((string?)e.Attribute(w + "name"), name, StringComparison.OrdinalIgnoreCase));
-        if (ex?.Attribute(w + "locked") is { } indiv)
+        if (lsdException?.Attribute(w + "locked") is { } indiv)
         {
             return WordExpertXml.OnAttribute(indiv);
         }
