@@ -44,8 +44,8 @@ internal sealed class PowerPointHighlighterCheck : ICheck<PowerPointGradeContext
         {
             string? rid = (string?)cp.Attribute(R + "id");
             if (rid is null) continue;
-            var cc = ctx.Xml.Part(ctx.Xml.RelatedPart(slide, rid));
-            if (cc is null) continue;
+            var inkPart = ctx.Xml.Part(ctx.Xml.RelatedPart(slide, rid));
+            if (inkPart is null) continue;
             var xfrm = cp.Element(P14 + "xfrm");
             var off = xfrm?.Element(OfficePackage.A + "off");
             var ext = xfrm?.Element(OfficePackage.A + "ext");
@@ -59,7 +59,7 @@ internal sealed class PowerPointHighlighterCheck : ICheck<PowerPointGradeContext
 
             // Each brush is read on its own, since an ink part with several brushes repeats the
             // property names; one brush with the right pen is enough.
-            bool pen = cc.Descendants(Ink + "brush").Any(brush =>
+            bool pen = inkPart.Descendants(Ink + "brush").Any(brush =>
             {
                 var props = brush.Descendants(Ink + "brushProperty").ToDictionary(
                     e => (string?)e.Attribute("name") ?? "", e => (string?)e.Attribute("value") ?? "");

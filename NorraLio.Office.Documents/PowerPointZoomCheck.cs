@@ -36,8 +36,8 @@ internal sealed class PowerPointZoomCheck : ICheck<PowerPointGradeContext>
             return new(beforeSlides.Count==1&&summary.Index+1==(int)beforeSlides[0].SlideIndex&&expectedSlideIds.IsSubsetOf(actualSlideIds)&&!expectedSlideIds.Contains(summary.Hosting),label,"元のスライドを残し、指定スライドの直前に新しいサマリーズームを挿入してください。");
         }
         var host=ctx.Slides(d.Obj("target")!.Value);if(host.Count!=1)return Bad("指定スライドを確認してください。");
-        var p=ctx.Xml.Part(ctx.SlidePart((int)host[0].SlideID));
-        var zooms=p.Descendants(Section+"sectionZmObj").ToList();
+        var slide=ctx.Xml.Part(ctx.SlidePart((int)host[0].SlideID));
+        var zooms=slide.Descendants(Section+"sectionZmObj").ToList();
         var links=d.Get("links")!.Value.EnumerateArray().ToArray();
         if(zooms.Count!=links.Length)return Bad("指定のセクションズームを不足・重複なく挿入してください。");
         foreach(var link in links)
@@ -45,7 +45,7 @@ internal sealed class PowerPointZoomCheck : ICheck<PowerPointGradeContext>
             var zoom=zooms.Where(z=>sectionSlide(z)==link.Get("slideId")!.Value.GetInt32()).ToList();
             // The caption is matched by the shape's concatenated text runs and must equal the link
             // text exactly.
-            var title=p.Descendants(P+"sp").Where(s=>string.Concat(s.Descendants(A+"t").Select(t=>t.Value))==link.Str("text")).ToList();
+            var title=slide.Descendants(P+"sp").Where(s=>string.Concat(s.Descendants(A+"t").Select(t=>t.Value))==link.Str("text")).ToList();
             if(zoom.Count!=1||title.Count!=1)return Bad("セクションズームのリンク先と、対応するテキストを確認してください。");
             // Indexing here cannot throw because sectionSlide already matched, which means the
             // sectionId is in the dictionary.

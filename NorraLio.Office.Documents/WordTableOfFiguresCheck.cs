@@ -1,5 +1,4 @@
 using NorraLio.Core;
-using NorraLio.Office.Documents;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
