@@ -138,7 +138,7 @@ public sealed partial class PowerPointHost : IOfficeHost
             throw new InvalidOperationException("演習が開かれていません。");
 
         string path = Path.Combine(AppPaths.Temp, $"report_{Guid.NewGuid():N}.pptx");
-        _presentation.SaveCopyAs(path, 24);
+        _presentation.SaveCopyAs(path, (int)PpSaveAsFileType.ppSaveAsOpenXMLPresentation);
         byte[] bytes = File.ReadAllBytes(path);
         // An encrypted copy is decrypted with the first openPassword in the setup. Without a
         // password, or when decryption returns null, the report is rebuilt from the flat XML
@@ -170,7 +170,7 @@ public sealed partial class PowerPointHost : IOfficeHost
             {
                 // Marking the presentation as saved (-1 is true in COM) keeps Close from raising a
                 // save prompt that would block automation.
-                try { _presentation.Saved = -1; } catch (Exception e) { AppPaths.Log("PowerPoint 演習終了（Saved）: " + e.Message); }
+                try { _presentation.Saved = (int)MsoTriState.msoTrue; } catch (Exception e) { AppPaths.Log("PowerPoint 演習終了（Saved）: " + e.Message); }
                 _presentation.Close();
             }
         }
@@ -232,13 +232,13 @@ public sealed partial class PowerPointHost : IOfficeHost
         // Iterates from the end because closing an item shifts the indices of the items after it.
         for (int i = (int)presentations.Count; i >= 1; i--)
         {
-            var baseline = presentations[i];
-            bool windowless = (int)baseline.Windows.Count == 0;
+            var presentation = presentations[i];
+            bool windowless = (int)presentation.Windows.Count == 0;
             // Unsaved windowless presentations are left open so no changes are discarded.
-            if (windowless && Convert.ToBoolean(baseline.Saved))
+            if (windowless && Convert.ToBoolean(presentation.Saved))
             {
-                AppPaths.Log("PowerPoint 窓のない資料を閉じる: " + (string)baseline.Name);
-                baseline.Close();
+                AppPaths.Log("PowerPoint 窓のない資料を閉じる: " + (string)presentation.Name);
+                presentation.Close();
             }
         }
     }

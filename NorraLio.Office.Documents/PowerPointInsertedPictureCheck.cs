@@ -22,10 +22,10 @@ sealed class PowerPointInsertedPictureCheck : ICheck<PowerPointGradeContext>
             var t = (int)s.Shapes[i].Type;
             // Both shape types are collected, so a second, linked copy of the image makes the
             // count exceed one and the check fails.
-            if (t == 11 || t == 13)
+            if (t == (int)MsoShapeType.msoLinkedPicture || t == (int)MsoShapeType.msoPicture)
                 pictures.Add(s.Shapes[i]);
         }
-        if (pictures.Count != 1 || (int)pictures[0].Type != 13)
+        if (pictures.Count != 1 || (int)pictures[0].Type != (int)MsoShapeType.msoPicture)
             return fail("指定された画像ファイルを、リンクではなく1つ挿入してください。");
         dynamic picture = pictures[0];
         var part = ctx.SlidePart((int)s.SlideID);
@@ -74,11 +74,11 @@ sealed class PowerPointInsertedPictureCheck : ICheck<PowerPointGradeContext>
             var expectedh = height.GetDouble();
             if (Math.Abs((double)picture.Height - expectedh) > 0.07)
                 return fail("幅ではなく、画像の高さを10cmにしてください。");
-            var expectedw = (double)picture.Width;
+            var width = (double)picture.Width;
             var ratio = d.Get("aspectRatio")!;
             // The width must equal the height times the ratio within 0.07. For example, a height
             // of 283.5 with a ratio of 1.5 needs a width of 425.25.
-            if (Math.Abs(expectedw - expectedh * ratio.Value.GetDouble()) > 0.07)
+            if (Math.Abs(width - expectedh * ratio.Value.GetDouble()) > 0.07)
                 return fail("画像の元の縦横比を保って高さを変更してください。");
         }
         return new CheckResult(true, label);

@@ -136,8 +136,8 @@ internal static class PowerPointMockChecks
             double slideH = (float)ctx.Presentation.PageSetup.SlideHeight;
             double slideW = (float)ctx.Presentation.PageSetup.SlideWidth;
             int slideId = JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "slideId")!.Value.GetInt32();
-            var ext = PowerPointMockChecks.OriginalFrames(ctx, slideId)[JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "shapeId")!.Value.GetInt32()];
-            double k = s.Width / ext.W;
+            var original = PowerPointMockChecks.OriginalFrames(ctx, slideId)[JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "shapeId")!.Value.GetInt32()];
+            double k = s.Width / original.W;
             float y = (float)s.Top;
             double bottom = y + (float)s.Height;
             // A zero crop means the picture was only moved or resized, not cropped.
@@ -151,11 +151,11 @@ internal static class PowerPointMockChecks
             // The scale must equal either the fit-to-slide factor or 1. Example: a 1280 x 720
             // slide gives min(1.3333, 1.3333) = 1.3333.
             if ((Math.Abs(k - Math.Min(slideW / 960, slideH / 540)) > 0.01 && Math.Abs(k - 1) > 0.01) ||
-                Math.Abs((float)s.Left - ((slideW - 960 * k) / 2 + ext.X * k)) > 1)
+                Math.Abs((float)s.Left - ((slideW - 960 * k) / 2 + original.X * k)) > 1)
                 return new Core.CheckResult(false, label, "画像の幅や左右の位置は変えないでください。");
             // Top must stay at its scaled original position, so the only way to reach the bottom
             // edge is the bottom crop.
-            if (Math.Abs((float)s.Top - ((slideH - 540 * k) / 2 + ext.Y * k)) > 1)
+            if (Math.Abs((float)s.Top - ((slideH - 540 * k) / 2 + original.Y * k)) > 1)
                 return new Core.CheckResult(false, label, "画像を移動せずに、下側をトリミングしてスライドの下端に合わせてください。");
             return new Core.CheckResult(true, label);
         }
@@ -213,10 +213,10 @@ internal static class PowerPointMockChecks
             var after = Enumerable.Range(1, (int)ctx.Presentation.Slides.Count).Select(i => (int)ctx.Presentation.Slides[i].SlideID).ToHashSet();
             // Added slides are allowed; only removing an original slide fails.
             if (!before.IsSubsetOf(after)) return new Core.CheckResult(false, label, "スライドは削除しないでください。");
-            var original = Convert.ToInt32(ctx.Presentation.RemovePersonalInformation);
+            var removeOnSave = Convert.ToInt32(ctx.Presentation.RemovePersonalInformation);
             // Passes when either the live presentation property or the saved attribute asks for
             // removal on save.
-            bool saveFlag = original != 0 ||
+            bool saveFlag = removeOnSave != 0 ||
                 (string?)ctx.Xml.Part("ppt/presentation.xml")!.Root!.Attribute("removePersonalInfoOnSave") is "1" or "true";
             XNamespace dc = "http://purl.org/dc/elements/1.1/";
             XNamespace cp = "http://schemas.openxmlformats.org/package/2006/metadata/core-properties";
@@ -236,7 +236,7 @@ internal static class PowerPointMockChecks
             var jTarget = JsonExt.Obj(d, "target")!.Value;
             var shapes = ctx.Shapes(jTarget);
             if (shapes.Count != 1) return new Core.CheckResult(false, label, "指定の画像を確認してください。");
-            int id = (int)((dynamic)shapes[0]).Id;
+            int id = (int)shapes[0].Id;
             var xml = ctx.Xml.Part(ctx.SlidePart(JsonExt.Get(jTarget, "slideId")!.Value.GetInt32()))
                 .Descendants(P + "pic").SingleOrDefault(e => (int?)e.Element(P + "nvPicPr")?.Element(P + "cNvPr")?.Attribute("id") == id)?.Element(P + "spPr");
             var ln = xml?.Element(A + "ln");

@@ -15,7 +15,7 @@ internal sealed class PowerPointModelViewCheck : ICheck<PowerPointGradeContext>
         var target = d.Obj("target")!.Value;
         var shapes = ctx.Shapes(target);
         // Shape type 30 is required; any other single shape fails here.
-        if (shapes.Count != 1 || (int)shapes[0].Type != 30)
+        if (shapes.Count != 1 || (int)shapes[0].Type != (int)MsoShapeType.mso3DModel)
             return new(false, label, "指定された元の3Dモデルを確認してください。");
         XNamespace p = OfficePackage.P;
         int id = (int)shapes[0].Id;
@@ -28,10 +28,10 @@ internal sealed class PowerPointModelViewCheck : ICheck<PowerPointGradeContext>
         var original = Model(source, sourcePart);
         if (current == null || original == null)
             return new(false, label, "3Dモデルを画像に置き換えず、ビューを変更してください。");
-        var expected = current.Element(M + "trans")?.Element(M + "rot");
+        var actualRotation = current.Element(M + "trans")?.Element(M + "rot");
         var rotation = d.Obj("rotation")!.Value;
         // Only rotation axes named in the spec are compared; a missing attribute counts as 0.
-        bool ok = rotation.EnumerateObject().All(v => ((int?)expected?.Attribute(v.Name)).GetValueOrDefault() == v.Value.GetInt32()) &&
+        bool ok = rotation.EnumerateObject().All(v => ((int?)actualRotation?.Attribute(v.Name)).GetValueOrDefault() == v.Value.GetInt32()) &&
             XNode.DeepEquals(current.Element(M + "camera"), original.Element(M + "camera"));
         string? currentRel = (string?)current.Attribute(R + "embed");
         string? originalRel = (string?)original.Attribute(R + "embed");

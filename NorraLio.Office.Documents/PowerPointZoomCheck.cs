@@ -12,7 +12,7 @@ internal sealed class PowerPointZoomCheck : ICheck<PowerPointGradeContext>
         var sections=pres.Descendants(P14+"section").ToDictionary(e=>(string)e.Attribute("id")!,StringComparer.OrdinalIgnoreCase);
         CheckResult Bad(string text)=>new(false,label,text);
         // Resolves a zoom object to the id of the first slide in its linked section. An unknown or
-        // missing sectionId gives null, and line 30 maps that to -1 so it never matches.
+        // missing sectionId gives null, and the caller maps that to -1 so it never matches.
         int? sectionSlide(XElement obj)=>sections.TryGetValue((string?)obj.Attribute("sectionId")??"",out var s)?(int?)s.Descendants(P14+"sldId").FirstOrDefault()?.Attribute("id"):null;
         if(d.Str("kind")=="summary")
         {
@@ -30,14 +30,14 @@ internal sealed class PowerPointZoomCheck : ICheck<PowerPointGradeContext>
             // summary must sit on a newly added slide.
             var expectedSlideIds=OfficePackage.Open(ctx.Project.FilePath).Part("ppt/presentation.xml").Root!.Element(P+"sldIdLst")!.Elements(P+"sldId").Select(e=>(int)e.Attribute("id")!).ToHashSet();
             var actualSlideIds=pres.Root!.Element(P+"sldIdLst")!.Elements(P+"sldId").Select(e=>(int)e.Attribute("id")!).ToHashSet();
-            var setup=ctx.Slides(JsonSerializer.SerializeToElement(new{slideId=d.Get("before")!.Value.GetInt32()}));
+            var beforeSlides=ctx.Slides(JsonSerializer.SerializeToElement(new{slideId=d.Get("before")!.Value.GetInt32()}));
             // SlideIndex is 1-based like the loop index i. The summary's index plus one must equal
             // the "before" slide's index.
-            return new(setup.Count==1&&summary.Index+1==(int)setup[0].SlideIndex&&expectedSlideIds.IsSubsetOf(actualSlideIds)&&!expectedSlideIds.Contains(summary.Hosting),label,"元のスライドを残し、指定スライドの直前に新しいサマリーズームを挿入してください。");
+            return new(beforeSlides.Count==1&&summary.Index+1==(int)beforeSlides[0].SlideIndex&&expectedSlideIds.IsSubsetOf(actualSlideIds)&&!expectedSlideIds.Contains(summary.Hosting),label,"元のスライドを残し、指定スライドの直前に新しいサマリーズームを挿入してください。");
         }
         var host=ctx.Slides(d.Obj("target")!.Value);if(host.Count!=1)return Bad("指定スライドを確認してください。");
-        var p=ctx.Xml.Part(ctx.SlidePart((int)host[0].SlideID));
-        var zooms=p.Descendants(Section+"sectionZmObj").ToList();
+        var slide=ctx.Xml.Part(ctx.SlidePart((int)host[0].SlideID));
+        var zooms=slide.Descendants(Section+"sectionZmObj").ToList();
         var links=d.Get("links")!.Value.EnumerateArray().ToArray();
         if(zooms.Count!=links.Length)return Bad("指定のセクションズームを不足・重複なく挿入してください。");
         foreach(var link in links)
@@ -45,7 +45,7 @@ internal sealed class PowerPointZoomCheck : ICheck<PowerPointGradeContext>
             var zoom=zooms.Where(z=>sectionSlide(z)==link.Get("slideId")!.Value.GetInt32()).ToList();
             // The caption is matched by the shape's concatenated text runs and must equal the link
             // text exactly.
-            var title=p.Descendants(P+"sp").Where(s=>string.Concat(s.Descendants(A+"t").Select(t=>t.Value))==link.Str("text")).ToList();
+            var title=slide.Descendants(P+"sp").Where(s=>string.Concat(s.Descendants(A+"t").Select(t=>t.Value))==link.Str("text")).ToList();
             if(zoom.Count!=1||title.Count!=1)return Bad("セクションズームのリンク先と、対応するテキストを確認してください。");
             // Indexing here cannot throw because sectionSlide already matched, which means the
             // sectionId is in the dictionary.

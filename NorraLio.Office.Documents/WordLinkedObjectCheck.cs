@@ -8,14 +8,14 @@ using System.Text.Json;
 using NorraLio.Core;
 
 /// <summary>
-/// リンク付きオブジェクト挿入（中級 word_linked_object）の採点。
+/// リンク付きオブジェクト挿入の採点。
 /// 課題定義の source（素材文書のファイル名）がリンク先になっているかを確認する。
 /// </summary>
 internal sealed class WordLinkedObjectCheck : ICheck<WordGradeContext>
 {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
     {
-        // 1) 指定の素材文書を「リンク付きオブジェクト」として挿入（解除やロックはしない）
+        // 指定の素材文書を「リンク付きオブジェクト」として挿入（解除やロックはしない）
         var objs = new List<dynamic>();
         // InlineShapes is 1-based. Only types 1 and 2 are counted, so a second linked or embedded
         // object also fails the single-object rule.

@@ -58,11 +58,9 @@ internal sealed record WordMailMergeState
                 for (int record = 1; record <= count; record++)
                 {
                     source.ActiveRecord = record;
-                    /// <summary>
-                    /// Each record counts as included only when Word really moved to it; a record
-                    /// that cannot be activated is stored as unchecked, so it never counts as
-                    /// included.
-                    /// </summary>
+                    // Each record counts as included only when Word really moved to it; a record
+                    // that cannot be activated is stored as unchecked, so it never counts as
+                    // included.
                     included[record - 1] =
                         (int)source.ActiveRecord == record &&
                         (bool)source.Included;
@@ -74,8 +72,7 @@ internal sealed record WordMailMergeState
             // Word could not enumerate recipient checkboxes. If the intrinsic
             // recipient data part exists, keep the strict failure rather than
             // dropping a checked/excluded recipient state.
-            string mergeXml = (string)document.WordOpenXML;
-            if (XDocument.Parse(mergeXml).Descendants()
+            if (XDocument.Parse((string)document.WordOpenXML).Descendants()
                     .Any(e => e.Name.LocalName == "recipientData"))
             {
                 throw new InvalidOperationException(
@@ -94,7 +91,7 @@ internal sealed record WordMailMergeState
         }
         EnsureSuspendable(included);
 
-        var captured = new WordMailMergeState
+        return new WordMailMergeState
         {
             Source = (string)source.Name,
             Connection = (string)source.ConnectString,
@@ -107,7 +104,6 @@ internal sealed record WordMailMergeState
             ViewCodes = (int)mergeRoot.ViewMailMergeFieldCodes,
             Included = included,
         };
-        return captured;
     }
 
     internal static void EnsureSuspendable(bool[]? included)

@@ -213,9 +213,7 @@ internal sealed class WordQatControlCheck : ICheck<WordGradeContext>
 }
 
 
-// ---------------------------------------------------------------------------
 // マクロのセキュリティ設定。レジストリに値がないときは既定値（2）として扱う。
-// ---------------------------------------------------------------------------
 internal sealed class WordMacroSecurityCheck : ICheck<WordGradeContext>
 {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
@@ -238,9 +236,7 @@ internal sealed class WordMacroSecurityCheck : ICheck<WordGradeContext>
 }
 
 
-// ---------------------------------------------------------------------------
 // 保存された文書のパッケージの XML を読むための共通処理。
-// ---------------------------------------------------------------------------
 internal static class WordExpertXml
 {
     internal static readonly XNamespace W = OfficePackage.W;
@@ -338,15 +334,13 @@ internal static class WordExpertXml
     {
         // A COM error other than a busy one is read as unchanged. Busy errors propagate, so the
         // caller can retry.
-        try { return !(bool)((dynamic)ctx.Application).NormalTemplate.Saved; }
+        try { return !(bool)ctx.Application.NormalTemplate.Saved; }
         catch (System.Runtime.InteropServices.COMException ex) when (!CheckRegistry<object>.IsBusy(ex)) { return false; }
     }
 }
 
 
-// ---------------------------------------------------------------------------
 // 文書の既定のフォント（日本語用）の確認。
-// ---------------------------------------------------------------------------
 internal sealed class WordDocDefaultFontCheck : ICheck<WordGradeContext>
 {
     public CheckResult Run(WordGradeContext ctx, JsonElement d, string label)
