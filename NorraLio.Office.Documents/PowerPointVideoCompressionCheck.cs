@@ -36,7 +36,7 @@ internal sealed class PowerPointVideoCompressionCheck : ICheck<PowerPointGradeCo
         // throws if two pics share that id.
         XElement? pic = ctx.Xml.Part(part).Descendants(P + "pic").SingleOrDefault(e => e.Descendants(P + "cNvPr").FirstOrDefault()?.Attribute("id") is { } a && (int)a == (int)shape.Id);
         if (pic is null || !pic.Descendants().Any(e => e.Name.LocalName == "media" && e.Attributes().Any(t => t.Name.LocalName == "embed"))) return new(false, label, "ビデオをファイル内に保持してください。");
-        // Opens the saved file on disk as a second package, so the cover image there can be
+        // Opens the project's original file as a second package, so the cover image there can be
         // compared with the one in ctx.Xml.
         OfficePackage package = OfficePackage.Open(ctx.Project.FilePath);
         string originalPart = PowerPointDuplicateSlideCheck.SlidePart(package, JsonExt.Get(JsonExt.Obj(d, "target")!.Value, "slideId")!.Value.GetInt32());
